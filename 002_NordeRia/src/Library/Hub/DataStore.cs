@@ -1,0 +1,195 @@
+using System;
+using System.Data;
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Data.SqlClient;
+using System.Collections.Generic;
+using System.Web;
+using Newtonsoft.Json;
+using System.Net;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace NordeRia.Library.Hub
+{
+    class DataStore : IDisposable
+    {
+        DataReader _DataReader;
+
+        static string hostUrl = "hub.example";
+
+        HttpClient client;
+
+        private DataStore()
+        {
+            client = new HttpClient();
+            client.Timeout = TimeSpan.FromMinutes(20);
+            client.DefaultRequestHeaders.ExpectContinue = false;
+        }
+
+        public static DataStore Create()
+        {
+            return new DataStore();
+        }
+
+        public int Insert(string sql, params object[] arguments)
+        {
+            try
+            {
+                int Id = -1;
+                string cmd = string.Format("{0};", arguments.Length == 0 ? sql.Replace(";;", ";").Replace("'NULL'", "NULL") : string.Format(sql, arguments)).Replace(";;", ";").Replace("'NULL'", "NULL");
+                try
+                {
+                    PostBody pb = new PostBody();
+                    pb.Method = "insert";
+                    pb.SQL = cmd;
+                    pb.SqlParams = null;
+
+                    Id = SendPost<int>(pb).Result;
+
+                }
+                catch (Exception)
+                {
+                    return -1;
+                }
+
+                return Id;
+            }
+            catch (Exception ex)
+            {
+                App.Report(ex);
+                return -1;
+            }
+
+        }
+
+        public void Update(string sql, params object[] arguments)
+        {
+            string cmd = arguments.Length == 0 ? sql.Replace(";;", ";").Replace("'NULL'", "NULL") : string.Format(sql, arguments).Replace(";;", ";").Replace("'NULL'", "NULL");
+
+            try
+            {
+                PostBody pb = new PostBody();
+                pb.Method = "update";
+                pb.SQL = cmd;
+                pb.SqlParams = null;
+
+                int rows = SendPost<int>(pb).Result;
+
+            }
+            catch (Exception ex)
+            {
+                App.Report(ex);
+
+                return;
+            }
+
+            return;
+
+        }
+
+        private async Task<tresult>  SendPost<tresult>(PostBody pb)
+        {
+            string resp = string.Empty;
+            string json = string.Empty;
+
+            try
+            {
+
+                tresult val = default;
+
+                HttpClientHandler clientHandler = new HttpClientHandler();
+
+                clientHandler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+
+                json = JsonConvert.SerializeObject(pb);
+                string cmd = $"https://{hostUrl}/api/Values/" + " " + json;
+
+
+                Task<string> _getting = client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).Result.Content.ReadAsStringAsync();
+
+                var prox = _getting.Result.ToLower().Contains("proxy authorization required");
+                resp = _getting.Result;
+
+                if (!resp.Contains("Null body much"))
+                    val = JsonConvert.DeserializeObject<tresult>(HttpUtility.HtmlDecode(resp));
+
+
+                return val;
+            }
+            catch (System.Threading.Tasks.TaskCanceledException ex)
+            {
+                        throw;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message);
+                    App.Report(ex);
+                    throw;
+            }
+
+        }
+
+        private DataReader FillDataReader(List<Dictionary<string, string>> values)
+        {
+            DataReader reader = DataReader.CreateEmpty();
+
+            if (values == null || values.Count == 0)
+                return reader;
+
+            DataTable dt = new DataTable();
+
+            Dictionary<string, string> firstRow = values[0];
+
+            foreach (string key in firstRow.Keys)
+                dt.Columns.Add(key);
+
+            foreach (Dictionary<string, string> valueRow in values)
+            {
+                DataRow dataRow = dt.NewRow();
+
+                foreach (KeyValuePair<string, string> value in valueRow)
+                    dataRow[value.Key] = value.Value;
+
+                dt.Rows.Add(dataRow);
+            }
+
+            return new DataReader(dt.CreateDataReader());
+        }
+
+        public DataReader Select(string sql, params object[] arguments)
+        {
+
+            Dictionary<string, string> returnValues = new Dictionary<string, string>();
+
+            string cmd = arguments.Length == 0 ? sql.Replace(";;", ";").Replace("'NULL'", "NULL") : string.Format(sql, arguments).Replace(";;", ";").Replace("'NULL'", "NULL");
+            try
+            {
+                PostBody pb = new PostBody();
+                pb.Method = "select";
+                pb.SQL = cmd;
+                pb.SqlParams = null;
+
+                var rows = SendPost<List<Dictionary<string, string>>>(pb).Result;
+
+                return FillDataReader(rows);
+            }
+            catch (Exception ex)
+            {
+                App.Report(ex);
+                MessageBox.Show(ex.Message);
+                return DataReader.CreateEmpty();
+            }
+
+        }
+
+        public void Dispose()
+        {
+            if (_DataReader != null)
+            {
+                _DataReader.Dispose();
+                _DataReader = null;
+            }
+        }
+    }
+}

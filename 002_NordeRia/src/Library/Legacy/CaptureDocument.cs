@@ -1,0 +1,16 @@
+using System;
+using NordeRia;
+using NordeRia.Library.Hub;
+using static NordeRia.Library.Hub.Configurations;
+
+
+namespace NordeRia.Library.Legacy
+{
+    public class CaptureDocument
+    {
+        public string Name        { get; set; }
+        public bool   IsPublished { get; set; }
+        public string Version     { get; set; }
+        public DateTime VersionDate { get; set; }
+    }
+}

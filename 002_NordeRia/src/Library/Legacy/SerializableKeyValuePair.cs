@@ -1,0 +1,17 @@
+using System;
+using globals = NordeRia.Library.Hub.SharedGlobals;
+
+namespace NordeRia.Library.Legacy
+{
+    [Serializable]
+    public struct SerializableKeyValuePair<K, V>
+    {
+        public K Key { get; set; }
+        public V Value { get; set; }
+        public SerializableKeyValuePair(K key, V value)
+        {
+            Key=key;
+            Value=value;
+        }
+    }
+}
