@@ -1,5 +1,5 @@
 using NordeRia.Library;
-using Microsoft.Windows.Shell;
+using System.Windows.Shell;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

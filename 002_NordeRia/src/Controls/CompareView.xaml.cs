@@ -2,7 +2,7 @@ using DiffPlex;
 using DiffPlex.DiffBuilder;
 using DiffPlex.DiffBuilder.Model;
 using NordeRia.Library;
-using Microsoft.Windows.Shell;
+using System.Windows.Shell;
 using System;
 using System.Collections.Generic;
 using System.Linq;
