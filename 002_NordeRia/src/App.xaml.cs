@@ -27,6 +27,7 @@ using NordeRia.Library.Hub;
 using NordeRia.Library.Persistence;
 using NordeRia.Library.Services;
 using NordeRia.Controls;
+using Workflow = NordeRia.Library.Workflow;
 
 namespace NordeRia
 {
@@ -519,6 +520,14 @@ namespace NordeRia
                         else if (result == System.Windows.MessageBoxResult.No)
                         {
                             AppLogger.Logger?.Information("Discard the recovery. EventId: {eventId}, CorrelationId: {correlationId}", eventId, correlationId);
+                            try
+                            {
+                                File.Delete(latest);
+                            }
+                            catch (Exception ex)
+                            {
+                                AppLogger.Logger?.Error(ex, "Failed to discard the recovery file.EventId: {eventId}, CorrelationId: {correlationId}", eventId, correlationId);
+                            }
                         }
                         else if (result == System.Windows.MessageBoxResult.Cancel)
                         {
@@ -729,6 +738,8 @@ namespace NordeRia
                 {
                     _isUpdateAvailable = true;
                     _installerKey = installerKey;
+                    // The editor's update button shows and blinks; its click installs the update.
+                    (System.Windows.Application.Current?.MainWindow as MainWindow)?.Editor?.StartUpdateBlink();
                 }
                 else
                 {
@@ -973,7 +984,8 @@ namespace NordeRia
 
                     // The bundle is named CaptureCrash_ followed by the UTC time as
                     // yyyyMMdd_HHmmss. Two crashes within one second map to the same file name.
-                    var outZip = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    // It goes to the queue folder that CrashRetryWorker files bundles from.
+                    var outZip = Path.Combine(Environment.ExpandEnvironmentVariables(System.Configuration.ConfigurationManager.AppSettings["Crash:QueueFolder"] ?? @"%LOCALAPPDATA%\NordeRia\CrashQueue"),
                                               $"CaptureCrash_{DateTime.UtcNow:yyyyMMdd_HHmmss}.zip");
 
                     collector.WriteBundle(bundle, outZip);

@@ -14,7 +14,7 @@ namespace NordeRia;
 public static class AppLogger
 {
     // Public property to access the logger instance
-    public static ILogger Logger { get; private set; }
+    public static ILogger Logger { get; private set; } = Serilog.Core.Logger.None;
 
     // Initialize the logger with specified log level and rolling policy
     // Returns the log file name

@@ -28,9 +28,9 @@ namespace NordeRia
 
         private void OpenFolder_Click(object sender, RoutedEventArgs e)
         {
-            // The log path comes from the txtLogDirectory setting; doubled backslashes are
-            // collapsed to single ones before use.
-            string logDirectory = AppSettings.GetSetting("txtLogDirectory");
+            // The log path comes from the txtLogDirectory setting, or the logger's default folder
+            // when none is set; doubled backslashes are collapsed to single ones before use.
+            string logDirectory = AppSettings.GetSetting("txtLogDirectory") ?? "C:\\CaptureLogs";
             logDirectory = logDirectory.Replace("\\\\", "\\");
             // Explorer is launched only for a folder that exists; otherwise the user is told it
             // was not found.

@@ -12,15 +12,10 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows;
 using Microsoft.Win32;
-using MediaToolkit;
-using MediaToolkit.Model;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using NordeRia.Library;
-using NordeRia.Library.Compliance;
 using System.Drawing;
-using Microsoft.TeamFoundation.WorkItemTracking.WebApi.Models;
-using Microsoft.VisualStudio.Services.Location;
 using Serilog;
 using Microsoft.Extensions.Logging;
 

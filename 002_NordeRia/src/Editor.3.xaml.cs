@@ -306,8 +306,72 @@ namespace NordeRia {
                     if (e.Key == Key.Z || e.Key == Key.Y) {
                         AppLogger.Logger.Information("MainTxtKeyDown (CTRL+Z OR CTRL+Y) initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
                         e.Handled = true;
+                        // The workflow's own undo history is stepped instead.
+                        UndoRedo(e.Key == Key.Z);
+                    }
+                    // Copy, cut and paste go through the editor's step clipboard, and Ctrl+E copies
+                    // the selected steps for an e-mail.
+                    else if (e.Key == Key.C || e.Key == Key.X) {
+                        e.Handled = true;
+                        CopyOrCut(e.Key == Key.C ? CopyTypes.Copy : CopyTypes.Cut);
+                    }
+                    else if (e.Key == Key.V) {
+                        e.Handled = true;
+                        Paste();
+                    }
+                    else if (e.Key == Key.E) {
+                        e.Handled = true;
+                        CopyStepsForEmail();
                     }
                 }
+                // Enter adds a step after the selected one. Tab takes up a pending VERIFY suggestion,
+                // or else indents the selected step.
+                else if (!isShift && e.Key == Key.Enter) {
+                    e.Handled = true;
+                    addEnter();
+                }
+                else if (!isShift && e.Key == Key.Tab) {
+                    e.Handled = true;
+                    if (SuggestionAutoComplete.Length > 0 || CompleteMatchAutoComplete)
+                        AutoCompletionStatementFunction("verify");
+                    else
+                        addTab();
+                }
+        }
+
+        /// <summary>
+        /// Steps the workflow's undo history back or forward, rebuilds the document from the
+        /// restored steps and puts the caret where the snapshot had it.
+        /// </summary>
+        private void UndoRedo(bool undo) {
+            EventId eventId = new EventId("UndoRedo".GetHashCode(), "UndoRedo");
+            Guid correlationId = Guid.NewGuid();
+            try {
+                int offset = undo ? Workflow.Undo() : Workflow.Redo();
+                Refresh(true, true);
+                CaretPosition = MainTxt.Document.ContentStart.GetPositionAtOffset(offset) ?? MainTxt.Document.ContentEnd;
+                UseCaseTracker.Track(undo ? "User undid a change" : "User redid a change");
+            }
+            catch (Exception ex) {
+                AppLogger.Logger.Error(ex, "Exception at UndoRedo.{@eventId} {@correlationId}", eventId, correlationId);
+            }
+        }
+
+        /// <summary>
+        /// Puts the selected steps on the clipboard as one line per step, its key and a tab before
+        /// its text, ready to paste into an e-mail.
+        /// </summary>
+        private void CopyStepsForEmail() {
+            EventId eventId = new EventId("CopyStepsForEmail".GetHashCode(), "CopyStepsForEmail");
+            Guid correlationId = Guid.NewGuid();
+            try {
+                List<WorkflowStep> selectedSteps = Workflow.All.Where(step => step.Paragraph.Overlaps(MainTxt.Selection.Start, MainTxt.Selection.End)).ToList();
+                Clipboard.SetText(string.Join(Environment.NewLine, selectedSteps.Select(step => $"{step.Key}\t{GetPlainTextFromSteps(new List<WorkflowStep> { step })}")));
+                UseCaseTracker.Track("User copied {0} steps for e-mail", selectedSteps.Count);
+            }
+            catch (Exception ex) {
+                AppLogger.Logger.Error(ex, "Exception at CopyStepsForEmail.{@eventId} {@correlationId}", eventId, correlationId);
+            }
         }
 
         private void MainTxtKeyUp(object sender, KeyEventArgs e) {
@@ -364,7 +428,7 @@ namespace NordeRia {
                 foreach (WorkflowStep step in allSteps)
                     foreach (Inline inline in step.Paragraph.GetInlines().Where(inl => inl.Tag != null && inl.Tag is ReferenceStepListener)) {
                         ReferenceStepListener listener = (inline.Tag as ReferenceStepListener);
-                        if (listener.KeyStepReferenceType == ReferenceStepListener.ReferenceType.Key)
+                        if (listener.KeyStepReferenceType == ReferenceStepTypes.WorkflowStep)
                             keyPairs.Add(new Tuple<string, string>(step.Key, listener.ReferenceText.Replace("[", "").Replace("]", "")));
                     }
                 if (keyPairs.Count == 0) {

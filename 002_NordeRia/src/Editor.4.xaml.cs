@@ -18,20 +18,6 @@ namespace NordeRia
     /// <summary>Interaction logic for Editor.xaml</summary>
     public partial class Editor
     {
-        public Workflow Workflow { get; set; }
-        public TextPointer CaretPosition { get; set; }
-
-        public bool AutocompleteEnabled = false;
-        public int SetAutoCompletionMode = 0;
-
-        //Autocompleting
-        public bool CompleteMatchAutoComplete = false;
-        public string[] ReplaceTokens = [];
-        public string[] ActionWords = [];
-        public string SuggestionAutoComplete = string.Empty;
-        public string CurrentWordAutoComplete = string.Empty;
-        public string ActualWordAutoComplete = string.Empty;
-
         private void ReplaceKeywordTokens()
         {
             EventId eventId = new EventId("ReplaceKeywordTokens".GetHashCode(), "ReplaceKeywordTokens");
@@ -214,7 +200,7 @@ namespace NordeRia
                         {
                             // If no action word matches, the run falls back to plain text holding
                             // the typed word. TextField runs are left as they are.
-                            if (fieldRun.Tag != "TextField")
+                            if (!"TextField".Equals(fieldRun.Tag))
                             {
                                 // Proveravamo samo kod search, i action dela. PlainText u character markdown-u ne diramo
                                 // Imamo u Editor TextField-ove, PlainText mora imati dodatni check inace pukne editor karaktera 

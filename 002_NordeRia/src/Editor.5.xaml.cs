@@ -1,7 +1,4 @@
-using NordeRia.DTO;
 using NordeRia.Library;
-using NordeRia.Telemetry;
-using NordeRia.Windows;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,8 +15,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using Microsoft.Extensions.Logging;
 using System.Text.RegularExpressions;
-using FentaNo.ATLAS.API.Core;
-using AWSHelper;
 
 namespace NordeRia;
 

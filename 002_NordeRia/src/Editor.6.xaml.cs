@@ -392,7 +392,8 @@ namespace NordeRia
 
         /// <summary>
         /// Uses the same detach, restyle and reattach order as the colour switch. The enum value
-        /// cast to int becomes the line height of both the side panel and the document.
+        /// cast to int becomes the line height of both the side panel and the document, and the
+        /// document's font size.
         /// </summary>
         public void SetFontSize(FontDisplaySize FontSize)
         {
@@ -425,6 +426,7 @@ namespace NordeRia
                 // LineHeight is set after the workflow document is reattached, because the blank
                 // placeholder document is thrown away.
                 MainTxt.Document.LineHeight = (int)FontSize;
+                MainTxt.Document.FontSize = (int)FontSize;
                 MainTxt.IsDocumentEnabled = true;
 
                 Refresh(true, true, null);

@@ -10,7 +10,7 @@ using System.Windows.Media;
 using System.Windows.Xps.Packaging;
 using Microsoft.Extensions.Logging;
 using NordeRia.Library;
-using NordeRia.Library.KeyWord;
+using static NordeRia.Library.KeyWord;
 using Workflow = NordeRia.Library.Workflow;
 
 namespace NordeRia
@@ -494,9 +494,9 @@ namespace NordeRia
                 _BlockPageSizing = false;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                AppLogger.Logger.Information("Paste() initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
+                AppLogger.Logger.Error(ex, "An error occurred in Paste() {@eventId} {@correlationId}", eventId, correlationId);
             }
         }
 

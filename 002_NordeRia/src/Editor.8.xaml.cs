@@ -10,7 +10,7 @@ using System.Text;
 using System.Windows.Controls;
 using System.Text.Json;
 using NordeRia.Library;
-using NordeRia.Library.KeyWord;
+using static NordeRia.Library.KeyWord;
 using Microsoft.Extensions.Logging;
 using System.Linq;
 
@@ -43,7 +43,7 @@ namespace NordeRia
                 AppLogger.Logger.Information("CopyOrCut initialized successfully. CopyType:"+ copyType.ToString() + "{@eventId} {@correlationId}", eventId, correlationId);
 
 
-                CaptureLogger.Info("started copy or cut method");
+                AppLogger.Logger.Information("started copy or cut method");
                 StringBuilder keyList = new StringBuilder("$$KEYS$$:");
                 // None and a null selection return before the settings check, so no "Action
                 // Disabled" message is shown for them.

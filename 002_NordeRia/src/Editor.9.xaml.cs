@@ -1,6 +1,4 @@
 using NordeRia.Library;
-using NordeRia.Library.Logging;
-using NordeRia.Library.External;
 using NordeRia.Library.Hub;
 using System.Windows;
 using System.Windows.Controls;
@@ -111,6 +109,7 @@ namespace NordeRia
     }
         public void StartUpdateBlink()
         {
+            UpdateButton.Visibility = Visibility.Visible;
             try
             {
                 _updateBlinkStoryboard = (Storyboard)FindResource("UpdateBlinkStoryboard");
@@ -168,6 +167,7 @@ namespace NordeRia
             if (!string.IsNullOrEmpty(installerPath))
             {
                 var launchResult = await AutoUpdater.LaunchInstallerWithResultAsync(installerPath);
+                await InstallLogger.SaveInstallResultAsync(launchResult, installerPath);
                 if (launchResult.Started)
                 {
                     // The program closes only once the installer has started, so a failed launch

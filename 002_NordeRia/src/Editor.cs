@@ -1,6 +1,6 @@
 using NordeRia;
 using NordeRia.Library;
-using NordeRia.Library.KeyWord;
+using static NordeRia.Library.KeyWord;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
@@ -225,7 +225,7 @@ namespace NordeRia {
                 foreach (string format in dataFormats) {
                     if (format.Equals("Rich Text Format", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("Rich Text Format")) {
                         string selectionrtf = e.Data.GetData("Rich Text Format").ToString();
-                        var rtb = new System.Windows.Forms.RichTextBox();
+                        var rtb = new System.Windows.Forms.RichTextBox() { Rtf = selectionrtf };
 
                         // We need to replace any intentional line breaks with a space instead
                         e.Data.SetData("Rich Text Format", rtb.Text.Replace("\r", string.Empty).Replace("\n", " "));
@@ -379,7 +379,15 @@ namespace NordeRia {
     
 
 
+        /// <summary>
+        /// Sets the AutoComplete mode, stores it in the "AutoComplete" setting that PreviewKeyUp
+        /// reads, and colours the status button to match
+        /// </summary>
         public void ToggleAutoComplete(bool enabled) {
+            AutocompleteEnabled = enabled;
+            AppSettings.SetSetting("AutoComplete", enabled ? "true" : "false", true);
+            AutoCompleteBtn.Background = enabled ? Tools.ToSolidColorBrush("#333333") : Tools.ToSolidColorBrush("#CCCCCC");
+            AutocompleteTxt.Foreground = enabled ? Tools.ToSolidColorBrush("#FFFFFF") : Tools.ToSolidColorBrush("#000000");
         }
 
         /// <summary>

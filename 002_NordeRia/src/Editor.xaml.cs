@@ -1,5 +1,4 @@
 using NordeRia.Library;
-using NordeRia.UseCaseTrackerIntegration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Serilog;
@@ -191,7 +190,7 @@ namespace NordeRia
                 if (AppSettings.HasSetting("AutoComplete"))
                 {
                     string autocompleteEnabled = AppSettings.GetSetting("AutoComplete");
-                    if (!string.IsNullOrEmpty(autocompleteEnabled) && autocompleteEnabled.Equals("Enabled", StringComparison.InvariantCultureIgnoreCase))
+                    if (!string.IsNullOrEmpty(autocompleteEnabled) && autocompleteEnabled.Equals("true", StringComparison.InvariantCultureIgnoreCase))
                         ToggleAutoComplete(true);
                     else
                         ToggleAutoComplete(false);
@@ -327,6 +326,20 @@ namespace NordeRia
         }
 
         /// <summary>
+        /// Blinks the complexity tier while the complexity index is within five of the next tier,
+        /// faster the closer it is: 200 ms a fade at one away, 1000 ms at five.
+        /// </summary>
+        private void UpdateComplexityBlinking()
+        {
+            int index = _Workflow.ComplexityIndex;
+            string tier = _Workflow.GetComplexityTier(index);
+            int toNextTier = Enumerable.Range(1, 5).FirstOrDefault(distance => _Workflow.GetComplexityTier(index + distance) != tier);
+            ToggleComplexityBlinking(toNextTier > 0);
+            if (toNextTier > 0 && _BlinkingAnimation.Duration != TimeSpan.FromMilliseconds(toNextTier * 200))
+                SetComplexityBlinkingSpeed(toNextTier * 200);
+        }
+
+        /// <summary>
         /// Moves to a newly added step and refreshes the side panels
         /// </summary>
         private void WorkflowStepAdded(object sender, WorkflowStepAddedArgs e)
@@ -339,6 +352,10 @@ namespace NordeRia
             {
                 AppLogger.Logger.Information("WorkflowStepAdded initiated");
 
+                // A new step's paragraph is not yet in the document; rebuilding it puts the
+                // paragraph in its place and the caret in it.
+                if (!MainTxt.Document.Blocks.Contains(_Workflow.SelectedStep.Paragraph))
+                    Refresh(true, true, new List<WorkflowStep> { _Workflow.SelectedStep });
                 // Page sizing is unblocked while the caret moves to the new step's paragraph.
                 _BlockPageSizing = false;
                 // movingToStep is true only for the duration of the MoveTo call, so code that
@@ -349,6 +366,7 @@ namespace NordeRia
                 movingToStep = false;
                 RefreshKeys(true);
                 RefreshReview();
+                UpdateComplexityBlinking();
                 if (!_BlockPageSizing)
                     DeferredUpdatePageSize();
             }
@@ -655,6 +673,7 @@ namespace NordeRia
 
                 RefreshReview();
                 UpdateCurrentStep();
+                UpdateComplexityBlinking();
 
             }
             catch (Exception ex)
@@ -663,8 +682,29 @@ namespace NordeRia
             }
         }
 
+        /// <summary>
+        /// Rebuilds the key column from the steps' key runs, when forced or when the column no
+        /// longer holds the steps' keys in order
+        /// </summary>
         internal void RefreshKeys(bool Force = false)
         {
+            var eventId = new EventId("RefreshKeys".GetHashCode(), "RefreshKeys");
+            var correlationId = Guid.NewGuid();
+            try
+            {
+                AppLogger.Logger.Information("RefreshKeys initiated.{@eventId} {@correlationId}", eventId, correlationId);
+                List<Run> keyRuns = _Workflow.All.Where(step => step.KeyRun != null).Select(step => step.KeyRun).ToList();
+                // Spacer runs belong to wrapping and are left out of the comparison.
+                if (!Force && KeyTxt.Inlines.Where(inline => !_LineSpacerTag.Equals(inline.Tag)).SequenceEqual(keyRuns))
+                    return;
+                KeyTxt.Text = string.Empty;
+                foreach (Run keyRun in keyRuns)
+                    KeyTxt.Inlines.Add(keyRun);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.Logger.Error(ex, "Exception at RefreshKeys.{@eventId} {@correlationId}", eventId, correlationId);
+            }
         }
 
         /// <summary>

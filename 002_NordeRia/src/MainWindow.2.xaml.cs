@@ -1,4 +1,3 @@
-using AppLoggerApi;
 using NordeRia.Controls;
 using NordeRia.Library;
 using Microsoft.Extensions.Logging;
@@ -579,7 +578,7 @@ namespace NordeRia
                 var keyword = KeyWord.KeyWords.FirstOrDefault(k => k.Name == "Reference");
                 var selectionStart = Editor.MainTxt.Selection.Start;
                 var selectionEnd = Editor.MainTxt.Selection.End;
-                keyword.ApplyInsert(Editor, appendix.Name, false);
+                keyword.Insert(Editor, appendix.Name, false);
             }
         }
         public BitmapSource Convert(Bitmap bitmap)

@@ -8,10 +8,9 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using NordeRia.Controls;
-using NordeRia.Forms;
 using NordeRia.Library;
 using NordeRia.Library.Hub;
-using NordeRia.Library.Trackers;
+using NordeRia.Library.Legacy;
 using Microsoft.Extensions.Logging;
 using Hub = NordeRia.Library.Hub;
 

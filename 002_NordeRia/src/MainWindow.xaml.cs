@@ -1,8 +1,13 @@
 using NordeRia.Library;
 using NordeRia.Library.Hub;
+using NordeRia.Controls;
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Extensions.Logging;
@@ -16,6 +21,230 @@ namespace NordeRia
     /// </summary>
     public partial class MainWindow : Window
     {
+        /// <summary>
+        /// The main window of this process.
+        /// </summary>
+        public static MainWindow Current { get; private set; }
+
+        private List<AppendixEditor> _AppendixEditorWindows = new List<AppendixEditor>();
+        private List<FunctionEditor> _FunctionEditorWindows = new List<FunctionEditor>();
+        private List<CompareView> _CompareViewWindows = new List<CompareView>();
+
+        public IEnumerable<AppendixEditor> AppendixEditorWindows => _AppendixEditorWindows.AsReadOnly();
+        public IEnumerable<FunctionEditor> FunctionEditorWindows => _FunctionEditorWindows.AsReadOnly();
+        public IEnumerable<CompareView> CompareViewWindows => _CompareViewWindows.AsReadOnly();
+
+        private ChangeTrackingWindow _ChangeTrackingWindow;
+        private HelpWindow _HelpWindow;
+        private CaptureWindow _CaptureWindow;
+        private FileDialogue _FileDialogue;
+        private Configuration _ConfigClick;
+        private Configuration configuration;
+
+        private DispatcherTimer _timer;
+        private int seconds;
+
+        private string HeaderScreen;
+        /// <summary>
+        /// The menu item whose job waits for the Hub sign-in.
+        /// </summary>
+        private MenuItem _SignInRequestedBy;
+
+        // Snip state: the press and current points of the drag, and the surface the outline is drawn on.
+        private bool mouseTracking;
+        private int origX, origY, lastX, lastY;
+        private System.Drawing.Graphics g;
+
+        // Licensing is on in the program as it ships.
+        private readonly bool _UseLicensing = true;
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool MoveWindow(IntPtr hWnd, int X, int Y, int nWidth, int nHeight, bool bRepaint);
+
+        public MainWindow()
+        {
+            Current = this;
+            InitializeComponent();
+
+            // The editor made its first workflow while the window was being read, before its
+            // WorkflowChanged was wired, so the bindings, menus and title are set up here.
+            WorkflowChanged(Editor, EventArgs.Empty);
+            RefreshRecoveredFilesMenu();
+            ReviewToggleMenu.IsChecked = AppSettings.GetSetting("ReviewVisible") == "Yes";
+            Editor.ReviewContainer.Visibility = ReviewToggleMenu.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+            SetAutoCompleteAction();
+
+            // Both need the window on screen: the resize works on its handle, and opening a file
+            // may prompt over it.
+            Loaded += (sender, e) =>
+            {
+                if (AppSettings.GetSetting("OpenAsMaximize") == "true")
+                {
+                    CaptureScaling();
+                }
+                if (!string.IsNullOrEmpty(App.OpenedViaFile) && ValidateLicenseKey())
+                {
+                    Editor.Open(App.OpenedViaFile, false);
+                }
+            };
+        }
+
+        /// <summary>
+        /// Setting it refreshes the mark beside the workflow name that shows the workflow is
+        /// linked to a Hub workflow.
+        /// </summary>
+        public bool IsSynchroniseIndicator
+        {
+            get { return _IsSynchroniseIndicator; }
+            set
+            {
+                _IsSynchroniseIndicator = value;
+                SynchroniseIndicator.Visibility = value && Editor.Workflow != null && Editor.Workflow.HubId > 0 ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+        private bool _IsSynchroniseIndicator;
+
+        /// <summary>
+        /// Kept in the settings, so an activation lasts from one run to the next.
+        /// </summary>
+        public string CurrentLicenseKey
+        {
+            get { return AppSettings.GetSetting("LicenseKey") ?? string.Empty; }
+            set { AppSettings.SetSetting("LicenseKey", value); }
+        }
+
+        public DateTime? LicenseActivated
+        {
+            get { return GetLicenseDate("LicenseActivated"); }
+            set { AppSettings.SetSetting("LicenseActivated", value?.Ticks.ToString() ?? string.Empty); }
+        }
+
+        public DateTime? LicenseExpires
+        {
+            get { return GetLicenseDate("LicenseExpires"); }
+            set { AppSettings.SetSetting("LicenseExpires", value?.Ticks.ToString() ?? string.Empty); }
+        }
+
+        public bool IsLicensed
+        {
+            get { return AppSettings.GetSetting("IsLicensed") == "true"; }
+            set { AppSettings.SetSetting("IsLicensed", value ? "true" : "false"); }
+        }
+
+        /// <summary>
+        /// The dates are kept as ticks: the key is checked against the exact activation date.
+        /// </summary>
+        private static DateTime? GetLicenseDate(string key)
+        {
+            return long.TryParse(AppSettings.GetSetting(key), out long ticks) ? new DateTime(ticks) : (DateTime?)null;
+        }
+
+        private void TimerTick(object sender, EventArgs e)
+        {
+            // The message is shown for one tick; the timer that raised it is stopped, whichever
+            // timer _timer holds by now.
+            txtsynchComp.Visibility = Visibility.Collapsed;
+            ((DispatcherTimer)sender).Stop();
+        }
+
+        /// <summary>
+        /// Shows the Hub sign-in panel. A menu item that raised it gets its job carried on once
+        /// the user is signed in.
+        /// </summary>
+        private void ShowAuthFrame(object sender, RoutedEventArgs e)
+        {
+            _SignInRequestedBy = e.Source as MenuItem;
+            AuthFrame.Visibility = Visibility.Visible;
+            UsernameTxt.Focus();
+        }
+
+        private void SignInBtn_Click(object sender, RoutedEventArgs e)
+        {
+            if (!HubConnection.Authenticate(UsernameTxt.Text, PasswordTxt.Password, "SignIn", HeaderScreen))
+            {
+                MessageBox.Show(this, "Could not sign in to HUB with that username and password.", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
+
+            AuthFrame.Visibility = Visibility.Collapsed;
+            MenuItem requestedBy = _SignInRequestedBy;
+            _SignInRequestedBy = null;
+            // The menu item's Click runs its job again, now with a signed-in user.
+            requestedBy?.RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
+        }
+
+        private void SignInCancelBtn_Click(object sender, RoutedEventArgs e)
+        {
+            AuthFrame.Visibility = Visibility.Collapsed;
+            _SignInRequestedBy = null;
+            // A plain open offers "Remind Me Later": the file is then opened without the Hub.
+            if (SignInCancelBtn.Content as string == "Remind Me Later")
+            {
+                Editor.Open(string.Empty, true);
+            }
+        }
+
+        /// <summary>
+        /// Lists the auto-saved files left by closed sessions; a click opens one, Ctrl+click removes it.
+        /// </summary>
+        public void RefreshRecoveredFilesMenu()
+        {
+            RecoveredFilesMenu.Items.Clear();
+            foreach (string path in NordeRia.Library.Workflow.RecoveryFiles)
+            {
+                MenuItem item = new MenuItem() { Header = Path.GetFileName(path), Tag = path, ToolTip = "Ctrl+Click to remove" };
+                item.Click += RecoveryFileMenuItemClick;
+                RecoveredFilesMenu.Items.Add(item);
+            }
+            RecoveredFilesMenu.IsEnabled = RecoveredFilesMenu.Items.Count > 0;
+        }
+
+        /// <summary>
+        /// Puts the editor's file first in the list of files last opened, kept in the settings
+        /// between runs, and lists them; a click opens one.
+        /// </summary>
+        private void RefreshRecentFilesMenu()
+        {
+            List<string> recentFiles = (AppSettings.GetSetting("RecentFiles") ?? string.Empty).Split('|', StringSplitOptions.RemoveEmptyEntries).ToList();
+            string filePath = Editor.Workflow?.FilePath;
+            if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
+            {
+                recentFiles.Remove(filePath);
+                recentFiles.Insert(0, filePath);
+                recentFiles = recentFiles.Take(10).ToList();
+                AppSettings.SetSetting("RecentFiles", string.Join("|", recentFiles));
+            }
+
+            RecentFilesMenu.Items.Clear();
+            foreach (string path in recentFiles)
+            {
+                MenuItem item = new MenuItem() { Header = Path.GetFileName(path), Tag = path, ToolTip = path };
+                item.Click += OpenRecentFile;
+                RecentFilesMenu.Items.Add(item);
+            }
+            RecentFilesMenu.IsEnabled = recentFiles.Count > 0;
+        }
+
+        private void MenuOpen(object sender, RoutedEventArgs e)
+        {
+            ((FrameworkElement)sender).ContextMenu.IsOpen = true;
+        }
+
+        private void ChromeButtonHover(object sender, MouseEventArgs e)
+        {
+            ((Border)sender).Opacity = 1;
+        }
+
+        private void ChromeButtonHoverOut(object sender, MouseEventArgs e)
+        {
+            ((Border)sender).Opacity = .5;
+        }
+
+        private void MinimizeBtnClick(object sender, MouseButtonEventArgs e)
+        {
+            this.WindowState = WindowState.Minimized;
+        }
+
         public void CaptureScaling()
         {
             var eventId = new EventId("CaptureScaling".GetHashCode(), "CaptureScaling");
@@ -614,6 +843,7 @@ namespace NordeRia
             RefreshAttachmentsMenu();
             RefreshVersionsMenu();
             RefreshImportantNotesMenu();
+            RefreshRecentFilesMenu();
             RefreshTitle();
         }
 

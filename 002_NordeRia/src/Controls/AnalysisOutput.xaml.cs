@@ -1,6 +1,4 @@
 using NordeRia.Library;
-using NordeRia.Library.AzureDevOps;
-using NordeRia.Library.Database;
 using Microsoft.Extensions.Logging;
 using Serilog;
 using System;
@@ -9,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
-using Action = NordeRia.Library.Action;
+using System.Windows.Controls;
 
 namespace NordeRia.Controls
 {
@@ -39,6 +37,27 @@ namespace NordeRia.Controls
             _storedJsonAnalysis = storedJsonAnalysis;
             _videoSummary = videoSummary;
             _videoTracklist = videoTracklist;
+        }
+
+        private void analysisTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // Only the detailed analysis is JSON, so only it offers the key search.
+            switch (analysisTypeComboBox.SelectedIndex)
+            {
+                case 0:
+                    txtAIAnalysis.Text = _videoSummary;
+                    searchPanel.Visibility = Visibility.Collapsed;
+                    break;
+                case 1:
+                    txtAIAnalysis.Text = _videoTracklist;
+                    searchPanel.Visibility = Visibility.Collapsed;
+                    break;
+                case 2:
+                    txtAIAnalysis.Text = _storedJsonAnalysis;
+                    PopulateSearchKeys();
+                    searchPanel.Visibility = Visibility.Visible;
+                    break;
+            }
         }
 
         private void PopulateSearchKeys()

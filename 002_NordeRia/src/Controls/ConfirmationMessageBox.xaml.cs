@@ -9,7 +9,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Configuration;
 using NordeRia.Library;
-using Microsoft.TeamFoundation.WorkItemTracking.WebApi;
 
 namespace NordeRia.Controls
 {

@@ -57,7 +57,7 @@ namespace NordeRia.Controls
                         if (main?.Editor != null)
                         {
                             main.Editor.Workflow = workflow;
-                            main.Editor.Refresh(force: true, preserveState: true);
+                            main.Editor.Refresh(true, true);
                             MessageBox.Show("Workflow restored successfully!", "Recovery", MessageBoxButton.OK, MessageBoxImage.Information);
                         }
                     }
@@ -240,6 +240,24 @@ namespace NordeRia.Controls
             catch (Exception ex)
             {
                 MessageBox.Show("Failed to restore workflow:\n" + ex.Message, "Recovery Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+        }
+
+        private void DiscardButton_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                // Discard deletes the same newest recovery file that Restore and Compare read.
+                string latest = PanicSaveUtility.GetRecoveryFiles()
+                            .OrderByDescending(f => f)
+                            .First();
+
+                File.Delete(latest);
+                this.Close();
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show("Failed to discard recovery file:\n" + ex.Message, "Recovery Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

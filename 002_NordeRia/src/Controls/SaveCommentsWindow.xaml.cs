@@ -28,7 +28,7 @@ namespace NordeRia.Controls
             UsernameTextBox.Text = MainWindow.Current.UsernameTxt.Text.ToString();
 
             // Get product info
-            var assembly = typeof(Controls.HelpWindow).Assembly;
+            var assembly = typeof(NordeRia.HelpWindow).Assembly;
             var assemblyTitleAttribute = assembly.GetCustomAttribute<System.Reflection.AssemblyTitleAttribute>();
             productName = assemblyTitleAttribute.Title;
 

@@ -397,7 +397,7 @@ namespace NordeRia.Library
             return para;
         }
 
-        public static string ToHexColor(this Brush Brush, bool AlphaChannel)
+        public static string ToHexColor(this Brush Brush, bool AlphaChannel = true)
         {
             // Any brush that is not a solid color returns black, with no alpha, whatever
             // AlphaChannel is set to.
@@ -407,6 +407,11 @@ namespace NordeRia.Library
             }
 
             return ToHexColor(skBrush.Color, AlphaChannel);
+        }
+
+        public static SolidColorBrush ToSolidColorBrush(this string HexColor)
+        {
+            return Tools.ToSolidColorBrush(HexColor);
         }
 
         public static string ToHexColor(this SolidColorBrush Brush, bool AlphaChannel)
@@ -735,7 +740,7 @@ namespace NordeRia.Library
                 DocumentFormat.OpenXml.Wordprocessing.TableCell attentionCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell(
                         new DocumentFormat.OpenXml.Wordprocessing.Paragraph(
                             new DocumentFormat.OpenXml.Wordprocessing.Run(
-                                closeImage
+                                closeImage.CloneNode(true)
                             )
                         )
                     );
@@ -785,14 +790,14 @@ namespace NordeRia.Library
             MainDocumentPart mainPart = doc.MainDocumentPart;
 
             // Create an image part
-            ImagePart imagePart = mainPart.AddImagePart(ImagePartType.Jpeg);
+            ImagePart imagePart = mainPart.AddImagePart(ImagePartType.Png);
 
             // STREAM OPTION
             using Stream s = Assembly.GetExecutingAssembly().GetManifestResourceStream($"NordeRia.Images.{FileName}")!;
             imagePart.FeedData(s);
 
             // Return image
-            return new DocumentFormat.OpenXml.Office.Drawing.Drawing(
+            return new DocumentFormat.OpenXml.Wordprocessing.Drawing(
                 new DocumentFormat.OpenXml.Drawing.Wordprocessing.Inline(
                     new DocumentFormat.OpenXml.Drawing.Wordprocessing.Extent() { Cx = 140000L, Cy = 140000L },
                     new DocumentFormat.OpenXml.Drawing.Wordprocessing.EffectExtent()

@@ -16,8 +16,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using WindowsInput;
-using static NordeRia.Library.Editor;
 
 namespace NordeRia.Library
 {

@@ -1,10 +1,7 @@
-using AutomataTester;
 using NordeRia.Library.Hub;
-using Logging;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using DranoLio;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -533,7 +530,7 @@ namespace NordeRia.Library
                     // The version is generated before the content, so the content that gets
                     // compressed includes the new version. The compressed result is not used here.
                     GenerateVersion();
-                    GenerateFileContent(save: 0).Compress();
+                    GenerateFileContent(0).Compress();
 
                     this.Editor.SessionStart = DateTime.Now;
                     MetricsTracker.IncrementMetric(MetricTypes.DocumentSaved);

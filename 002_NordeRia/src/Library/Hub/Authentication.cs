@@ -91,6 +91,7 @@ namespace NordeRia.Library.Hub
                             }
 
                             _User = new User { Id = UserId, Name = Username };
+                            Team.Current.Load();
                             return true;
                         }
                     }

@@ -19,6 +19,14 @@ namespace NordeRia.Library.Hub
         private const string AwsSecretKey = "YOUR_AWS_SECRET_KEY";
         private static readonly RegionEndpoint AwsRegion = RegionEndpoint.USEast1;
 
+        private static AmazonS3Client CreateClient()
+        {
+            // An endpoint set for S3 (AWS_ENDPOINT_URL_S3) is an S3-compatible server, addressed path-style.
+            var config = new AmazonS3Config { RegionEndpoint = AwsRegion };
+            config.ForcePathStyle = config.ServiceURL != null;
+            return new AmazonS3Client(AwsAccessKey, AwsSecretKey, config);
+        }
+
         /// <summary>
         /// Downloads the installer from S3 into a temp folder and returns the local file path.
         /// </summary>
@@ -35,7 +43,7 @@ namespace NordeRia.Library.Hub
 
                 string localFilePath = Path.Combine(tempFolder, fileName);
 
-                using (var s3Client = new AmazonS3Client(AwsAccessKey, AwsSecretKey, AwsRegion))
+                using (var s3Client = CreateClient())
                 {
                     var getReq = new GetObjectRequest
                     {
@@ -73,7 +81,7 @@ namespace NordeRia.Library.Hub
         {
             try
             {
-                using (var client = new AmazonS3Client(AwsAccessKey, AwsSecretKey, AwsRegion))
+                using (var client = CreateClient())
                 {
                     var req = new GetObjectRequest
                     {

@@ -4,6 +4,7 @@ using System.Data.Common;
 using System.Linq;
 using System.Data.SqlClient;
 using System.Data;
+using NordeRia.Library.Legacy;
 
 namespace NordeRia.Library.Hub
 {
@@ -15,16 +16,24 @@ namespace NordeRia.Library.Hub
 		/// <summary>
 		/// Gets the ID of the client
 		/// </summary>
-		public int Id { get; internal set; }
+		public int Id { get; set; }
 
 		public int RobotId { get; internal set; }
 
 		/// <summary>
 		/// Gets the name of the client
 		/// </summary>
-		public string Name { get; internal set; }
+		public string Name { get; set; }
 
 		public string ClientName { get; internal set; }
+
+		/// <summary>
+		/// The sync dialog's drop-down shows this.
+		/// </summary>
+		public override string ToString()
+		{
+			return Name;
+		}
 
 		/// <summary>
 		/// The query runs again on every get. The result is empty when no user is signed in or on

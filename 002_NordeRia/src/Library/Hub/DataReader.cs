@@ -116,9 +116,9 @@ namespace NordeRia.Library.Hub
                     IEnumerable<int> fieldIndex = Enumerable.Range(0, _isFake ? _Table.FieldCount : _SqlDataReader.FieldCount);
                     Dictionary<string, System.Type> values = new Dictionary<string, System.Type>();
 
-                    foreach (int field in fieldIndex)
+                    foreach (int @field in fieldIndex)
                     {
-                        string dataTypeName = _isFake ? _Table.GetDataTypeName(field) : _SqlDataReader.GetDataTypeName(field);
+                        string dataTypeName = _isFake ? _Table.GetDataTypeName(@field) : _SqlDataReader.GetDataTypeName(@field);
                         System.Type columnType = typeof(object);
 
                         if (dataTypeName.ToLower().Contains("varchar") || dataTypeName.ToLower().Contains("text"))
@@ -144,11 +144,11 @@ namespace NordeRia.Library.Hub
 
                         if (_isFake)
                         {
-                            values.Add(_Table.GetName(field), columnType);
+                            values.Add(_Table.GetName(@field), columnType);
                         }
                         else
                         {
-                            values.Add(_SqlDataReader.GetName(field), columnType);
+                            values.Add(_SqlDataReader.GetName(@field), columnType);
                         }
                     }
 

@@ -9,14 +9,15 @@ using Newtonsoft.Json;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows;
+using System.Configuration;
 
 namespace NordeRia.Library.Hub
 {
-    class DataStore : IDisposable
+    public class DataStore : IDisposable
     {
         DataReader _DataReader;
 
-        static string hostUrl = "hub.example";
+        static string hostUrl => ConfigurationManager.AppSettings["Hub:Host"] ?? "hub.example";
 
         HttpClient client;
 
@@ -90,32 +91,9 @@ namespace NordeRia.Library.Hub
 
         private async Task<tresult>  SendPost<tresult>(PostBody pb)
         {
-            string resp = string.Empty;
-            string json = string.Empty;
-
             try
             {
-
-                tresult val = default;
-
-                HttpClientHandler clientHandler = new HttpClientHandler();
-
-                clientHandler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
-
-                json = JsonConvert.SerializeObject(pb);
-                string cmd = $"https://{hostUrl}/api/Values/" + " " + json;
-
-
-                Task<string> _getting = client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).Result.Content.ReadAsStringAsync();
-
-                var prox = _getting.Result.ToLower().Contains("proxy authorization required");
-                resp = _getting.Result;
-
-                if (!resp.Contains("Null body much"))
-                    val = JsonConvert.DeserializeObject<tresult>(HttpUtility.HtmlDecode(resp));
-
-
-                return val;
+                return await PostAsync<tresult>(client, pb, hostUrl).ConfigureAwait(false);
             }
             catch (System.Threading.Tasks.TaskCanceledException ex)
             {
@@ -128,6 +106,43 @@ namespace NordeRia.Library.Hub
                     throw;
             }
 
+        }
+
+        /// <summary>
+        /// Sends the body to the Hub and reads its answer, with no message box or report on error.
+        /// A null host means the Hub:Host setting.
+        /// </summary>
+        public static async Task<tresult> PostAsync<tresult>(PostBody pb, string host = null)
+        {
+            using (DataStore ds = Create())
+                return await PostAsync<tresult>(ds.client, pb, host ?? hostUrl).ConfigureAwait(false);
+        }
+
+        private static async Task<tresult> PostAsync<tresult>(HttpClient client, PostBody pb, string hostUrl)
+        {
+            string resp = string.Empty;
+            string json = string.Empty;
+
+                tresult val = default;
+
+                HttpClientHandler clientHandler = new HttpClientHandler();
+
+                clientHandler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
+
+                json = JsonConvert.SerializeObject(pb);
+                string cmd = $"https://{hostUrl}/api/Values/" + " " + json;
+
+
+                HttpResponseMessage _posted = await client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).ConfigureAwait(false);
+
+                resp = await _posted.Content.ReadAsStringAsync().ConfigureAwait(false);
+                var prox = resp.ToLower().Contains("proxy authorization required");
+
+                if (!resp.Contains("Null body much"))
+                    val = JsonConvert.DeserializeObject<tresult>(HttpUtility.HtmlDecode(resp));
+
+
+                return val;
         }
 
         private DataReader FillDataReader(List<Dictionary<string, string>> values)

@@ -33,6 +33,15 @@ namespace NordeRia.Library.Hub
 
         DateTime _LastCredentialExpirationCheck = DateTime.MinValue;
 
+        /// <summary>
+        /// Loads the team and makes the signed-in Hub user its User.
+        /// </summary>
+        internal void Load()
+        {
+            RefreshUsers();
+            User = _Members.FirstOrDefault(member => member.Id == HubConnection.User.Id);
+        }
+
         private void RefreshUsers()
         {
             using (DataStore ds = DataStore.Create())

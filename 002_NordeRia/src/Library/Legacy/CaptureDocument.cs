@@ -1,7 +1,6 @@
 using System;
 using NordeRia;
 using NordeRia.Library.Hub;
-using static NordeRia.Library.Hub.Configurations;
 
 
 namespace NordeRia.Library.Legacy

@@ -132,16 +132,16 @@ public class SerializedWorkflow
   public string VolumeLimit { get; set; }
   public DateTime LastUpdate { get; set; }
   public List<WorkflowStep> WorkflowSteps { get; set; }
-  public List<WorkflowAppendix> Appendices { get; set; }
+  public List<Appendix> Appendices { get; set; }
   public List<SerializedFunction> Functions { get; set; }
   public List<SerializableKeyValuePair<DateTime, List<WorkflowStepChange>>>
     StepChanges
   { get; set; }
-  public List<WorkflowSpecialNotes> SpecialNotes { get; set; }
+  public List<ImportantNote> SpecialNotes { get; set; }
   public bool Secured { get; set; }
   public string SecuredBy { get; set; }
   public List<string> AllowedUsers { get; set; }
-  public List<WorkflowAttachment> Attachments { get; set; }
+  public List<Attachment> Attachments { get; set; }
   public DateTime lastSavedDate { get; set; }
   public int lastSavedCount { get; set; }
 }

@@ -1,5 +1,4 @@
 using System;
-using globals = NordeRia.Library.Hub.SharedGlobals;
 
 namespace NordeRia.Library.Legacy
 {

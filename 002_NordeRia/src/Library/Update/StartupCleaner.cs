@@ -1,4 +1,4 @@
-using NordeRia.AppLogger;
+using static NordeRia.AppLogger;
 using Microsoft.Win32;
 using System;
 using System.Diagnostics;

@@ -1,0 +1,20 @@
+using System.Windows;
+
+namespace NordeRia
+{
+    /// <summary>
+    /// The window "Unit Test" in the main menu opens. No file says what it shows, so it is the
+    /// plainest window: an empty test window owned by the main window.
+    /// </summary>
+    public class NordeRiaTest : Window
+    {
+        public NordeRiaTest()
+        {
+            Title = "Capture - Unit Test";
+            Width = 400;
+            Height = 300;
+            Owner = Application.Current.MainWindow;
+            WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        }
+    }
+}
