@@ -9,6 +9,8 @@ namespace TorleVex
         protected override async void OnStartup(StartupEventArgs e)
         {
             base.OnStartup(e);
+            // NordeRia's Workflow logs through AppLogger.Logger, which is set up here as NordeRia's own start does.
+            NordeRia.AppLogger.Initialize();
             // Exceptions escaping an async void method would reach the dispatcher uncaught.
             try
             {

@@ -391,16 +391,7 @@ namespace TorleVex.Services
             try
             {
                 // Build .hpac bytes from current workflow state
-                var hpac = workflow.GenerateFileContent(
-                    documentVersion: 0,
-                    includeVersions: includeVersions,
-                    includeCondition: true,
-                    includeValidation: true,
-                    includeProperty: true,
-                    includeFileOptions: true,
-                    includeApplication: true,
-                    includeTestData: true,
-                    advancedMode: true);
+                var hpac = workflow.GenerateFileContent(0, includeVersions, true, true, true, true, true, true, true);
 
                 // The compressed bytes are what is saved and uploaded as the .hpac.
                 var compressed = Ext.Compress(hpac);

@@ -727,7 +727,7 @@ namespace TorleVex.ViewModels
                         {
                             throw new InvalidOperationException("Failed to parse VELTAVEX document: " + ex.Message, ex);
                         }
-                    });
+                    }, _cts.Token).WaitAsync(_cts.Token);
 
                     // Build Workflow object on the UI thread to avoid cross-thread COM and shell errors
                     NordeRia.Library.Workflow captureWorkflow = null;

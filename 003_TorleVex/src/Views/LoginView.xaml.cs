@@ -13,5 +13,12 @@ namespace TorleVex.Views
         {
             InitializeComponent();
         }
+
+        // PasswordBox.Password is not a dependency property, so it is handed to the view model here.
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ShellViewModel vm)
+                vm.Password = ((PasswordBox)sender).Password;
+        }
     }
 }
