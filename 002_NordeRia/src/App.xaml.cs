@@ -357,6 +357,8 @@ namespace NordeRia
         {
             var workflow = Workflow.New();
             workflow.Name = recovery.Name;
+            // New() starts with one empty step; the recovered steps take its place.
+            workflow.WorkflowSteps.Clear();
 
             var dictionary = new Dictionary<string, WorkflowStep>();
 

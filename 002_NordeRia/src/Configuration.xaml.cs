@@ -44,7 +44,6 @@ namespace NordeRia
             };
             _Texts = new Dictionary<TextBox, string>
             {
-                { txtVerifyConfition, "txtVerifyConfition" },
                 { txtEnableAutoSave, "txtEnableAutoSave" },
                 { txtLogDirectory, "txtLogDirectory" },
                 { txtRetainPriod, "txtRetainPriod" }

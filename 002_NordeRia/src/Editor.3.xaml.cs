@@ -309,33 +309,25 @@ namespace NordeRia {
                         // The workflow's own undo history is stepped instead.
                         UndoRedo(e.Key == Key.Z);
                     }
-                    // Copy, cut and paste go through the editor's step clipboard, and Ctrl+E copies
-                    // the selected steps for an e-mail.
-                    else if (e.Key == Key.C || e.Key == Key.X) {
+                    // Cut and paste, which CommandPreviewExecuted keeps from the text box, go
+                    // through the editor's step clipboard.
+                    else if (e.Key == Key.X) {
                         e.Handled = true;
-                        CopyOrCut(e.Key == Key.C ? CopyTypes.Copy : CopyTypes.Cut);
+                        CopyOrCut(CopyTypes.Cut);
                     }
                     else if (e.Key == Key.V) {
                         e.Handled = true;
                         Paste();
                     }
-                    else if (e.Key == Key.E) {
-                        e.Handled = true;
-                        CopyStepsForEmail();
-                    }
                 }
-                // Enter adds a step after the selected one. Tab takes up a pending VERIFY suggestion,
-                // or else indents the selected step.
+                // Enter adds a step after the selected one (addEnter); Tab indents it (addTab).
                 else if (!isShift && e.Key == Key.Enter) {
                     e.Handled = true;
                     addEnter();
                 }
                 else if (!isShift && e.Key == Key.Tab) {
                     e.Handled = true;
-                    if (SuggestionAutoComplete.Length > 0 || CompleteMatchAutoComplete)
-                        AutoCompletionStatementFunction("verify");
-                    else
-                        addTab();
+                    addTab();
                 }
         }
 
@@ -354,23 +346,6 @@ namespace NordeRia {
             }
             catch (Exception ex) {
                 AppLogger.Logger.Error(ex, "Exception at UndoRedo.{@eventId} {@correlationId}", eventId, correlationId);
-            }
-        }
-
-        /// <summary>
-        /// Puts the selected steps on the clipboard as one line per step, its key and a tab before
-        /// its text, ready to paste into an e-mail.
-        /// </summary>
-        private void CopyStepsForEmail() {
-            EventId eventId = new EventId("CopyStepsForEmail".GetHashCode(), "CopyStepsForEmail");
-            Guid correlationId = Guid.NewGuid();
-            try {
-                List<WorkflowStep> selectedSteps = Workflow.All.Where(step => step.Paragraph.Overlaps(MainTxt.Selection.Start, MainTxt.Selection.End)).ToList();
-                Clipboard.SetText(string.Join(Environment.NewLine, selectedSteps.Select(step => $"{step.Key}\t{GetPlainTextFromSteps(new List<WorkflowStep> { step })}")));
-                UseCaseTracker.Track("User copied {0} steps for e-mail", selectedSteps.Count);
-            }
-            catch (Exception ex) {
-                AppLogger.Logger.Error(ex, "Exception at CopyStepsForEmail.{@eventId} {@correlationId}", eventId, correlationId);
             }
         }
 

@@ -200,7 +200,7 @@ namespace NordeRia
                         {
                             // If no action word matches, the run falls back to plain text holding
                             // the typed word. TextField runs are left as they are.
-                            if (!"TextField".Equals(fieldRun.Tag))
+                            if (fieldRun.Tag != "TextField")
                             {
                                 // Proveravamo samo kod search, i action dela. PlainText u character markdown-u ne diramo
                                 // Imamo u Editor TextField-ove, PlainText mora imati dodatni check inace pukne editor karaktera 

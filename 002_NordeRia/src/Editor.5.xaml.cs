@@ -579,6 +579,7 @@ public partial class Editor
                 if (newWorkflow == null)
                 {
                     IsLoading = false;
+                    NordeRia.Library.Workflow.IsBeingOpened = false;
                     return;
                 }
                 Workflow = newWorkflow;

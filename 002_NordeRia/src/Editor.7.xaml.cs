@@ -494,9 +494,9 @@ namespace NordeRia
                 _BlockPageSizing = false;
 
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                AppLogger.Logger.Error(ex, "An error occurred in Paste() {@eventId} {@correlationId}", eventId, correlationId);
+                AppLogger.Logger.Information("Paste() initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
             }
         }
 

@@ -37,7 +37,7 @@ namespace NordeRia
         private string input = "";
         private string quotedText = "";
         private bool isInsideQuotes = false;
-        public string[] ReplaceTokens = new string[] { "|", "<", ">", "‘", "’", "“", "”", "[", "]", "{", "}", "«", "»" };
+        public static string[] ReplaceTokens = new string[] { "|", "<", ">", "‘", "’", "“", "”", "[", "]", "{", "}", "«", "»" };
         private char typedChar;
         public string[] ActionWords = new string[] { "press", "type", "verify", "store", "scroll", "continue", "click", "execute", "report", "navigate" };
         public bool OpeningWorkflow = false;

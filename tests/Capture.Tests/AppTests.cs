@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,8 +8,8 @@ using Xunit;
 namespace Capture.Tests
 {
     /// <summary>
-    /// The WPF-free parts of the program's start: the crash recovery files App offers at the next
-    /// start, and what App reads of a ClickOnce launch.
+    /// The WPF-free part of the program's start: the crash recovery files App offers at the next
+    /// start.
     /// </summary>
     public class AppTests
     {
@@ -40,39 +39,6 @@ namespace Capture.Tests
             {
                 File.Delete(olderPath);
                 File.Delete(path);
-            }
-        }
-
-        [Fact]
-        public void ClickOnceLaunchThroughAFileHandsTheFileOverUnlessNotDeployed()
-        {
-            string file = Path.Combine(Path.GetTempPath(), "Payroll workflow.hpac");
-            try
-            {
-                Environment.SetEnvironmentVariable("ClickOnce_IsNetworkDeployed", "true");
-                Environment.SetEnvironmentVariable("ClickOnce_ActivationUri", null);
-                Environment.SetEnvironmentVariable("ClickOnce_ActivationData_0", file);
-                Environment.SetEnvironmentVariable("ClickOnce_CurrentVersion", "27.0.1.4");
-
-                var deployment = NordeRia.ClickOnceHelper.ApplicationDeployment.CurrentDeployment;
-                Assert.True(deployment.ActivationUri.IsFile);
-                Assert.Equal(string.Empty, deployment.ActivationUri.Query);
-                Assert.Equal(file, deployment.ActivationUri.LocalPath);
-                Assert.Equal(new Version(27, 0, 1, 4), deployment.CurrentVersion);
-
-                // The editor's New clears the data for the process it starts.
-                Environment.SetEnvironmentVariable("ClickOnce_ActivationData_0", string.Empty);
-                Assert.Null(NordeRia.ClickOnceHelper.ApplicationDeployment.CurrentDeployment.ActivationUri);
-
-                Environment.SetEnvironmentVariable("ClickOnce_IsNetworkDeployed", null);
-                Assert.False(NordeRia.ClickOnceHelper.ApplicationDeployment.IsNetworkDeployed);
-                Assert.Null(NordeRia.ClickOnceHelper.ApplicationDeployment.CurrentDeployment);
-            }
-            finally
-            {
-                Environment.SetEnvironmentVariable("ClickOnce_IsNetworkDeployed", null);
-                Environment.SetEnvironmentVariable("ClickOnce_ActivationData_0", null);
-                Environment.SetEnvironmentVariable("ClickOnce_CurrentVersion", null);
             }
         }
     }

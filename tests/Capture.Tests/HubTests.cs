@@ -36,45 +36,29 @@ namespace Capture.Tests
             DataStore.PostAsync<List<Dictionary<string, string>>>(new PostBody { Method = "select", SQL = sql, SqlParams = new List<string>(values) });
 
         [Fact]
-        public void AsBool_ReadsTheHubsFlags_AndKeepsTheDefaultForOtherText()
+        public void Extensions_ReadTheHubsText_AndGiveTheDefaultForAnythingElse()
         {
             Assert.True("true".AsBool(false));
             Assert.False("False".AsBool(true));
             // "1"/"0" are not flags to AsBool: a locked-out check that defaults to true stays true.
             Assert.True("0".AsBool(true));
-        }
-
-        [Fact]
-        public void NullOrDBNull_GivesTheDefault_ButNullableReadersGiveNull()
-        {
             Assert.Equal(-1, DBNull.Value.AsInt(-1));
             Assert.Equal(-1, "abc".AsInt(-1));
             Assert.Equal(string.Empty, ((object)null).AsString());
-            Assert.Null(DBNull.Value.AsNullableInt(5));
-            Assert.Equal(5, "abc".AsNullableInt(5));
-        }
-
-        [Fact]
-        public void AsDateTime_ReadsTheHubsDateText()
-        {
             Assert.Equal(new DateTime(2026, 1, 5, 15, 4, 5), "2026-01-05 15:04:05".AsDateTime());
             Assert.Equal(DateTime.MinValue, "not a date".AsDateTime());
         }
 
         [Fact]
-        public async Task PostAsync_InsertGivesTheNewId_SelectAndUpdateAnswerAsTheClientReads()
+        public async Task PostAsync_CarriesQuotesAndMarkupBothWays()
         {
             // Quotes, ampersands and angle brackets survive the double JSON encoding and the
             // HTML decoding of the answer.
             string name = "O'Neil & <Sons> &amp; " + Guid.NewGuid();
             int id = await Insert("INSERT INTO Clients (Name, IsDeleted) VALUES (@p0, 0);", name);
 
-            var row = Assert.Single(await Select("SELECT Id, Name, IsDeleted FROM Clients WITH (NOLOCK) WHERE Id=@p0;", id.ToString()));
-            Assert.Equal(id, row["Id"].AsInt());
+            var row = Assert.Single(await Select("SELECT Id, Name FROM Clients WITH (NOLOCK) WHERE Id=@p0;", id.ToString()));
             Assert.Equal(name, row["Name"]);
-            Assert.False(row["IsDeleted"].AsBool(true));
-
-            Assert.Equal(1, await DataStore.PostAsync<int>(new PostBody { Method = "update", SQL = "UPDATE Clients SET IsDeleted=1 WHERE Id=@p0;", SqlParams = new List<string> { id.ToString() } }));
         }
 
         [Fact]

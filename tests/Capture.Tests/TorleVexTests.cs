@@ -93,22 +93,16 @@ namespace Capture.Tests
         }
 
         [Fact]
-        public async Task AWorkflowWithOnlyOlderVersions_StartsTodayAtZero()
+        public async Task NoDocumentsGiveNoVersions_AndTheNextVersionStartsTodayAtZeroWithoutOneFromToday()
         {
-            int robot = await AddWorkflow(0, "Older " + Guid.NewGuid());
-            await AddDocument(robot, "25.01.02.007", "2025-01-02 09:00:00");
+            int empty = await AddWorkflow(0, "Empty " + Guid.NewGuid());
+            int older = await AddWorkflow(0, "Older " + Guid.NewGuid());
+            await AddDocument(older, "25.01.02.007", "2025-01-02 09:00:00");
 
-            Assert.Equal(DateTime.Now.ToString("yy.MM.dd") + ".000", await _hub.GetNextVersionAsync(robot));
-        }
-
-        [Fact]
-        public async Task AWorkflowWithNoDocuments_HasNoVersions()
-        {
-            int robot = await AddWorkflow(0, "Empty " + Guid.NewGuid());
-
-            Assert.Empty(await _hub.GetDocumentInfosForWorkflowAsync(robot));
-            Assert.Null(await _hub.GetLatestDocumentVersionAsync(robot));
-            Assert.Equal(DateTime.Now.ToString("yy.MM.dd") + ".000", await _hub.GetNextVersionAsync(robot));
+            Assert.Empty(await _hub.GetDocumentInfosForWorkflowAsync(empty));
+            Assert.Null(await _hub.GetLatestDocumentVersionAsync(empty));
+            Assert.Equal(DateTime.Now.ToString("yy.MM.dd") + ".000", await _hub.GetNextVersionAsync(empty));
+            Assert.Equal(DateTime.Now.ToString("yy.MM.dd") + ".000", await _hub.GetNextVersionAsync(older));
         }
 
         [Fact]

@@ -137,6 +137,8 @@ namespace NordeRia.Controls
             Workflow workflow = Workflow.New();
 
             workflow.Name = recovery.Name;
+            // New() starts with one empty step; the recovered steps take its place.
+            workflow.WorkflowSteps.Clear();
 
             var lookup = new Dictionary<string, WorkflowStep>();
 

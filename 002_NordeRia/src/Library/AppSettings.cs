@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.Json;
-using System.Threading;
 
 namespace NordeRia.Library
 {
@@ -20,21 +19,14 @@ namespace NordeRia.Library
         private const string SETTINGS_VERSION = "1";
         private const string SETTINGS_VERSION_KEY = "SettingsVersion";
 
-        /// <summary>
-        /// Values set with isRam wait this long in memory, so a burst of them costs one write.
-        /// </summary>
-        private const int RAM_FLUSH_MILLISECONDS = 2000;
-
         private static readonly object _Lock = new object();
         private static readonly string _FilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Capture", "Settings.json");
 
-        // The values as last read from or written to the file, and the time of that file.
-        private static Dictionary<string, string> _Values = new Dictionary<string, string>();
-        private static DateTime _FileTime = DateTime.MinValue;
+        // The values as last read from or written to the file.
+        private static Dictionary<string, string> _Values;
 
         // This process's changes not yet written; a null value is a removal.
         private static readonly Dictionary<string, string> _Pending = new Dictionary<string, string>();
-        private static Timer _FlushTimer;
 
         public static string GetSetting(string key)
         {
@@ -44,7 +36,7 @@ namespace NordeRia.Library
                 {
                     return pending;
                 }
-                Reload();
+                _Values ??= Read();
                 return _Values.TryGetValue(key, out string value) ? value : null;
             }
         }
@@ -55,22 +47,15 @@ namespace NordeRia.Library
         }
 
         /// <summary>
-        /// Stores the value. It is written to the file at once, or with isRam a moment later
-        /// together with the other such values, and at the latest by Close.
+        /// Stores the value. It is written to the file at once, or with isRam kept in memory until
+        /// the next write or Close.
         /// </summary>
         public static void SetSetting(string key, string value, bool isRam = false)
         {
             lock (_Lock)
             {
                 _Pending[key] = value ?? string.Empty;
-                if (isRam)
-                {
-                    if (_FlushTimer == null)
-                    {
-                        _FlushTimer = new Timer(_ => Flush(), null, RAM_FLUSH_MILLISECONDS, Timeout.Infinite);
-                    }
-                }
-                else
+                if (!isRam)
                 {
                     Save();
                 }
@@ -93,13 +78,13 @@ namespace NordeRia.Library
         {
             lock (_Lock)
             {
-                Reload();
-                _Values.TryGetValue(SETTINGS_VERSION_KEY, out string version);
+                Dictionary<string, string> values = Read();
+                values.TryGetValue(SETTINGS_VERSION_KEY, out string version);
                 if (version == SETTINGS_VERSION)
                 {
                     return;
                 }
-                foreach (string key in _Values.Keys)
+                foreach (string key in values.Keys)
                 {
                     _Pending[key] = null;
                 }
@@ -109,18 +94,10 @@ namespace NordeRia.Library
         }
 
         /// <summary>
-        /// Writes what is still held in memory. Settings stay usable after it.
+        /// Writes what is still held in memory. A failed write keeps it held, and settings stay
+        /// usable after it.
         /// </summary>
         public static void Close()
-        {
-            Flush();
-        }
-
-        /// <summary>
-        /// Runs on the timer's thread as well, so a failed write is kept pending for the next
-        /// write instead of being thrown there.
-        /// </summary>
-        private static void Flush()
         {
             lock (_Lock)
             {
@@ -136,45 +113,32 @@ namespace NordeRia.Library
         }
 
         /// <summary>
-        /// Reads the file again when another instance has written it since this one last did.
         /// A missing or unreadable file reads as empty.
         /// </summary>
-        private static void Reload()
+        private static Dictionary<string, string> Read()
         {
-            DateTime fileTime = File.Exists(_FilePath) ? File.GetLastWriteTimeUtc(_FilePath) : DateTime.MinValue;
-            if (fileTime == _FileTime)
-            {
-                return;
-            }
             try
             {
-                _Values = fileTime == DateTime.MinValue ? new Dictionary<string, string>() : JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_FilePath)) ?? new Dictionary<string, string>();
+                return JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_FilePath)) ?? new Dictionary<string, string>();
             }
             catch (Exception)
             {
-                _Values = new Dictionary<string, string>();
+                return new Dictionary<string, string>();
             }
-            _FileTime = fileTime;
         }
 
         /// <summary>
-        /// Puts this process's pending changes over the file as it stands now and writes it through
-        /// a temporary file, so that a reader never sees half a file and other instances' values
-        /// are kept.
+        /// Puts this process's changes over the file as it stands now, so that values other
+        /// instances wrote are kept, and writes it through a temporary file, so that a reader never
+        /// sees half a file.
         /// </summary>
         private static void Save()
         {
-            if (_FlushTimer != null)
-            {
-                _FlushTimer.Dispose();
-                _FlushTimer = null;
-            }
             if (_Pending.Count == 0)
             {
                 return;
             }
-            Reload();
-            Dictionary<string, string> values = new Dictionary<string, string>(_Values);
+            Dictionary<string, string> values = Read();
             foreach (KeyValuePair<string, string> change in _Pending)
             {
                 if (change.Value == null)
@@ -192,7 +156,6 @@ namespace NordeRia.Library
             File.Move(tempPath, _FilePath, true);
             _Values = values;
             _Pending.Clear();
-            _FileTime = File.GetLastWriteTimeUtc(_FilePath);
         }
     }
 }

@@ -998,7 +998,7 @@ namespace NordeRia.Library
                 AppLogger.Logger.Information("Workflow: Synchronize {0} by user {1} initialized successfully.{@eventId} {@correlationId}", HubId, userId, eventId, correlationId);
                 CreateStepChanges();
                 await NordeRia.Library.Hub.Workflow.UploadToHub(this, true);
-                NordeRia.Library.Hub.Workflow.InsertRecordForHub(this, comments);
+                NordeRia.Library.Hub.Workflow.InsertRecordForHub(this, comments, userId);
             }
             catch (Exception ex)
             {

@@ -205,7 +205,8 @@ namespace NordeRia.Library
                 {
                     FontDisplaySize = Workflow != null ? Workflow.FontDisplaySize : FontDisplaySize.Medium
                 };
-                ReviewControl.WorkflowStepReview = new WorkflowStepReview(this, WorkflowStepReviewText, string.IsNullOrWhiteSpace(WorkflowStepReviewColor) ? DEFAULT_REVIEW_COLOR : WorkflowStepReviewColor);
+                // GenerateFileContent writes every step's review text, so a step without one gets "".
+                ReviewControl.WorkflowStepReview = new WorkflowStepReview(this, WorkflowStepReviewText ?? string.Empty, string.IsNullOrWhiteSpace(WorkflowStepReviewColor) ? DEFAULT_REVIEW_COLOR : WorkflowStepReviewColor);
             }
         }
 

@@ -25,7 +25,7 @@ namespace TorleVex.Services
     /// </summary>
     public sealed class HubStorageOptions
     {
-        public string BucketName { get; set; } = "capture-documents";
+        public string BucketName { get; set; } = HubWorkflowInfo.BucketName;
         public string? AccessKeyId { get; set; } = Environment.GetEnvironmentVariable("AWS_ACCESS_KEY_ID");
         public string? SecretAccessKey { get; set; } = Environment.GetEnvironmentVariable("AWS_SECRET_ACCESS_KEY");
         public RegionEndpoint Region { get; set; } = RegionEndpoint.USEast1;

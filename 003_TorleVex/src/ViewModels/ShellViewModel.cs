@@ -14,6 +14,7 @@ namespace TorleVex.ViewModels
     /// </summary>
     public class ShellViewModel : ObservableObject, IHubUserContext
     {
+        // No file names a session length; a sign-in lasts a working day of 8 hours.
         private static readonly TimeSpan SessionLength = TimeSpan.FromHours(8);
 
         private readonly IAuthenticationService _auth = new FakeAuthenticationService();

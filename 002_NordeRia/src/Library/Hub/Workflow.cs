@@ -16,7 +16,7 @@ namespace NordeRia.Library.Hub
     /// </summary>
     public class Workflow
     {
-        const string BucketName = "capture-documents";
+        public const string BucketName = "capture-documents";
 
         public int Id { get; set; }
 
@@ -77,15 +77,15 @@ namespace NordeRia.Library.Hub
         }
 
         /// <summary>
-        /// Adds the CaptureDocuments row for the workflow's current version; CreatedBy is the
-        /// signed-in user, or NULL when there is none.
+        /// Adds the CaptureDocuments row for the workflow's current version; CreatedBy is the user
+        /// named in the save window, else the signed-in user, or NULL when there is none.
         /// </summary>
-        public static void InsertRecordForHub(NordeRia.Library.Workflow Workflow, string Comments)
+        public static void InsertRecordForHub(NordeRia.Library.Workflow Workflow, string Comments, int UserId = -1)
         {
             // The save window hands the comments over escaped for a SQL literal; as a parameter
             // they are sent as typed.
             Comments = Comments?.Replace("''", "'");
-            Post<int>("insert", "INSERT INTO CaptureDocuments (RobotId, Name, Version, Comments, CreatedBy, ComplexityIndex) VALUES (@p0, @p1, @p2, @p3, @p4, @p5);", Workflow.HubId.ToString(), Workflow.Name, Workflow.Version, Comments, HubConnection.User?.Id.ToString(), Workflow.ComplexityIndex.ToString());
+            Post<int>("insert", "INSERT INTO CaptureDocuments (RobotId, Name, Version, Comments, CreatedBy, ComplexityIndex) VALUES (@p0, @p1, @p2, @p3, @p4, @p5);", Workflow.HubId.ToString(), Workflow.Name, Workflow.Version, Comments, UserId > 0 ? UserId.ToString() : HubConnection.User?.Id.ToString(), Workflow.ComplexityIndex.ToString());
         }
 
         /// <summary>
