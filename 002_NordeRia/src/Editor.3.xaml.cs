@@ -309,11 +309,11 @@ namespace NordeRia {
                         // The workflow's own undo history is stepped instead.
                         UndoRedo(e.Key == Key.Z);
                     }
-                    // Cut and paste, which CommandPreviewExecuted keeps from the text box, go
-                    // through the editor's step clipboard.
-                    else if (e.Key == Key.X) {
+                    // Cut, copy and paste go through the editor's step clipboard; CommandPreviewExecuted
+                    // keeps cut and paste from the text box.
+                    else if (e.Key == Key.X || e.Key == Key.C) {
                         e.Handled = true;
-                        CopyOrCut(CopyTypes.Cut);
+                        CopyOrCut(e.Key == Key.X ? CopyTypes.Cut : CopyTypes.Copy);
                     }
                     else if (e.Key == Key.V) {
                         e.Handled = true;

@@ -64,6 +64,8 @@ namespace NordeRia
             try
             {
                 AppLogger.Logger.Information("PreviewKeyUp initialized.{@eventId} {@correlationId}", eventId, correlationId);
+                // A typed token character marks its run "Encode", so it is saved as text.
+                ReplaceKeywordTokens();
                 var isAlphaTyp = e.Key >= Key.D0 && e.Key <= Key.D9;
                 var isAlpha = e.Key >= Key.A && e.Key <= Key.Z;
                 var capsPressed = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
@@ -91,14 +93,25 @@ namespace NordeRia
                     // Line breaks become spaces so the last split element is the word being typed;
                     // with "open ver" the last element is "ver".
                     var splitLastTypedWord = lastTypedWord.TrimEnd().Replace('\n', ' ').Replace('\r', ' ').Split(' ');
+                    // The grey rest of a pending suggestion is dropped before the word is read
+                    // again; it is shown again below while the word still matches, and a new word
+                    // starts with no suggestion.
+                    if (SuggestionAutoComplete.Length > 0)
+                    {
+                        if (MainTxt.CaretPosition.Paragraph.Inlines.FirstOrDefault(c => c.GetText().Equals(SuggestionAutoComplete.ToUpper())) is Inline suggestionRun)
+                            MainTxt.CaretPosition.Paragraph.Inlines.Remove(suggestionRun);
+                        if (splitLastTypedWord.Last().Length < 3)
+                            SuggestionAutoComplete = string.Empty;
+                    }
                     // Once a suggestion is showing and the word has three or more characters, the
-                    // released key is checked against the start of the suggestion. With suggestion
-                    // "ify" and key I, "ver" becomes "veri" and suggestionFound is set.
+                    // released key is checked against the start of the suggestion. The word already
+                    // holds the key: with suggestion "ify" and key I, the word is "VERi" and
+                    // suggestionFound is set.
                     if (splitLastTypedWord.Last().Length >= 3 && SuggestionAutoComplete.Length > 0)
                     {
                         if (SuggestionAutoComplete.ToUpper().StartsWith(e.Key.ToString()))
                         {
-                            CurrentWordAutoComplete = splitLastTypedWord.Last() + e.Key.ToString().ToLower();
+                            CurrentWordAutoComplete = splitLastTypedWord.Last();
                             suggestionFound = true;
                         }
                         else
@@ -139,8 +152,7 @@ namespace NordeRia
                     // length below, so the method leaves here without marking the event handled.
                     if (CurrentWordAutoComplete.Length <= 1) return;
 
-                    // The search uses the word without its last character, because the run may not
-                    // yet contain the key that was just released.
+                    // The search uses the word without its last character.
                     var sortResults = inlines.Where(i => CurrentWordAutoComplete.Length > 1 && i.GetText().Contains(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length - 1)));
                     Inline fieldRun = null;
                     foreach (var field in sortResults)
@@ -198,9 +210,10 @@ namespace NordeRia
 
                         if (!WordCompleteFound)
                         {
-                            // If no action word matches, the run falls back to plain text holding
-                            // the typed word. TextField runs are left as they are.
-                            if (fieldRun.Tag != "TextField")
+                            // If no action word matches, the run that showed the suggestion falls
+                            // back to plain text holding the typed word. Other runs, and TextField
+                            // runs, are left as they are.
+                            if (SuggestionAutoComplete.Length > 0 && fieldRun.Tag != "TextField")
                             {
                                 // Proveravamo samo kod search, i action dela. PlainText u character markdown-u ne diramo
                                 // Imamo u Editor TextField-ove, PlainText mora imati dodatni check inace pukne editor karaktera 
@@ -227,8 +240,7 @@ namespace NordeRia
 
                         // The run is cut at the last place the typed word appears, dropping the
                         // word and the text after the caret, which are then rebuilt as separate
-                        // runs. While suggestionFound is set, the word's last character is not yet
-                        // in the run, so one character fewer is removed.
+                        // runs.
                         var replaceRun = (Run)fieldRun;
                         string? textInRun = MainTxt.CaretPosition.GetTextInRun(LogicalDirection.Forward);
                         if (suggestionFound == true)
@@ -240,7 +252,7 @@ namespace NordeRia
                             {
                                 fieldBefore = ((Inline)MainTxt.CaretPosition.Parent).PreviousInline.GetText();
                             }
-                            replaceRun.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length - 1)), CurrentWordAutoComplete.Length - 1 + textInRun.Length);
+                            replaceRun.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete), CurrentWordAutoComplete.Length + textInRun.Length);
 
                         }
                         else
@@ -303,7 +315,7 @@ namespace NordeRia
                     else if (WordCompleteFound)
                     {
                         // On a full match there is no gray suffix. Only the highlighted word is
-                        // inserted, and the pending suggestion is cleared.
+                        // inserted, and the pending suggestion is cleared: the word is taken.
                         var replaceRunMatch = (Run)fieldRun;
                         string? textInRun = MainTxt.CaretPosition.GetTextInRun(LogicalDirection.Forward);
                         if (suggestionFound == true)
@@ -313,7 +325,7 @@ namespace NordeRia
                             {
                                 fieldBefore = ((Inline)MainTxt.CaretPosition.Parent).PreviousInline.GetText();
                             }
-                            replaceRunMatch.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length - 1)), CurrentWordAutoComplete.Length - 1 + textInRun.Length);
+                            replaceRunMatch.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete), CurrentWordAutoComplete.Length + textInRun.Length);
 
                         }
                         else
@@ -349,6 +361,7 @@ namespace NordeRia
                         }
                         MainTxt.CaretPosition = atBeginMatch.ContentEnd;
                         SuggestionAutoComplete = string.Empty;
+                        CompleteMatchAutoComplete = false;
 
                         #endregion
                     }

@@ -41,6 +41,9 @@ namespace NordeRia
                 }
                 string clipboardRTF = _ClipboardRTF;
                 string clipboardText = string.Empty;
+                // The RTF on the clipboard now, which equals _ClipboardRTF when the editor's own
+                // copy is still there.
+                string clipboardCurrentRTF = string.Empty;
                 bool detectionPDF = false;
                 // Clipboard access can fail while another process holds it. The user is then told,
                 // and the paste stops before anything changes.
@@ -50,6 +53,7 @@ namespace NordeRia
                     // only as a fallback and then goes in as one line.
                     detectionPDF = !string.IsNullOrEmpty(Clipboard.GetText(TextDataFormat.UnicodeText));
                     clipboardText = string.IsNullOrEmpty(Clipboard.GetText(TextDataFormat.UnicodeText)) ? Clipboard.GetText(TextDataFormat.Text) : Clipboard.GetText(TextDataFormat.UnicodeText);
+                    clipboardCurrentRTF = Clipboard.GetText(TextDataFormat.Rtf);
                 }
                 catch (Exception ex)
                 {
@@ -69,12 +73,12 @@ namespace NordeRia
                     if (AppSettings.HasSetting("ClipboardRTF"))
                     {
                         string appClipboardRTF = AppSettings.GetSetting("ClipboardRTF");
-                        // The shared content is trusted only if the current clipboard text still
+                        // The shared content is trusted only if the current clipboard RTF still
                         // equals the stored ClipboardRTF. Otherwise something else was copied
                         // after it, and the in-memory fields stay in use.
-                        if (!string.IsNullOrEmpty(clipboardText) && !string.IsNullOrEmpty(appClipboardRTF) && clipboardText.Equals(appClipboardRTF))
+                        if (!string.IsNullOrEmpty(clipboardText) && !string.IsNullOrEmpty(appClipboardRTF) && clipboardCurrentRTF.Equals(appClipboardRTF))
                         {
-                            // Setting clipboardRTF to the clipboard text makes the plain-text
+                            // Setting clipboardRTF to the clipboard RTF makes the plain-text
                             // branch below not match, so the restored steps, single step or
                             // partial selection are pasted instead.
                             clipboardRTF = appClipboardRTF;
@@ -206,10 +210,10 @@ namespace NordeRia
                 int startIndex = MainTxt.Document.ContentStart.GetOffsetToPosition(CaretPosition);
                 var pasteWfSteps = new List<WorkflowStep>();
 
-                // Priority order is clipboard text that differs from the app's own copy, then
+                // Priority order is clipboard text that is not the app's own copy, then
                 // copied steps, then a single step, then a partial selection. Only the first
                 // branch that applies runs.
-                if (!string.IsNullOrEmpty(clipboardText) && !clipboardText.Equals(clipboardRTF.ToString()))
+                if (!string.IsNullOrEmpty(clipboardText) && (string.IsNullOrEmpty(clipboardRTF) || !clipboardCurrentRTF.Equals(clipboardRTF)))
                 {
                     // The undo snapshot is taken before BeginChange, so one undo reverts the whole
                     // paste.
@@ -217,11 +221,9 @@ namespace NordeRia
                     MainTxt.BeginChange();
                     if (detectionPDF)
                     {
-                        // The Unicode text is loaded as the Rtf of a Windows Forms RichTextBox to
-                        // get its plain text. The result is split on any line-ending style, and
-                        // each line becomes its own step.
-                        string textData = new System.Windows.Forms.RichTextBox() { Rtf = clipboardText }.Text;
-                        string[] lines = textData.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
+                        // The Unicode text is split on any line-ending style, and each line
+                        // becomes its own step.
+                        string[] lines = clipboardText.Split(new string[] { "\r\n", "\r", "\n" }, StringSplitOptions.None);
                         bool detectionDigit = false;
                         foreach (var line in lines)
                         {
@@ -497,6 +499,9 @@ namespace NordeRia
             catch (Exception)
             {
                 AppLogger.Logger.Information("Paste() initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
+                // A paste that failed inside its change block closes it, so the document can
+                // still be replaced; with no block open EndChange throws, and that is ignored.
+                try { MainTxt.EndChange(); } catch (InvalidOperationException) { }
             }
         }
 

@@ -108,49 +108,49 @@ namespace NordeRia {
                             // Selected text becomes the keyword's content, and with no selection a
                             // fixed placeholder is inserted instead.
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.Action.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.Action.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.Action.Insert(MainWindow.Current.Editor, "ACTION", false);
+                                NordeRia.Library.KeyWord.Action.Insert(this, "ACTION", false);
                             }
                             break;
 
                         case "Field":
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.Field.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.Field.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.Field.Insert(MainWindow.Current.Editor, "FIELD", false);
+                                NordeRia.Library.KeyWord.Field.Insert(this, "FIELD", false);
                             }
                             break;
 
                         case "PlainText":
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.PlainText.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.PlainText.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.PlainText.Insert(MainWindow.Current.Editor, "PlainText", false);
+                                NordeRia.Library.KeyWord.PlainText.Insert(this, "PlainText", false);
                             }
                             break;
 
                         case "Literal":
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.Literal.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.Literal.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.Literal.Insert(MainWindow.Current.Editor, "Literal", false);
+                                NordeRia.Library.KeyWord.Literal.Insert(this, "Literal", false);
                             }
                             break;
 
                         case "Key Press":
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.KeyPress.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.KeyPress.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.KeyPress.Insert(MainWindow.Current.Editor, "Key Press", false);
+                                NordeRia.Library.KeyWord.KeyPress.Insert(this, "Key Press", false);
                             }
                             break;
 
                             case "Reference":
                             if (MainTxt.Selection.Text != string.Empty) {
-                                NordeRia.Library.KeyWord.Reference.Insert(MainWindow.Current.Editor, MainTxt.Selection.Text, false);
+                                NordeRia.Library.KeyWord.Reference.Insert(this, MainTxt.Selection.Text, false);
                             } else {
-                                NordeRia.Library.KeyWord.Reference.Insert(MainWindow.Current.Editor, "Reference", false);
+                                NordeRia.Library.KeyWord.Reference.Insert(this, "Reference", false);
                             }
                             break;
                     }

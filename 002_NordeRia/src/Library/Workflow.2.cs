@@ -202,14 +202,16 @@ namespace NordeRia.Library
                                         Line.Append(hyl.ToString());
                                     }
                                 }
-                                else
+                                else if (_run is Span)
                                 {
-                                    // An inline of any other type stops generation. The user sees
-                                    // a dialog, then the exception reaches the outer catch, which
-                                    // logs it and returns an empty string.
-                                    string error = string.Format("Could not parse step with run type: {0}", _run.GetType().Name);
-                                    MessageBox.Show(Application.Current.MainWindow, error, Application.Current.MainWindow.Title, MessageBoxButton.OK, MessageBoxImage.Error);
-                                    throw new Exception(error);
+                                    // Other spans give their runs, as in the step loop; a line
+                                    // break or any other inline is left out, as the step loop
+                                    // leaves it out.
+                                    foreach (Run r in ((Span)_run).Inlines.OfType<Run>())
+                                    {
+                                        KeyWord kw = KeyWord.KeyWords.FirstOrDefault(key => key.Name != null && key.Name.Equals(r.Tag));
+                                        Line.Append(kw != null ? kw.ToPlainText(r, ((Span)_run).Inlines.FirstInline == r, ((Span)_run).Inlines.LastInline == r) : r.Text);
+                                    }
                                 }
                             }
 

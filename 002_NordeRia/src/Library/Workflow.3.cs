@@ -64,35 +64,21 @@ namespace NordeRia.Library
                 if (_HasUndoableChanges && _RunBackgroundWorker == true && _TrackChanges)
                 {
                     App.Output("Adding to undo stack: {0}", (_UndoStack.Count()).ToString());
-                    // Drops entries after the current index only when at least two lie beyond it:
-                    // Count 5, index 1 removes indices 2 to 4.
-                    if (_UndoStack.Count > _CurrentStackIndex + 1)
+                    useCache = false;
+                    // Snapshots only when the step texts differ from the last recorded ones,
+                    // unless forceTrack is set. Only then are the entries after the current index
+                    // dropped (Count 5, index 1 removes indices 2 to 4) and, at the cap, the
+                    // oldest.
+                    if (!Ext.StepsAreSame(LastStepsForUndo, this.All.Select(r => r.Text)) || forceTrack)
                     {
-                        if (_CurrentStackIndex + 1 < _UndoStack.Count - 1)
+                        if (_UndoStack.Count > _CurrentStackIndex + 1)
                         {
                             _UndoStack.RemoveRange(_CurrentStackIndex + 1, _UndoStack.Count - (_CurrentStackIndex + 1));
                         }
-                    }
-
-
-
-
-
-
-                    // At the cap the oldest entry goes first, even if no snapshot is added below.
-                    if (_UndoStack.Count == UNDO_HISTORY_SIZE)
-                    {
-                        _UndoStack.RemoveAt(0);
-                    }
-
-
-
-
-                    useCache = false;
-                    // Snapshots only when the step texts differ from the last recorded ones,
-                    // unless forceTrack is set.
-                    if (!Ext.StepsAreSame(LastStepsForUndo, this.All.Select(r => r.Text)) || forceTrack)
-                    {
+                        if (_UndoStack.Count == UNDO_HISTORY_SIZE)
+                        {
+                            _UndoStack.RemoveAt(0);
+                        }
                         App.Output("Adding to Undo History");
                         _UndoStack.Add(
                                                            new UndoHistory()

@@ -603,7 +603,11 @@ namespace NordeRia.Library
                 }
                 if (string.IsNullOrEmpty(FilePath) && !ChooseFilePath())
                     return;
-                AtomicSave(FilePath, GenerateFileContent(0, true).Compress());
+                // GenerateFileContent gives "" when it fails; the file is then kept as it was.
+                string content = GenerateFileContent(0, true);
+                if (string.IsNullOrEmpty(content))
+                    throw new InvalidDataException("The workflow's content could not be generated.");
+                AtomicSave(FilePath, content.Compress());
                 if (!saveFlag)
                     HasChanges = false;
                 MainWindow.Current.LoadLastSavetimeLabelVisibility();
@@ -633,7 +637,10 @@ namespace NordeRia.Library
                 if (string.IsNullOrEmpty(_AutoSaveLocalFilePath))
                     GenerateAutoSaveName(Name);
                 string path = Path.Combine(_AutoSaveDirectoryPath, _AutoSaveLocalFilePath);
-                AtomicSave(path, GenerateFileContent(0, true).Compress());
+                string content = GenerateFileContent(0, true);
+                if (string.IsNullOrEmpty(content))
+                    return;
+                AtomicSave(path, content.Compress());
                 if (!_AutoSavedFiles.Contains(path))
                     _AutoSavedFiles.Add(path);
             }

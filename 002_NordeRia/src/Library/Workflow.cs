@@ -137,7 +137,9 @@ namespace NordeRia.Library
                         if (Regex.IsMatch(run.Text, @"\\u[0-9A-Z]{4}"))
                         {
                             run.Tag = "Encode";
-                            run.Text = Regex.Unescape(run.Text);
+                            // Only the \uXXXX escapes the writer makes are decoded; other
+                            // backslashes, as in a path, stay as typed.
+                            run.Text = Regex.Replace(run.Text, @"\\u([0-9A-F]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                         }
                     }
 
@@ -291,9 +293,9 @@ namespace NordeRia.Library
                         ReferneceStepListener.RefreshBinding();
                     }
 
-                    // Undo clears the last-step list, while Redo fills it with the current step
-                    // texts.
-                    LastStepsForUndo = new List<string>();
+                    // The restored texts are the baseline, as in Redo, so the editor's refresh
+                    // after it records no new snapshot and the redo entries stay.
+                    LastStepsForUndo = All.Select(r => r.Text).ToList();
                     Refresh();
 
                     re = _UndoStack[_CurrentStackIndex].CaretPosition;
