@@ -512,6 +512,8 @@ namespace NordeRia
                                     AppLogger.Logger?.Information("User opened workflow...{@eventId} {@correlationId}", eventId, correlationId);
                                     w.IsSynchroniseIndicator = true;
                                     w.StartAutoRefresh();
+                                    // Once restored, the file is not offered again.
+                                    File.Delete(latest);
                                 }
                             }
                             catch (Exception ex)

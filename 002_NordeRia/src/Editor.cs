@@ -208,6 +208,13 @@ namespace NordeRia {
             var correlationId = Guid.NewGuid();
             try {
                 AppLogger.Logger.Information("MainTxtDrop initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
+                // A dropped file is kept from the text box and goes whole to the window, which
+                // opens it.
+                if (e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) {
+                    e.Handled = true;
+                    MainWindow.Current.WindowFileDrop(sender, e);
+                    return;
+                }
                 // Dropping over a selection that spans lines is refused outright, and no data
                 // format is processed.
                 if (MainTxt.Selection.Text.Contains("\r") || MainTxt.Selection.Text.Contains("\n")) {
@@ -263,8 +270,11 @@ namespace NordeRia {
                 AppLogger.Logger.Information("MainTxtDragDrop initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
                 //While dragging long distances the mouse may intersect with other objects, so this should not run everytime
                 if(e.Data.GetDataPresent(System.Windows.DataFormats.FileDrop)) {
-                    //This is a file, so we will display a message
+                    //This is a file, so we will display a message; the text box, which takes
+                    //only text, is kept from refusing it.
                     DropScreen.Visibility = System.Windows.Visibility.Visible;
+                    e.Effects = System.Windows.DragDropEffects.Copy;
+                    e.Handled = true;
                 } else if (MainTxt.Selection.Text.Contains("\r") || MainTxt.Selection.Text.Contains("\n")) {
                     //We do not want to allow this
                     DropScreen.Visibility = System.Windows.Visibility.Collapsed;

@@ -543,7 +543,7 @@ namespace NordeRia
 
         #region Application Drag/Drop Methods
 
-        private void WindowFileDrop(object sender, DragEventArgs e)
+        internal void WindowFileDrop(object sender, DragEventArgs e)
         {
             if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
@@ -558,9 +558,8 @@ namespace NordeRia
                     string ext = dotIndex >= 0 ? file.Substring(dotIndex).ToLower().Trim() : string.Empty;
                     if (ext == ".hpac" || ext == ".hpac-auto" || ext == ".hmw")
                     {
+                        Editor.DropScreen.Visibility = System.Windows.Visibility.Collapsed;
                         Editor.Open(file, true);
-                        // Returning here skips hiding the drop overlay, which is left to the
-                        // editor's open path.
                         return;
                     }
                 }

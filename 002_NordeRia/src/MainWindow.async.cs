@@ -116,6 +116,7 @@ namespace NordeRia
                             versionItem.Click += this.VersionsMenuItemClick;
                             VersionsMenu.Items.Add(versionItem);
                         }
+                        VersionsMenu.IsEnabled = VersionsMenu.Items.Count > 0;
                     }
                 }
             }

@@ -73,6 +73,8 @@ namespace NordeRia
             ReviewToggleMenu.IsChecked = AppSettings.GetSetting("ReviewVisible") == "Yes";
             Editor.ReviewContainer.Visibility = ReviewToggleMenu.IsChecked ? Visibility.Visible : Visibility.Collapsed;
             SetAutoCompleteAction();
+            // The start-up workflow is auto-saved as an opened one is.
+            StartAutoRefresh();
 
             // Both need the window on screen: the resize works on its handle, and opening a file
             // may prompt over it.
@@ -219,7 +221,8 @@ namespace NordeRia
             foreach (string path in recentFiles)
             {
                 MenuItem item = new MenuItem() { Header = Path.GetFileName(path), Tag = path, ToolTip = path };
-                item.Click += OpenRecentFile;
+                // Open asks for a valid licence first, and so does this route to it.
+                item.Click += (s, e) => { if (ValidateLicenseKey()) OpenRecentFile(s, e); };
                 RecentFilesMenu.Items.Add(item);
             }
             RecentFilesMenu.IsEnabled = recentFiles.Count > 0;
@@ -658,6 +661,7 @@ namespace NordeRia
             if (!ValidateLicenseKey())
                 return;
             Editor.CleanUp();
+            RefreshRecoveredFilesMenu();
         }
 
         private void SaveAsClick(object sender, RoutedEventArgs e)

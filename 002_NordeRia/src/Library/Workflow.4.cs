@@ -514,7 +514,7 @@ namespace NordeRia.Library
         }
 
         /// <summary>
-        /// Builds the workflow from a Word document's steps and functions, as TorleVex does.
+        /// Builds the workflow from a Word document's steps and functions, as TorleVex does, and its appendices.
         /// </summary>
         public static Workflow ImportFromWord()
         {
@@ -541,6 +541,10 @@ namespace NordeRia.Library
                         ParseWorkflowStep(step.Key, step.Content, step.ReviewText, step.ReviewColor, function);
                     workflow._Functions.Add(function);
                 }
+                // A heading is the appendix's full name, "Appendix A - title" or "Appendix A";
+                // its paragraphs become the RTF document, as Parse adds the file's appendices.
+                foreach (KeyValuePair<string, List<string>> a in parseResult.Appendices)
+                    workflow._Appendices.Add(new Appendix() { Owner = workflow, SubName = a.Key.Contains(" - ") ? a.Key.Substring(a.Key.IndexOf(" - ") + 3) : string.Empty, Document = new System.Windows.Forms.RichTextBox() { Text = string.Join("\n", a.Value) }.Rtf });
                 return workflow;
             }
             catch (Exception ex)
