@@ -1,5 +1,10 @@
+using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Resources;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
 using NordeRia;
@@ -8,8 +13,8 @@ using Xunit;
 namespace Capture.Tests
 {
     /// <summary>
-    /// The WPF-free part of the program's start: the crash recovery files App offers at the next
-    /// start.
+    /// The WPF-free part of the program's start: the start window each App names, and the crash
+    /// recovery files App offers at the next start.
     /// </summary>
     public class AppTests
     {
@@ -40,6 +45,22 @@ namespace Capture.Tests
                 File.Delete(olderPath);
                 File.Delete(path);
             }
+        }
+
+        [Theory]
+        [InlineData("NordeRia", "002_NordeRia/src/App.xaml")]
+        [InlineData("TorleVex", "003_TorleVex/src/App.xaml")]
+        public void StartupUriNamesAWindowCompiledIntoTheProgram(string assemblyName, string appXaml)
+        {
+            string root = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "Capture.slnx")))
+                root = Path.GetDirectoryName(root);
+            string uri = Regex.Match(File.ReadAllText(Path.Combine(root, appXaml)), "StartupUri=\"([^\"]+)\"").Groups[1].Value;
+
+            // WPF resolves the start URI from the root of the program's resources, in lower case.
+            Assembly assembly = Assembly.Load(assemblyName);
+            using (var reader = new ResourceReader(assembly.GetManifestResourceStream(assemblyName + ".g.resources")))
+                Assert.Contains(Path.ChangeExtension(uri.TrimStart('/'), ".baml").ToLowerInvariant(), reader.Cast<DictionaryEntry>().Select(entry => (string)entry.Key));
         }
     }
 }
