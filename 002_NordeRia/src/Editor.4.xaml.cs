@@ -285,6 +285,7 @@ namespace NordeRia
                         };
                         Run atEnd = new Run(SuggestionAutoComplete.ToUpper())
                         {
+                            Tag = "Suggestion",
                             Foreground = Brushes.LightGray,
                             FontWeight = System.Windows.FontWeights.Bold
                         };

@@ -116,7 +116,8 @@ namespace NordeRia.Library
                                     }
                                     Line.Append(decoded.RemoveInvalidTokens());
                                 }
-                                else {
+                                // The grey rest of a pending autocomplete suggestion is not saved.
+                                else if (!"Suggestion".Equals(r.Tag)) {
                                     Line.Append(((Run)run).Text.RemoveInvalidTokens());
                                 }
                             }
