@@ -611,11 +611,11 @@ namespace NordeRia
 
                         ToggleColumns(true);
                     }
-                    // The toggles above refresh only when their state changes, so the steps are put
-                    // into the document here, before the page is sized and references are bound.
+                    // The toggles above refresh only when their state changes, so the steps and
+                    // their keys are put into the document here, before the page is sized and
+                    // references are bound.
                     _Workflow.Refresh();
                     Refresh(true, true, null);
-                    RefreshKeys(false);
 
                     _Workflow.Editor = this;
                     // The complexity at load time is kept as the baseline for later comparisons.
