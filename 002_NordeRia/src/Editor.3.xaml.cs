@@ -339,6 +339,8 @@ namespace NordeRia {
             EventId eventId = new EventId("UndoRedo".GetHashCode(), "UndoRedo");
             Guid correlationId = Guid.NewGuid();
             try {
+                // An edit typed since the last snapshot is recorded first, so it can be redone.
+                Workflow.TrackUndoableChange(0, false);
                 int offset = undo ? Workflow.Undo() : Workflow.Redo();
                 Refresh(true, true);
                 CaretPosition = MainTxt.Document.ContentStart.GetPositionAtOffset(offset) ?? MainTxt.Document.ContentEnd;

@@ -44,7 +44,9 @@ namespace NordeRia
                     var parent = CaretPosition.Parent;
                     if (parent is Run rn)
                     {
-                        if (rn.Tag == null || string.IsNullOrWhiteSpace(rn.Tag.ToString()))
+                        // Text typed beside a keyword lands in its "PlainText" run, which is
+                        // marked too.
+                        if (rn.Tag == null || string.IsNullOrWhiteSpace(rn.Tag.ToString()) || KeyWord.PlainText.Name.Equals(rn.Tag))
                             rn.Tag = "Encode";
                     }
 

@@ -236,7 +236,9 @@ namespace NordeRia
                         }
                         // The line inserts are queued on the dispatcher. They run after this
                         // method has called EndChange and the refresh, and after the caret has
-                        // been restored, not inside the change block opened above.
+                        // been restored, not inside the change block opened above. Each line
+                        // goes in at the caret, then a new step right after the caret's step
+                        // takes the caret for the next line.
                         Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (detectionDigit)
@@ -248,7 +250,7 @@ namespace NordeRia
                                     {
                                         string textWithDigitExcluded = Regex.Replace(line, @"[\d\.]+\t", string.Empty);
                                         PlainText.Insert(this, textWithDigitExcluded, false);
-                                        _Workflow.AddWorkflowStep();
+                                        _Workflow.SelectedStep.InsertAfter(true);
                                     }
                                 }
                                 else
@@ -256,7 +258,7 @@ namespace NordeRia
                                     foreach (var line in lines)
                                     {
                                         PlainText.Insert(this, line, false);
-                                        _Workflow.AddWorkflowStep();
+                                        _Workflow.SelectedStep.InsertAfter(true);
                                     }
                                 }
                             }
@@ -265,7 +267,7 @@ namespace NordeRia
                                 foreach (var line in lines)
                                 {
                                     PlainText.Insert(this, line, false);
-                                    _Workflow.AddWorkflowStep();
+                                    _Workflow.SelectedStep.InsertAfter(true);
                                 }
                             }
                         }));

@@ -158,6 +158,9 @@ namespace NordeRia
             // built-in deletion.
             MainTxt.CommandBindings.Add(
                 new CommandBinding(EditingCommands.Backspace, BackspaceCommandHandler, CanExecuteBackspace));
+            // PreviewKeyUp marks the keys handled, and KeyUp shares its event args, so the key-up
+            // shortcuts are joined for handled keys too.
+            MainTxt.AddHandler(KeyUpEvent, new KeyEventHandler(MainTxtKeyUp), true);
 
             var assembly = Assembly.GetExecutingAssembly();
             var titleAttr = assembly.GetCustomAttribute<AssemblyTitleAttribute>();
@@ -641,8 +644,9 @@ namespace NordeRia
                     UseCaseTracker.Begin(_Workflow);
                     _Workflow.IsBound = true;
                     _Workflow.BindAllReferences();
-                    // Undo tracking starts here, after all load-time changes, so opening a
-                    // workflow leaves nothing to undo.
+                    // Undo tracking starts here, after all load-time changes: the state as
+                    // loaded is the first snapshot, so opening leaves nothing to undo and the
+                    // first edit can be undone.
                     _Workflow.TrackUndoableChange(0);
                     this.OpeningWorkflow = false;
 

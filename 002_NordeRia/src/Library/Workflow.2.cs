@@ -180,7 +180,11 @@ namespace NordeRia.Library
                                     Run run = (Run)_run;
                                     if (KeyWord.KeyWords.Any(kw => kw.Name.Equals(run.Tag)))
                                         Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(run.Tag)).ToPlainText(run, step.Paragraph.Inlines.FirstInline == (Run)run, step.Paragraph.Inlines.LastInline == (Run)run));
-                                    else
+                                    // As in the step loop, token characters typed as text are
+                                    // escaped and a pending suggestion is not saved.
+                                    else if ("Encode".Equals(run.Tag))
+                                        Line.Append(Editor.ReplaceTokens.Aggregate(run.Text, (text, token) => text.Replace(token, "\\u" + ((int)token.FirstOrDefault()).ToString("X4"))));
+                                    else if (!"Suggestion".Equals(run.Tag))
                                         Line.Append(run.Text);
                                 }
                                 else if (_run.GetType().Equals(typeof(Hyperlink)))

@@ -47,7 +47,8 @@ namespace NordeRia.Library
 
         /// <summary>
         /// Records a snapshot only while not opening, with changes pending and both tracking flags
-        /// on; every call clears the pending flag.
+        /// on; every call clears the pending flag. The first snapshot is the state as loaded, so
+        /// it is taken while opening and with nothing pending, and the first edit can be undone.
         /// </summary>
         public void TrackUndoableChange(int CacheSeconds = 0, bool forceTrack = false)
         {
@@ -57,11 +58,14 @@ namespace NordeRia.Library
             Guid correlationId = Guid.NewGuid();
             try
             {
-                if (Workflow.IsBeingOpened == true)
+                // The first snapshot is taken once the editor showing the workflow is set, at
+                // the end of its load, not while the file is still being read.
+                bool firstSnapshot = _UndoStack.Count == 0 && Editor != null;
+                if (Workflow.IsBeingOpened == true && !firstSnapshot)
                 {
                     return;
                 }
-                if (_HasUndoableChanges && _RunBackgroundWorker == true && _TrackChanges)
+                if ((_HasUndoableChanges || firstSnapshot) && _RunBackgroundWorker == true && _TrackChanges)
                 {
                     App.Output("Adding to undo stack: {0}", (_UndoStack.Count()).ToString());
                     useCache = false;

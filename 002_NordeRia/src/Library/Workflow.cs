@@ -294,9 +294,10 @@ namespace NordeRia.Library
                     }
 
                     // The restored texts are the baseline, as in Redo, so the editor's refresh
-                    // after it records no new snapshot and the redo entries stay.
-                    LastStepsForUndo = All.Select(r => r.Text).ToList();
+                    // after it records no new snapshot and the redo entries stay. They are read
+                    // after Refresh, which rebuilds All from the restored steps.
                     Refresh();
+                    LastStepsForUndo = All.Select(r => r.Text).ToList();
 
                     re = _UndoStack[_CurrentStackIndex].CaretPosition;
                 }
@@ -349,8 +350,8 @@ namespace NordeRia.Library
                         ReferneceStepListener.RefreshBinding();
                     }
 
-                    LastStepsForUndo = All.Select(r => r.Text).ToList();
                     Refresh();
+                    LastStepsForUndo = All.Select(r => r.Text).ToList();
 
                     re = _UndoStack[_CurrentStackIndex].CaretPosition;
                 }
