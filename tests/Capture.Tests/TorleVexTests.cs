@@ -134,8 +134,13 @@ namespace Capture.Tests
 
     /// <summary>
     /// LocalServiceBootstrapper on https://localhost:18080, with the stand-in of
-    /// stubs/localservice (its certificate from STUB_CERT_DIR).
+    /// stubs/localservice (its certificate from STUB_CERT_DIR). The probe gives up after one second, so these
+    /// run alone, after the parallel tests, whose start-up load can hold a probe past it.
     /// </summary>
+    [CollectionDefinition("LocalService", DisableParallelization = true)]
+    public class LocalServiceCollection { }
+
+    [Collection("LocalService")]
     public class LocalServiceBootstrapperTests
     {
         const string ExeName = "VELTAVEX.Sync.LocalService.exe";
