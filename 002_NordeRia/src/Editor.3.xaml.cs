@@ -42,7 +42,8 @@ namespace NordeRia {
                     rtfDoc.Blocks.Add(titleValueParagraph1);
                     // Holds the first main step paragraph that exported. Function and appendix
                     // headers are cloned from it so they share its paragraph formatting, with only
-                    // their text and colours changed.
+                    // their text and colours changed; with no main step they start from a new
+                    // paragraph.
                     Paragraph paragraphExample = null;
                     foreach (WorkflowStep workflowStep in Workflow.All) {
                         try {
@@ -50,11 +51,10 @@ namespace NordeRia {
                             // stay where they are, since a WPF block can belong to only one
                             // document.
                             Paragraph paragraph = workflowStep.Paragraph.Duplicate();
-                            Run keyRunExample = new Run($"{workflowStep.Key}     ");
-                            // The step key is put in front of the first inline. If a paragraph has
-                            // no inlines, First() throws. That step is then logged and left out,
-                            // and the other steps still export.
-                            paragraph.Inlines.InsertBefore(paragraph.Inlines.First(), keyRunExample);
+                            // The step key is put at the start of the paragraph, also when it has
+                            // no inlines. A step that fails is logged and left out, and the other
+                            // steps still export.
+                            Run keyRunExample = new Run($"{workflowStep.Key}     ", paragraph.ContentStart);
                             rtfDoc.Blocks.Add(paragraph);
                             if (paragraphExample == null) paragraphExample = paragraph;
                         }
@@ -65,7 +65,7 @@ namespace NordeRia {
                     }
                     foreach (Function function in Workflow.Functions) {
                         Run functionRun = new Run($"Function: {function.Name}\n\r");
-                        Paragraph functionPara = paragraphExample.Duplicate();
+                        Paragraph functionPara = paragraphExample?.Duplicate() ?? new Paragraph();
                         functionPara.Inlines.Clear();
                         functionPara.Inlines.Add(functionRun);
                         functionPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#663366");
@@ -76,14 +76,13 @@ namespace NordeRia {
                         rtfDoc.Blocks.Add(functionPara);
                         foreach (WorkflowStep workflowStep in function.All) {
                             Paragraph paragraph = workflowStep.Paragraph.Duplicate();
-                            Run keyRun = new Run($"{workflowStep.Key}     ");
-                            paragraph.Inlines.InsertBefore(paragraph.Inlines.First(), keyRun);
+                            Run keyRun = new Run($"{workflowStep.Key}     ", paragraph.ContentStart);
                             rtfDoc.Blocks.Add(paragraph);
                         }
                     }
                     foreach (Appendix appendix in Workflow.Appendices) {
                         Run functionRun = new Run(appendix.Name);
-                        Paragraph functionPara = paragraphExample.Duplicate();
+                        Paragraph functionPara = paragraphExample?.Duplicate() ?? new Paragraph();
                         functionPara.Inlines.Clear();
                         functionPara.Inlines.Add(functionRun);
                         functionPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#CC3333");
@@ -118,7 +117,7 @@ namespace NordeRia {
                     TextRange range           = new TextRange(rtfDoc.ContentStart, rtfDoc.ContentEnd);
                     var       rtfMemoryStream = new System.IO.MemoryStream();
                     range.Save(rtfMemoryStream, DataFormats.Rtf);
-                    var rtfFile = System.IO.File.OpenWrite(saveFileDialog.FileName);
+                    var rtfFile = System.IO.File.Create(saveFileDialog.FileName);
                     rtfMemoryStream.WriteTo(rtfFile);
                     rtfFile.Flush();
                     rtfFile.Close();
