@@ -74,7 +74,7 @@ namespace NordeRia
                 renderedSteps = saveSteps;
                 RefreshReview();
 
-                if (_Workflow.SelectedStep != null && _Workflow.SelectedStep.Paragraph != null && MainTxt.Document.Blocks.Any(bl => bl.Equals(_Workflow.SelectedStep)))
+                if (_Workflow.SelectedStep != null && _Workflow.SelectedStep.Paragraph != null && MainTxt.Document.Blocks.Any(bl => bl.Equals(_Workflow.SelectedStep.Paragraph)))
                 {
                     try
                     {
@@ -280,7 +280,7 @@ namespace NordeRia
                 {
                     // Spacers and review spans are cleared at once, so the columns show one line
                     // per step until the deferred Unwrap runs.
-                    var removeInlines = KeyTxt.Inlines.Where(inline => inline.GetType().Equals(typeof(Run)) && inline.Tag.ToString() == _LineSpacerTag).ToList();
+                    var removeInlines = KeyTxt.Inlines.Where(inline => inline.GetType().Equals(typeof(Run)) && inline.Tag?.ToString() == _LineSpacerTag).ToList();
                     for (int i = 0; i < removeInlines.Count; i++)
                     {
                         KeyTxt.Inlines.Remove(removeInlines[i]);
@@ -351,7 +351,7 @@ namespace NordeRia
 
                 // Without wrapping, each step occupies one line. Spacer runs are removed and
                 // review spans are reset to 1 before measuring.
-                var removeInlines = KeyTxt.Inlines.Where(inline => inline.GetType().Equals(typeof(Run)) && inline.Tag.ToString() == _LineSpacerTag).ToList();
+                var removeInlines = KeyTxt.Inlines.Where(inline => inline.GetType().Equals(typeof(Run)) && inline.Tag?.ToString() == _LineSpacerTag).ToList();
                 for (int i = 0; i < removeInlines.Count; i++)
                 {
                     KeyTxt.Inlines.Remove(removeInlines[i]);
@@ -577,6 +577,8 @@ namespace NordeRia
             }
             catch (Exception ex)
             {
+                // A failed wrap clears the flag, so later calls still wrap.
+                isWrapping = false;
                 AppLogger.Logger.Error(ex, "An error occurred at Wrap().{@eventId} {@correlationId}", eventId, correlationId);
             }
         }

@@ -359,13 +359,14 @@ namespace NordeRia
                 // paragraph in its place and the caret in it.
                 if (!MainTxt.Document.Blocks.Contains(_Workflow.SelectedStep.Paragraph))
                     Refresh(true, true, new List<WorkflowStep> { _Workflow.SelectedStep });
-                // Page sizing is unblocked while the caret moves to the new step's paragraph.
-                _BlockPageSizing = false;
+                // Page sizing is blocked while the caret moves to the new step's paragraph, and
+                // the page is sized once below.
+                _BlockPageSizing = true;
                 // movingToStep is true only for the duration of the MoveTo call, so code that
                 // checks it can tell this caret move apart from user navigation.
                 movingToStep = true;
                 Ext.MoveTo(MainTxt, _Workflow.SelectedStep.Paragraph);
-                _BlockPageSizing = true;
+                _BlockPageSizing = false;
                 movingToStep = false;
                 RefreshKeys(true);
                 RefreshReview();
