@@ -41,10 +41,14 @@ namespace NordeRia
             if (result)
             {
                 wf = Workflow.Open(dialog.FileName);
+                // Open has already told the user why a file could not be read.
+                if (wf == null)
+                    return;
 
                 if (Editor.Workflow.Functions.Any(f => f.Name == wf.Name))
                 {
                     MessageBox.Show(Application.Current.MainWindow, "A function with that name already exists", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
                 }
 
                 var Function = Editor.Workflow.AddFunction(wf, false);

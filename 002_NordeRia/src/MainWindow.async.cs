@@ -327,6 +327,12 @@ namespace NordeRia
             var version = capdoc.Version;
             var filename = capdoc.Name;
             var localFilename = await Hub.Workflow.DownloadHPAC(Editor.Workflow.HubId, version, filename);
+            // DownloadHPAC logs a failed download and returns null.
+            if (localFilename == null)
+            {
+                MessageBox.Show(Application.Current.MainWindow, $"Failed to download version {version}.", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             Editor.LaunchNewWindowAndOpen(localFilename);
         }
 
@@ -421,7 +427,7 @@ namespace NordeRia
                     return;
                 }
                 var directoryPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                var extension = attachment.FileName.Substring(attachment.FileName.LastIndexOf('.'));
+                var extension = Path.GetExtension(attachment.FileName);
                 var tempFilePath = $"{directoryPath}\\CAPTURE-TMP-{Guid.NewGuid()}{extension}";
                 attachment.ByteArrayToFile(tempFilePath);
                 if (File.Exists(tempFilePath))

@@ -355,9 +355,11 @@ namespace NordeRia
             {
                 AppLogger.Logger.Information("MainWindow: CloseBtnClick initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
                 this.Close();
-                // Environment.Exit(0) ends the process even if Close is cancelled or other windows
-                // are still open.
-                Environment.Exit(0);
+                // Once the window is closed or hidden, Environment.Exit(0) ends the process even if
+                // other windows are still open; a cancelled close or a save still under way keeps
+                // it running.
+                if (!IsVisible)
+                    Environment.Exit(0);
             }
             catch (Exception ex)
             {
@@ -485,8 +487,9 @@ namespace NordeRia
         /// <summary>
         /// VELTAVEX acts as a mode switch: "RemoteVELTAVEX" opens the hub file dialogue, "Save to HUB" saves
         /// to the hub, and any other value, including empty, is opened through Editor.Open.
+        /// Returns false when it stops early, the sync dialog is cancelled or an error is caught.
         /// </summary>
-        public void OpenMethod(object sender, RoutedEventArgs e, string VELTAVEX)
+        public bool OpenMethod(object sender, RoutedEventArgs e, string VELTAVEX)
         {
             var eventId = new EventId("OpenMethod".GetHashCode(), "OpenMethod");
             var correlationId = Guid.NewGuid();
@@ -499,7 +502,7 @@ namespace NordeRia
                 configuration = new Configuration();
 
                 if (!ValidateLicenseKey())
-                    return;
+                    return false;
 
                 txtSynch.Visibility = Visibility.Visible;
 
@@ -538,7 +541,7 @@ namespace NordeRia
                             // A HubId of -1 marks a workflow not yet on the hub, so it goes
                             // through the sync dialog first; otherwise it is saved straight to the
                             // hub.
-                            if (Current.Editor.Workflow.HubId == -1) { SynchronizeClickSaveHub(VELTAVEX); } else { Current.Editor.Workflow.SavetoHubFunctionality(false); }
+                            if (Current.Editor.Workflow.HubId == -1) { return SynchronizeClickSaveHub(VELTAVEX); } else { Current.Editor.Workflow.SavetoHubFunctionality(false); }
                         }
                         else if (VELTAVEX != "RemoteVELTAVEX")
                         {
@@ -552,7 +555,7 @@ namespace NordeRia
                     else
                     {
                         ShowAuthFrame(sender, e);
-                        return;
+                        return false;
                     }
                 }
                 else
@@ -561,12 +564,14 @@ namespace NordeRia
                     // given VELTAVEX.
                     Editor.Open(VELTAVEX, true);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 // The eventId and correlationId are passed without placeholders in the template,
                 // so they are not written as named properties.
                 AppLogger.Logger.Error(ex, "MainWindow: Exception caught at OpenMethod().", eventId, correlationId);
+                return false;
             }
         }
 
@@ -643,9 +648,8 @@ namespace NordeRia
                 if (!ValidateLicenseKey())
                     return;
 
-                OpenMethod(sender, e, "Save to HUB");
-                // The success log and status text run even if OpenMethod returned early or hit an
-                // error it only logged.
+                if (!OpenMethod(sender, e, "Save to HUB"))
+                    return;
                 AppLogger.Logger.Information("Save succeeded. CorrelationId={CorrelationId}", correlationId);
                 StatusBarTextBlock.Text = "Saved successfully.";
             });
@@ -728,7 +732,7 @@ namespace NordeRia
             }
         }
 
-        private void SynchronizeClickSaveHub(string VELTAVEX)
+        private bool SynchronizeClickSaveHub(string VELTAVEX)
         {
             var eventId = new EventId("SynchronizeClickSaveHub".GetHashCode(), "SynchronizeClickSaveHub");
             var correlationId = Guid.NewGuid();
@@ -747,7 +751,9 @@ namespace NordeRia
                     Current.Editor.Workflow.ComplexityTierChange();
                 Current.txtsynchComp.Visibility = Visibility.Visible;
                 SynchToHubPopupValidation();
+                return true;
             }
+            return false;
         }
 
         private void SendForReviewClick(object sender, RoutedEventArgs e)
