@@ -466,7 +466,7 @@ namespace NordeRia
         private void AppendixNameTxt_OnSourceUpdated(object sender, DataTransferEventArgs e)
         {
             (MainWindow.Current as MainWindow).RefreshAppendicesMenu();
-            TitleBarText.Text = $"{_Appendix.Owner.Name} - {_Appendix.FullName} - Capture";
+            RefreshTitle();
         }
 
         private DateTime? _LastInput = null;
@@ -675,7 +675,7 @@ namespace NordeRia
 
             if (curBlock != null && curBlock.GetType().Name == "Table")
             {
-                var rowsToRemove = new List<int>();
+                var rowsToRemove = new List<TableRow>();
                 Table selectedTable = curBlock as Table;
 
                 foreach (TableRowGroup trGroup in selectedTable.RowGroups)
@@ -689,11 +689,10 @@ namespace NordeRia
                             TableCell tableCell = trGroup.Rows[rowIndex].Cells[cellIndex];
 
                             // A row is marked when the selection contains the start of any one of
-                            // its cells. Indexes are per row group, but the same list is used for
-                            // every group.
-                            if (AppendixValueTxt.Selection.Contains(tableCell.ElementStart) && !rowsToRemove.Contains(rowIndex))
+                            // its cells.
+                            if (AppendixValueTxt.Selection.Contains(tableCell.ElementStart) && !rowsToRemove.Contains(tableRow))
                             {
-                                rowsToRemove.Add(rowIndex);
+                                rowsToRemove.Add(tableRow);
                             }
                         }
                     }
@@ -703,11 +702,9 @@ namespace NordeRia
                 {
                     foreach (TableRowGroup trGroup in selectedTable.RowGroups)
                     {
-                        // Removal takes a contiguous range starting at the lowest marked index,
-                        // with as many rows as were marked, so it assumes the marked rows are
-                        // adjacent.
-                        var idx = rowsToRemove.Min();
-                        trGroup.Rows.RemoveRange(idx, rowsToRemove.Count);
+                        // Each group loses only the marked rows that are its own.
+                        foreach (TableRow row in rowsToRemove.Where(row => row.Parent == trGroup))
+                            trGroup.Rows.Remove(row);
                     }
                 }
 

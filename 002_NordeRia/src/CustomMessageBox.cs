@@ -29,9 +29,10 @@ namespace NordeRia
         private void OpenFolder_Click(object sender, RoutedEventArgs e)
         {
             // The log path comes from the txtLogDirectory setting, or the logger's default folder
-            // when none is set; doubled backslashes are collapsed to single ones before use.
+            // when none is set; doubled backslashes are collapsed to single ones before use,
+            // except the two that begin a network path.
             string logDirectory = AppSettings.GetSetting("txtLogDirectory") ?? "C:\\CaptureLogs";
-            logDirectory = logDirectory.Replace("\\\\", "\\");
+            logDirectory = (logDirectory.StartsWith("\\\\") ? "\\" : "") + logDirectory.Replace("\\\\", "\\");
             // Explorer is launched only for a folder that exists; otherwise the user is told it
             // was not found.
             if (System.IO.Directory.Exists(logDirectory))

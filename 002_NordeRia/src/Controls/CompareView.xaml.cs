@@ -86,6 +86,10 @@ namespace NordeRia.Controls
                 }
             }
             RightWorkflowText.Document.Blocks.Clear();
+            // A keyword or link left open at the end of the left pane does not carry into the
+            // right pane.
+            currentKeyWord = null;
+            currentLink = null;
             // This mirrors the left-pane loop so that row N on the left always matches row N on
             // the right.
             foreach (DiffPiece line in diff.NewText.Lines)
@@ -206,10 +210,12 @@ namespace NordeRia.Controls
                     }
                     string inlineText;
                     // Example: a start token at index 0 and an end token at index 4 give
-                    // Substring(1, 3), which is the text between them. A negative length is
-                    // clamped to 0, so a start token right before its end yields an empty string.
+                    // Substring(1, 3), which is the text between them; a keyword carried over
+                    // from the previous line has no start token here and takes Substring(0, 4).
+                    // A negative length is clamped to 0, so a start token right before its end
+                    // yields an empty string.
                     if (endingTokenFound)
-                        inlineText = content.Substring(isKeyWord && currentIndex + 1 < content.Length ? currentIndex + 1 : currentIndex, endIndex - currentIndex - 1 > 0 ? endIndex - currentIndex - 1 : 0)
+                        inlineText = content.Substring(isKeyWord && currentIndex + 1 < content.Length ? currentIndex + 1 : currentIndex, endIndex - currentIndex - (isKeyWord ? 1 : 0) > 0 ? endIndex - currentIndex - (isKeyWord ? 1 : 0) : 0)
                             .Replace("“", "")
                             .Replace("”", "")
                             .Replace("\"", "")
