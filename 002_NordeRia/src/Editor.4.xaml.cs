@@ -199,7 +199,7 @@ namespace NordeRia
                                     // The suggestion is the rest of the action word; "ver" against
                                     // "Verify" gives "ify". An empty rest means the whole word was
                                     // typed, and CompleteMatchAutoComplete is set.
-                                    SuggestionAutoComplete = w.Substring(CurrentWordAutoComplete.Length);
+                                    SuggestionAutoComplete = w.Substring(CurrentWordAutoComplete.Replace("\u200B", "").Length);
                                     if (SuggestionAutoComplete.Length == 0)
                                     {
                                         CompleteMatchAutoComplete = true;
@@ -219,13 +219,15 @@ namespace NordeRia
                             {
                                 // Proveravamo samo kod search, i action dela. PlainText u character markdown-u ne diramo
                                 // Imamo u Editor TextField-ove, PlainText mora imati dodatni check inace pukne editor karaktera 
-                                if (fieldRun.Tag == null || (fieldRun.Tag != null && fieldRun.Tag.ToString() != "PlainText"))
+                                var wordIndex = ((Run)fieldRun).Text.LastIndexOf(CurrentWordAutoComplete);
+                                if (wordIndex >= 0 && (fieldRun.Tag == null || (fieldRun.Tag != null && fieldRun.Tag.ToString() != "PlainText")))
                                 {
                                     // Only runs not yet tagged PlainText are rewritten. This keeps
                                     // typed text that has already been marked from being replaced
-                                    // again.
+                                    // again. Only the typed word in the run is rewritten; the rest
+                                    // of its text stays.
                                     fieldRun.Tag = "PlainText";
-                                    ((Run)fieldRun).Text = ActualWordAutoComplete;
+                                    ((Run)fieldRun).Text = ((Run)fieldRun).Text.Remove(wordIndex, CurrentWordAutoComplete.Length).Insert(wordIndex, ActualWordAutoComplete);
                                     var caretposition = ((Run)fieldRun).ContentEnd;
                                     MainTxt.CaretPosition = caretposition;
                                 }
@@ -595,10 +597,12 @@ namespace NordeRia
             int lastIndex = 0;
 
             // Each quoted part becomes a bold run tagged "Literal", without its quotes. Text
-            // before and between quotes is not added back; only the text after the last closing
-            // quote is kept. For a"b"c"d" the result is runs "b" and "d".
+            // before, between and after quotes is kept as plain runs. For a"b"c"d" the result is
+            // runs "a", "b", "c" and "d".
             foreach (Match match in regex.Matches(text))
             {
+                if (match.Index > lastIndex)
+                    paragraph.Inlines.Add(new Run(text.Substring(lastIndex, match.Index - lastIndex)));
                 // Dodaj tekst između navoda sa boldiranim stilom
                 var boldRun = new Run(match.Groups[1].Value)
                 {

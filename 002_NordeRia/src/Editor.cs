@@ -232,7 +232,7 @@ namespace NordeRia {
                 foreach (string format in dataFormats) {
                     if (format.Equals("Rich Text Format", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("Rich Text Format")) {
                         string selectionrtf = e.Data.GetData("Rich Text Format").ToString();
-                        var rtb = new System.Windows.Forms.RichTextBox() { Rtf = selectionrtf };
+                        using var rtb = new System.Windows.Forms.RichTextBox() { Rtf = selectionrtf };
 
                         // We need to replace any intentional line breaks with a space instead
                         e.Data.SetData("Rich Text Format", rtb.Text.Replace("\r", string.Empty).Replace("\n", " "));
@@ -568,15 +568,14 @@ namespace NordeRia {
                             // span from its whole contents.
                             literalBuffer.Clear();
 
-                            // Insert opening quote
-                            var openQuote = new Run("\"") { Tag = "Literal" };
-                            paragraph.Inlines.Add(openQuote);
+                            // Insert opening quote at the caret
+                            var openQuote = new Run("\"", MainTxt.CaretPosition) { Tag = "Literal" };
 
                             // Create the live span for inner content, this processes the Literal content input as one single line item
                             liveLiteralSpan = new Span { Tag = "Literal" };
 
-                            //Add the data to the Literal content section
-                            paragraph.Inlines.Add(liveLiteralSpan);
+                            //Add the data to the Literal content section, right after the opening quote
+                            openQuote.SiblingInlines.InsertAfter(openQuote, liveLiteralSpan);
 
                             //Positions the caret position cursor at the contentEnd of the new Literal KeyWord Implementation
                             MainTxt.CaretPosition = liveLiteralSpan.ContentEnd;
@@ -587,15 +586,14 @@ namespace NordeRia {
                             //Toggle isInsideQuotes mode
                             isInsideQuotes = false;
 
-                            // Insert closing quote
-                            var closeQuote = new Run("\"") { Tag = "Literal" };
-                            paragraph.Inlines.Add(closeQuote);
+                            // Insert closing quote after the live literal in this paragraph, else at the caret
+                            var closeQuote = new Run("\"", liveLiteralSpan?.Parent == paragraph ? liveLiteralSpan.ElementEnd : MainTxt.CaretPosition) { Tag = "Literal" };
                             MainTxt.CaretPosition = closeQuote.ContentEnd;
 
                             //After closing the Literal, add space to close the KeyWord as Literal, from next input a TextField will be openned
                             //Special space character [TextKeyWord] added here to close the Literal KeyWord
                             var closeSpaceQuote = new Run(" ") { Tag = "TextField" };
-                            paragraph.Inlines.Add(closeSpaceQuote);
+                            closeQuote.SiblingInlines.InsertAfter(closeQuote, closeSpaceQuote);
                             MainTxt.CaretPosition = closeSpaceQuote.ContentEnd;
 
                             literalBuffer.Clear();
