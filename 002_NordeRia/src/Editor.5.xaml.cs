@@ -209,12 +209,12 @@ public partial class Editor
             AppLogger.Logger.Information("addEnter initialized." + "{@eventId} {@correlationId}", eventId, correlationId);
             addingStep = true;
             TrackUserSelection();
-            // HasChanges is set just around TrackUndoableChange and then cleared, so the undo
-            // snapshot is recorded and the step insertion itself does not leave the document
-            // marked as changed.
+            // HasChanges is set just around TrackUndoableChange and then put back, so the undo
+            // snapshot is recorded and unsaved edits made before stay marked as changed.
+            bool hadChanges = _Workflow.HasChanges;
             _Workflow.HasChanges = true;
             _Workflow.TrackUndoableChange(0, false);
-            _Workflow.HasChanges = false;
+            _Workflow.HasChanges = hadChanges;
             UseCaseTracker.Track("Adding workflow step after: {0}", _Workflow.SelectedStep.Key);
             AppLogger.Logger.Information("Adding workflow step after: {0}", _Workflow.SelectedStep.Key + "{@eventId} {@correlationId}", eventId, correlationId);
             _BlockPageSizing = true;
@@ -288,9 +288,10 @@ public partial class Editor
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "An error occurred in Save() ." + "{@eventId} {@correlationId}", eventId, correlationId);
+                throw;
             }
-            // The toast and the completion log run even after an exception has been caught and
-            // logged.
+            // A failure goes on to SafeOperation, which tells the user; the toast and the
+            // completion log run only when nothing was thrown.
             NotificationService.ShowToast("Saved successfully.");
             AppLogger.Logger.Information("Editor.Save completed successfully. " + "{@eventId} {@correlationId}", eventId, correlationId);
         });
@@ -313,6 +314,7 @@ public partial class Editor
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "An error occurred in SaveAs." + "{@eventId} {@correlationId}", eventId, correlationId);
+                throw;
             }
 
             NotificationService.ShowToast("Saved as new file.");
@@ -341,6 +343,7 @@ public partial class Editor
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "An error occurred in SaveLocally." + "{@eventId} {@correlationId}", eventId, correlationId);
+                throw;
             }
             NotificationService.ShowToast("Local save complete.");
         });
@@ -573,7 +576,7 @@ public partial class Editor
                 }
                 IsLoading = true;
                 // IsBeingOpened stays set while every step runs Update and is cleared before
-                // Refresh. If an exception is thrown in between, it is left set.
+                // Refresh; a failure clears it and IsLoading in the catch below.
                 NordeRia.Library.Workflow.IsBeingOpened = true;
                 var newWorkflow = string.IsNullOrEmpty(Path) ? NordeRia.Library.Workflow.Open() : NordeRia.Library.Workflow.Open(Path);
                 if (newWorkflow == null)
@@ -605,6 +608,9 @@ public partial class Editor
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "An error occurred in Open. " + "{@eventId} {@correlationId}", eventId, correlationId);
+                IsLoading = false;
+                NordeRia.Library.Workflow.IsBeingOpened = false;
+                throw;
             }
             NotificationService.ShowToast("Opened successfully.");
         });

@@ -248,7 +248,7 @@ namespace NordeRia
                 }
                 else
                 {
-                    ReviewContainer.Background = Tools.ToSolidColorBrush("#006699");
+                    ReviewContainer.Background = productName.ToString().Contains("Test") ? Tools.ToSolidColorBrush("#006699") : Brushes.Transparent;
 
                     if (productName.ToString().Contains("Test"))
                     {

@@ -202,8 +202,8 @@ namespace NordeRia
                     return;
                 }
 
-                // Page sizing stays blocked from here until the caret is restored. Every return
-                // after this point is placed before it.
+                // Page sizing stays blocked from here until the caret is restored; a return or a
+                // failure after this point releases it first.
                 _BlockPageSizing = true;
                 // The caret is stored as a document offset, not a TextPointer, so it can be
                 // restored once the paste has rebuilt the content.
@@ -297,7 +297,7 @@ namespace NordeRia
                         {
                             var r = MessageBox.Show(MainWindow.Current, "You are currently attempting to paste multiple steps into a Parent step... Do you want to Proceed?", "Warning!!!?",
                                                     MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                            if (r == MessageBoxResult.No) { return; }
+                            if (r == MessageBoxResult.No) { _BlockPageSizing = false; return; }
                         }
                     }
                     Workflow.TrackUndoableChange();
@@ -367,9 +367,9 @@ namespace NordeRia
                                     }
                                     else
                                     {
-                                        // When no climb happened, the step is appended at the end
-                                        // of the parent's children.
-                                        parentX.Insert(nWfs, parentX.WorkflowSteps.Count, false);
+                                        // When no climb happened, the parent is a top-level step,
+                                        // so the step goes right after it as its sibling.
+                                        Workflow.WorkflowSteps.Insert(Workflow.WorkflowSteps.IndexOf(parentX) + 1, nWfs);
                                     }
                                 }
                                 else
@@ -498,12 +498,14 @@ namespace NordeRia
                 _BlockPageSizing = false;
 
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                AppLogger.Logger.Information("Paste() initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
+                AppLogger.Logger.Error(ex, "An error occurred in Paste() {@eventId} {@correlationId}", eventId, correlationId);
                 // A paste that failed inside its change block closes it, so the document can
                 // still be replaced; with no block open EndChange throws, and that is ignored.
                 try { MainTxt.EndChange(); } catch (InvalidOperationException) { }
+                _BlockPageSizing = false;
+                MessageBox.Show(MainWindow.Current, $"Paste failed.\r\n\r\n{ex.Message}", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 

@@ -127,6 +127,7 @@ namespace NordeRia
                     MessageBox.Show(MainWindow.Current, "Clipboard not available.\r\n\r\nCheck to make sure another application is not using your clipboard.", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
                     // When the system clipboard fails, the in-app clipboard fields and settings
                     // are left as they were and nothing is cut.
+                    _BlockPageSizing = false;
                     return;
                 }
 
@@ -177,6 +178,9 @@ namespace NordeRia
                     for (int i = index; i <= lastIndex; i++)
                     {
                         _ClipboardSteps.Add(Workflow.All[i].Duplicate(false));
+                        // The copy keeps the step's key, as a copy read back from the settings
+                        // does, so Paste places the steps by their levels.
+                        _ClipboardSteps[_ClipboardSteps.Count - 1].UngeneratedKey = Workflow.All[i].Key;
                         // Keys are appended comma-separated after the "$$KEYS$$:" prefix. Example:
                         // three steps with keys A, B, C give "$$KEYS$$:A,B,C".
                         keyList.Append(Workflow.All[i].Key);
@@ -372,26 +376,29 @@ namespace NordeRia
                     {
                         var completeoverlap = Workflow.All[i].Paragraph.CompleteOverlap(MainTxt.Selection.Start, MainTxt.Selection.End);
                         // If the last step is not fully covered by the selection, the first step
-                        // in the range is kept instead of being cleared. The loop stops there.
+                        // in the range is kept instead of being cleared, and the rest of the last
+                        // step joins it when the selected text is removed below. A first step not
+                        // fully covered is kept too. The loop stops there.
                         if (i == lastIndex && completeoverlap == false)
                             PreseveHeader = true;
 
                         // This uses the non-short-circuit &. Both sides are evaluated, which has
                         // no effect here because both are plain bools.
-                        if (i == index & PreseveHeader)
+                        if (i == index & (PreseveHeader || !completeoverlap))
                         {
                             break;
                         }
                         else
                         {
-                            // A step with child steps that have content keeps its place, and only
-                            // its own text is cleared. Otherwise the whole step is deleted.
+                            // A step with child steps that have content keeps its place, and its
+                            // own text is cleared only when all of it is selected. A step without
+                            // them is deleted whole.
                             bool any = Workflow.All[i].WorkflowSteps.Any(ws => ws.Paragraph.Inlines.Any());
                             if (!any)
                             {
                                 Workflow.All[i].Delete();
                             }
-                            else
+                            else if (completeoverlap)
                             {
                                 Workflow.All[i].Paragraph.Inlines.Clear();
                                 Workflow.Refresh();
@@ -429,6 +436,7 @@ namespace NordeRia
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "Exception caught at CopyOrCut. {@eventId} {@correlationId}", eventId, correlationId);
+                _BlockPageSizing = false;
             }
         }
 
