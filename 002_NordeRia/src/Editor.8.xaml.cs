@@ -392,9 +392,10 @@ namespace NordeRia
                         {
                             // A step with child steps that have content keeps its place, and its
                             // own text is cleared only when all of it is selected. A step without
-                            // them is deleted whole.
+                            // them is deleted whole when all of it is selected; a partly selected
+                            // last step is kept, and only its selected text is removed below.
                             bool any = Workflow.All[i].WorkflowSteps.Any(ws => ws.Paragraph.Inlines.Any());
-                            if (!any)
+                            if (!any && completeoverlap)
                             {
                                 Workflow.All[i].Delete();
                             }
