@@ -78,21 +78,19 @@ namespace Capture.Tests
         }
 
         [Fact]
-        public async Task MissingTemplateThrowsForResetAndQuoteAndSendsEmptyBodyForIssueAndAlert()
+        public async Task MissingTemplateThrowsForEachKindAndNothingIsSent()
         {
             string[] templates = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Models", "Templates"), "*.html");
             foreach (var template in templates)
                 File.Move(template, template + ".away");
             try
             {
-                string reset = NewAddress(), quote = NewAddress(), issue = NewAddress(), alert = NewAddress();
-                await Assert.ThrowsAsync<FileNotFoundException>(() => Service().SendEmail(reset, Model("password-reset", reset)));
-                await Assert.ThrowsAsync<FileNotFoundException>(() => Service().SendEmail(quote, Model("request-quote", quote)));
-
-                await Service().SendEmail(issue, Model("report-issue", issue));
-                await Service().SendEmail(alert, Model("complexity-alert", alert));
-                Assert.Equal("", Received(issue).GetProperty("html").GetString().Trim());
-                Assert.Equal("", Received(alert).GetProperty("html").GetString().Trim());
+                foreach (var kind in Kinds().Select(k => (string)k[0]))
+                {
+                    string to = NewAddress();
+                    await Assert.ThrowsAsync<FileNotFoundException>(() => Service().SendEmail(to, Model(kind, to)));
+                    Assert.Throws<Xunit.Sdk.XunitException>(() => Received(to));
+                }
             }
             finally
             {

@@ -61,8 +61,8 @@ namespace API.Core.Email.Models
         /// <returns>A string that represents this instance.</returns>
         public string GetHtmlBody()
         {
-            // Stays empty if reading or filling the template fails, since the exception is
-            // swallowed; the email then goes out with an empty body.
+            // A failure to read or fill the template is rethrown below, so SendEmail fails
+            // instead of sending an empty body.
             string output = string.Empty;
             try
             {
@@ -74,8 +74,8 @@ namespace API.Core.Email.Models
             }
             catch (Exception)
             {
+                throw;
             }
-            // Never throws; callers cannot tell a failed template from an empty one.
             return output;
         }
 

@@ -64,8 +64,8 @@ namespace API.Core.Email.Models
         /// <returns>A string that represents this instance.</returns>
         public string GetHtmlBody()
         {
-            // Empty result when the template cannot be read or filled, because the catch below
-            // swallows every exception.
+            // A template that cannot be read or filled is rethrown by the catch below, so the
+            // report is not sent with an empty body.
             string output = string.Empty;
             try
             {
@@ -77,9 +77,8 @@ namespace API.Core.Email.Models
             }
             catch (Exception)
             {
+                throw;
             }
-            // Returns partial work only in the sense of empty; replacement is all or nothing since
-            // the chain runs as one expression.
             return output;
         }
 

@@ -52,7 +52,7 @@ namespace API.Core.Email.Models
         /// </summary>
         public string GetHtmlBody()
         {
-            // Stays empty if the template can't be read; no exception reaches the caller.
+            // A template that can't be read is rethrown below, so no empty body is sent.
             string message = string.Empty;
             try
             {
@@ -73,7 +73,7 @@ namespace API.Core.Email.Models
             // It could happen if the application's location changes, removing our template
             catch (Exception)
             {
-
+                throw;
             }
             return message;
         }
