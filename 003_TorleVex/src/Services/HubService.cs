@@ -360,6 +360,11 @@ namespace TorleVex.Services
             if (workflow.HubId <= 0)
                 throw new InvalidOperationException("Workflow.HubId must be set before publishing.");
 
+            // A version the hub already records is refused here, before its S3 files are
+            // uploaded over; the insert below would refuse it too.
+            if ((await GetDocumentInfosForWorkflowAsync(workflow.HubId).ConfigureAwait(false)).Any(d => d.Version == workflow.Version))
+                return false;
+
             // 1) Upload to S3
             await UploadWorkflowArtifactsAsync(workflow, includeVersions, sourceDocxPath).ConfigureAwait(false);
 
