@@ -521,13 +521,17 @@ namespace TorleVex.ViewModels
             try
             {
                 var workflows = await _hubService.GetWorkflowsForClientAsync(client.Id);
+                // A client chosen meanwhile has started its own load; this answer is stale.
+                if (!ReferenceEquals(client, SelectedClient))
+                    return;
                 foreach (var wf in workflows)
                     HubWorkflows.Add(wf);
                 SelectedHubWorkflow = HubWorkflows.Count > 0 ? HubWorkflows[0] : null;
             }
             catch 
             { 
-                SelectedHubWorkflow = null;
+                if (ReferenceEquals(client, SelectedClient))
+                    SelectedHubWorkflow = null;
             }
         }
 
@@ -705,6 +709,8 @@ namespace TorleVex.ViewModels
             // A new Result replaces the old one, so a failed run shows no earlier metrics.
             Result = new();
             _cts = new CancellationTokenSource();
+            // Read now, since a Calculate clicked again meanwhile ends with _cts set to null.
+            var token = _cts.Token;
 
             try
             {
@@ -772,7 +778,7 @@ namespace TorleVex.ViewModels
                             }
                             captureWorkflow.Functions.Add(ff);
                         }
-                    });
+                    }, System.Windows.Threading.DispatcherPriority.Normal, token);
 
                     if (captureWorkflow == null)
                     {
