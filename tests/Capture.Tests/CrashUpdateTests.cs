@@ -4,6 +4,7 @@ using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Amazon.S3;
 using Amazon.S3.Model;
@@ -102,6 +103,28 @@ namespace Capture.Tests
             Assert.Equal("AttachedFile", attachment.Rel);
             Assert.Equal(Path.GetFileName(zip), attachment.Attributes["name"]);
             Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(new Uri(attachment.Url).LocalPath));
+        }
+
+        [Fact]
+        public async Task ConcurrentRecords_AllKept_SlowPassIsNotStartedAgain()
+        {
+            // Two threads record different bundles at once.
+            var manifest = new ManifestRepository(Path.Combine(_dir, "CrashManifest.json"));
+            await Task.WhenAll(Enumerable.Range(0, 2).Select(t => Task.Run(() =>
+            {
+                for (int i = 1; i <= 50; i++) { manifest.Record($"{t}-{i}", i); manifest.RecordAttachment($"{t}-{i}", i); }
+            })));
+            Assert.Equal(100, manifest.Load().Entries.Count);
+            Assert.All(manifest.Load().Entries, e => Assert.True(manifest.IsBundleAttached(e.Key, e.Value.WorkItemId)));
+
+            // A pass that outlasts the one-second interval.
+            var queue = Path.Combine(_dir, "queue");
+            SetSettings(("Crash:QueueFolder", queue), ("Crash:RetrySeconds", "1"));
+            WriteBundle(queue, "CaptureCrash_20250101_120000.zip", Report("slow"));
+            int running = 0, most = 0;
+            using (new CrashRetryWorker(async zip => { most = Math.Max(most, Interlocked.Increment(ref running)); await Task.Delay(2500); Interlocked.Decrement(ref running); }))
+                await Task.Delay(4500);
+            Assert.Equal(1, most);
         }
 
         [Fact]

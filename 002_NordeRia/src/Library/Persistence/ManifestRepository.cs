@@ -51,13 +51,16 @@ public sealed class ManifestRepository
 
     public void Record(string bundleId, int wiId)
     {
-        var m = Load();
-        // Entries are keyed by bundle id. Record always overwrites the work item id, even for an
-        // existing entry.
-        if (!m.Entries.TryGetValue(bundleId, out var e)) { e = new CrashManifestEntry { WorkItemId = wiId }; m.Entries[bundleId] = e; }
-        e.WorkItemId = wiId;
-        e.LastUpdatedUtc = DateTime.UtcNow;
-        Save(m);
+        lock (_lock)
+        {
+            var m = Load();
+            // Entries are keyed by bundle id. Record always overwrites the work item id, even for an
+            // existing entry.
+            if (!m.Entries.TryGetValue(bundleId, out var e)) { e = new CrashManifestEntry { WorkItemId = wiId }; m.Entries[bundleId] = e; }
+            e.WorkItemId = wiId;
+            e.LastUpdatedUtc = DateTime.UtcNow;
+            Save(m);
+        }
     }
 
     public bool IsBundleAttached(string bundleId, int wiId)
@@ -70,12 +73,15 @@ public sealed class ManifestRepository
 
     public void RecordAttachment(string bundleId, int wiId)
     {
-        var m = Load();
-        // An existing entry keeps its WorkItemId here. Only a new entry takes wiId.
-        if (!m.Entries.TryGetValue(bundleId, out var e)) { e = new CrashManifestEntry { WorkItemId = wiId }; m.Entries[bundleId] = e; }
-        if (!e.AttachedBundleIds.Contains(bundleId)) e.AttachedBundleIds.Add(bundleId);
-        e.LastUpdatedUtc = DateTime.UtcNow;
-        Save(m);
+        lock (_lock)
+        {
+            var m = Load();
+            // An existing entry keeps its WorkItemId here. Only a new entry takes wiId.
+            if (!m.Entries.TryGetValue(bundleId, out var e)) { e = new CrashManifestEntry { WorkItemId = wiId }; m.Entries[bundleId] = e; }
+            if (!e.AttachedBundleIds.Contains(bundleId)) e.AttachedBundleIds.Add(bundleId);
+            e.LastUpdatedUtc = DateTime.UtcNow;
+            Save(m);
+        }
     }
 
     public int? GetWorkItemId(string bundleId)

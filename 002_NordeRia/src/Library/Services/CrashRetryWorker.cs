@@ -13,6 +13,7 @@ public sealed class CrashRetryWorker : IDisposable
     private readonly Timer _timer;
     private readonly Func<string, Task> _processZipAsync;
     private readonly string? _queueFolder;
+    private int _running;
 
     public CrashRetryWorker(Func<string, Task> processZipAsync) // zipPath => handler
     {
@@ -26,13 +27,19 @@ public sealed class CrashRetryWorker : IDisposable
 
     private async Task TickAsync()
     {
-        // With no queue folder, nothing is queued and the tick does nothing.
-        if (!Directory.Exists(_queueFolder)) return;
-        foreach (var zip in Directory.GetFiles(_queueFolder, "*.zip"))
+        // A tick that comes while the last pass still runs is skipped, so passes never overlap.
+        if (Interlocked.Exchange(ref _running, 1) == 1) return;
+        try
         {
-            // A bundle that fails does not stop the rest of the pass.
-            try { await _processZipAsync(zip); } catch { /* swallow and continue */ }
+            // With no queue folder, nothing is queued and the tick does nothing.
+            if (!Directory.Exists(_queueFolder)) return;
+            foreach (var zip in Directory.GetFiles(_queueFolder, "*.zip"))
+            {
+                // A bundle that fails does not stop the rest of the pass.
+                try { await _processZipAsync(zip); } catch { /* swallow and continue */ }
+            }
         }
+        finally { Interlocked.Exchange(ref _running, 0); }
     }
 
     public void Dispose() => _timer?.Dispose();
