@@ -92,6 +92,8 @@ class Hub:
 
 class Handler(BaseHTTPRequestHandler):
     hub = None
+    # Keeps the connection open between requests, as the clients share one HTTP client.
+    protocol_version = "HTTP/1.1"
 
     def do_POST(self):
         if self.path.rstrip("/").lower() != "/api/values":

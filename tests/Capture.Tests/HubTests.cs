@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Threading.Tasks;
 using Amazon;
 using Amazon.S3;
@@ -50,6 +52,20 @@ namespace Capture.Tests
         }
 
         [Fact]
+        public async Task ToNullableDateTime_IsReadByTheHubInAnyCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var day = new DateTime(2025, 12, 24, 13, 45, 0, DateTimeKind.Utc);
+                var row = Assert.Single(await Select("SELECT DATEDIFF(day, " + day.ToNullableDateTime() + ", GETDATE()) AS Days;"));
+                Assert.Equal((DateTime.Today - day.Date).Days.ToString(), row["Days"]);
+            }
+            finally { CultureInfo.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public async Task PostAsync_CarriesQuotesAndMarkupBothWays()
         {
             // Quotes, ampersands and angle brackets survive the double JSON encoding and the
@@ -72,6 +88,19 @@ namespace Capture.Tests
             Assert.Equal(id, workflow.Id);
             Assert.Equal(name, workflow.Name);
             Assert.Null(HubWorkflow.GetById(id + 1000000));
+        }
+
+        [Fact]
+        public void Lookups_ShareTheirConnectionToTheHub()
+        {
+            // Each lookup makes its own data store; the lookups share their connection, none is left open per lookup.
+            string port = ":" + int.Parse((Environment.GetEnvironmentVariable("HUB_STUB_HOST") ?? "localhost:8443").Split(':')[1]).ToString("X4");
+            int Open() => File.ReadLines("/proc/net/tcp").Concat(File.ReadLines("/proc/net/tcp6")).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                              .Count(f => f[2].EndsWith(port) && f[3] == "01");
+            int before = Open();
+            for (int i = 0; i < 20; i++)
+                Assert.Equal(101, HubWorkflow.GetById(101).Id);
+            Assert.True(Open() - before < 5);
         }
 
         [Fact]

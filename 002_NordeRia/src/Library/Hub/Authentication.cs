@@ -90,6 +90,7 @@ namespace NordeRia.Library.Hub
                                 throw new Exception("Password expired; See admin.");
                             }
 
+                            _AuthAttempts = 0;
                             _User = new User { Id = UserId, Name = Username };
                             Team.Current.Load();
                             return true;
@@ -106,7 +107,7 @@ namespace NordeRia.Library.Hub
             {
                 using (DataStore ds = DataStore.Create())
                 {
-                    ds.Insert("INSERT INTO UserFailedAuths (TypedUsername, Timestamp) VALUES ('{0}', '{1}');", Username.Replace("'", "''"), DateTime.Now);
+                    ds.Insert("INSERT INTO UserFailedAuths (TypedUsername, Timestamp) VALUES ('{0}', '{1}');", Username.Replace("'", "''"), DateTime.Now.ToString("s"));
                 }
             }
             catch (Exception ex)

@@ -19,14 +19,16 @@ namespace NordeRia.Library.Hub
 
         static string hostUrl => ConfigurationManager.AppSettings["Hub:Host"] ?? "hub.example";
 
-        HttpClient client;
+        static HttpClient client;
 
-        private DataStore()
+        static DataStore()
         {
             client = new HttpClient();
             client.Timeout = TimeSpan.FromMinutes(20);
             client.DefaultRequestHeaders.ExpectContinue = false;
         }
+
+        private DataStore() { }
 
         public static DataStore Create()
         {
@@ -115,7 +117,7 @@ namespace NordeRia.Library.Hub
         public static async Task<tresult> PostAsync<tresult>(PostBody pb, string host = null)
         {
             using (DataStore ds = Create())
-                return await PostAsync<tresult>(ds.client, pb, host ?? hostUrl).ConfigureAwait(false);
+                return await PostAsync<tresult>(client, pb, host ?? hostUrl).ConfigureAwait(false);
         }
 
         private static async Task<tresult> PostAsync<tresult>(HttpClient client, PostBody pb, string hostUrl)

@@ -37,7 +37,7 @@ namespace NordeRia.Library.Hub
         {
             if (!dateTime.Date.Equals(DateTime.MinValue.Date) && !dateTime.Date.Equals(DateTime.MaxValue.Date))
             {
-                return string.Format("'{0}'", dateTime.ToUniversalTime().ToString());
+                return string.Format("'{0}'", dateTime.ToUniversalTime().ToString("s"));
             }
             return "NULL";
         }
@@ -46,7 +46,7 @@ namespace NordeRia.Library.Hub
         {
             if (dateTime != null && dateTime.HasValue && !dateTime.Value.Date.Equals(DateTime.MinValue.Date) && !dateTime.Value.Date.Equals(DateTime.MaxValue.Date))
             {
-                return string.Format("'{0}'", dateTime.Value.ToUniversalTime().ToString());
+                return string.Format("'{0}'", dateTime.Value.ToUniversalTime().ToString("s"));
             }
             return "NULL";
         }

@@ -76,7 +76,7 @@ namespace NordeRia.Library.Hub
 					}
 
 					using (var ds = DataStore.Create())
-						ds.Update("UPDATE WorkflowReviewRequests SET IsApproved={0}, ApprovalDate={1}, ApproverId={2} WHERE WorkflowReviewRequestId={3}", _IsApproved ? 1 : 0, _IsApproved ? "'" + DateTime.Now.ToString() + "'" : "NULL", Team.Current.User.Id, _Id);
+						ds.Update("UPDATE WorkflowReviewRequests SET IsApproved={0}, ApprovalDate={1}, ApproverId={2} WHERE WorkflowReviewRequestId={3}", _IsApproved ? 1 : 0, _IsApproved ? "'" + DateTime.Now.ToString("s") + "'" : "NULL", Team.Current.User.Id, _Id);
 
 					OnPropertyChanged("IsApproved");
 					OnPropertyChanged("IsReadOnly");
@@ -135,7 +135,7 @@ namespace NordeRia.Library.Hub
 			};
 
 			using (var ds = DataStore.Create())
-				request._Id = ds.Insert("INSERT INTO WorkflowReviewRequests (WorkflowId, RequestorId, RequestDate) VALUES ({0}, {1}, '{2}')", Workflow.Id, Team.Current.User.Id, DateTime.Now);
+				request._Id = ds.Insert("INSERT INTO WorkflowReviewRequests (WorkflowId, RequestorId, RequestDate) VALUES ({0}, {1}, '{2}')", Workflow.Id, Team.Current.User.Id, DateTime.Now.ToString("s"));
 
 			Notification.Create(Team.Current.Members.Where(u => u.CanApproveWorkflows && (u.Id != Team.Current.User.Id)).ToList(), string.Format("{0} requested you to review and approve the {1} workflow.", Team.Current.User.Name, Workflow.FullName), NotificationActionType.WorkflowApprovalRequest, Workflow.Id);
 			Team.Current.User.CaptureStatistic(UserStatisticTypes.CreatedWorkflowReview);

@@ -109,7 +109,7 @@ public class ReferenceRun : Run
     // This is an exact type check, so subclasses of ReferenceRun are not updated.
     if ( sender.GetType().Equals( typeof( ReferenceRun ) ) )
     {
-      ( (ReferenceRun)sender ).Text = ( e.NewValue).ToString();
+      ( (ReferenceRun)sender ).Text = ( e.NewValue)?.ToString();
     }
   }
 }
