@@ -94,7 +94,7 @@ namespace NordeRia.Library.Hub
 
             foreach (Person user in People)
             {
-                values.Add(string.Format("({0}, '{1}', {2}, {3}, '{4}')", user.Id, Notification.Replace("'", "''"), (int)Action, Action == NotificationActionType.None ? -1 : ArgumentId, DateTime.Now.ToString()));
+                values.Add(string.Format("({0}, '{1}', {2}, {3}, '{4}')", user.Id, Notification.Replace("'", "''"), (int)Action, Action == NotificationActionType.None ? -1 : ArgumentId, DateTime.Now.ToString("s")));
             }
             using (DataStore ds = DataStore.Create())
             {

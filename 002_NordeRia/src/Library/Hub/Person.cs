@@ -80,7 +80,7 @@ namespace NordeRia.Library.Hub
         {
             using (DataStore ds = DataStore.Create())
             {
-                ds.Insert("INSERT INTO UserStats (UserId, StatisticType, ArgumentId, TimeStamp) VALUES ({0}, '{1}', {2}, '{3}');", Id, (int)Type, ArgumentId != null && ArgumentId.HasValue && ArgumentId.Value > 0 ? ArgumentId.Value.ToString() : "NULL", DateTime.UtcNow);
+                ds.Insert("INSERT INTO UserStats (UserId, StatisticType, ArgumentId, TimeStamp) VALUES ({0}, '{1}', {2}, '{3}');", Id, (int)Type, ArgumentId != null && ArgumentId.HasValue && ArgumentId.Value > 0 ? ArgumentId.Value.ToString() : "NULL", DateTime.UtcNow.ToString("s"));
             }
         }
 
