@@ -107,21 +107,15 @@ namespace NordeRia.Library
 
                     }
 
-                    // Walks the whole stack on every call, so the same step is appended once per
-                    // snapshot holding it.
-                    foreach (var z in _UndoStack)
+                    // The selected step is listed once per tracked change; the first snapshot,
+                    // the state as loaded, lists none.
+                    if (_HasUndoableChanges && SelectedStep != null)
                     {
-                        foreach (var y in z.WorkflowSteps)
-                        {
-                            if (y.Workflow.SelectedStep != null)
-                            {
-                                if (!String.IsNullOrEmpty(y.Workflow.SelectedStep.Text) ||
-                                 !String.IsNullOrWhiteSpace(y.Workflow.SelectedStep.Text))
-                                    this.Editor.ConsolidatedChangeList.Add("Updated Step :"
-                                    + "   " + y.Workflow.SelectedStep.Key.Trim().ToString()
-                                        + "       " + y.Workflow.SelectedStep.Text.Trim().ToString());
-                            }
-                        }
+                        if (!String.IsNullOrEmpty(SelectedStep.Text) ||
+                         !String.IsNullOrWhiteSpace(SelectedStep.Text))
+                            this.Editor.ConsolidatedChangeList.Add("Updated Step :"
+                            + "   " + SelectedStep.Key.Trim().ToString()
+                                + "       " + SelectedStep.Text.Trim().ToString());
                     }
 
                     useCache = true;
@@ -306,9 +300,8 @@ namespace NordeRia.Library
                         File.Delete(FilePath);
                     }
 
-                    // The refreshed list comes straight from the directory, without the process-id
-                    // filter used by RecoveryFiles.
-                    _RecoveryFiles = Directory.GetFiles(_AutoSaveDirectoryPath, "*.hpac-auto");
+                    // The next read scans again, keeping out the auto-saves of running instances.
+                    _RecoveryFiles = null;
                 }
             }
             catch (Exception e)

@@ -265,8 +265,8 @@ namespace NordeRia.Library
                 App.Output($"Undo triggered");
 
                 // Change tracking is switched off while the snapshot is applied, so that restoring
-                // it is not recorded as a new edit. It is switched back on before returning, but
-                // not if an exception is thrown.
+                // it is not recorded as a new edit. It is switched back on before returning, also
+                // when an exception is thrown.
                 _TrackChanges = false;
                 if (_CurrentStackIndex > 0)
                 {
@@ -309,6 +309,7 @@ namespace NordeRia.Library
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "Workflow:An error occurred at Undo. {@eventId} {@correlationId}", eventId, correlationId);
+                _TrackChanges = true;
                 return 0;
             }
         }
@@ -363,6 +364,7 @@ namespace NordeRia.Library
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "Workflow:An error occurred at Redo. {@eventId} {@correlationId}", eventId, correlationId);
+                _TrackChanges = true;
                 return 0;
             }
         }
@@ -393,9 +395,8 @@ namespace NordeRia.Library
                     }
                 }
 
-                // A workflow that has no CaptureDocuments row for its HubId is uploaded first. An
-                // ARCHIVE record is then inserted and version tracking is reset, even if the
-                // upload failed.
+                // A workflow that has no CaptureDocuments row for its HubId is uploaded first. Only
+                // once the upload succeeds is an ARCHIVE record inserted and version tracking reset.
                 if (CanSynchronize)
                 {
                     using (var db = DataStore.Create())
@@ -408,6 +409,8 @@ namespace NordeRia.Library
                             try
                             {
                                 await NordeRia.Library.Hub.Workflow.UploadToHub(this, true);
+                                NordeRia.Library.Hub.Workflow.InsertRecordForHub(this, "ARCHIVE");
+                                VersionTracking = new List<VersionTracking>();
                             }
                             catch (Exception checkInException)
                             {
@@ -415,8 +418,6 @@ namespace NordeRia.Library
 
                                 MessageBox.Show("Data not uploaded to Hub");
                             }
-                            NordeRia.Library.Hub.Workflow.InsertRecordForHub(this, "ARCHIVE");
-                            VersionTracking = new List<VersionTracking>();
                             Editor.IsLoading = false; // Collapasing the spinner icon. 
                         }
                     }
