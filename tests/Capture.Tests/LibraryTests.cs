@@ -3,14 +3,19 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Xml.Linq;
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Validation;
 using NordeRia.Library;
 using Xunit;
+using W = DocumentFormat.OpenXml.Wordprocessing;
 
 namespace Capture.Tests
 {
     /// <summary>
-    /// The parts of 002's library that touch no WPF type: the Word reader, the .hpac encoding, the
-    /// clipboard serialization, the licence check and the settings store.
+    /// The parts of 002's library that touch no WPF type: the Word reader and writer, the .hpac
+    /// encoding, the clipboard serialization, the licence check and the settings store.
     /// </summary>
     public class LibraryTests
     {
@@ -78,6 +83,23 @@ namespace Capture.Tests
             finally
             {
                 File.Delete(docx);
+            }
+        }
+
+        [Fact]
+        public void WordExport_PutsTheNotesTableAndAppendixLineBreaksInSchemaOrder()
+        {
+            using (var stream = new MemoryStream())
+            using (var doc = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
+            {
+                doc.AddMainDocumentPart().Document = new W.Document(new W.Body());
+                doc.AppendImportantNotes(new[] { new ImportantNote("analyst", "Check the totals", new DateTime(2024, 5, 1)) });
+                var paragraph = new W.Paragraph();
+                paragraph.AppendXmlParagraph(XElement.Parse("<Paragraph xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Run>One</Run><LineBreak /><Run>Two</Run></Paragraph>"));
+                doc.MainDocumentPart.Document.Body.Append(paragraph);
+
+                // Each element holds its children where the schema puts them (values are not checked here).
+                Assert.Empty(new OpenXmlValidator().Validate(doc).Where(error => error.Id.Contains("ElementContent")).Select(error => error.Path.XPath));
             }
         }
 

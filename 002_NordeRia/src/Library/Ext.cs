@@ -288,8 +288,8 @@ namespace NordeRia.Library
                 inline = hyperlink;
             }
             
-            // Inline types other than Run and Hyperlink return null. The single-argument paragraph
-            // copy skips these, but the copy with extra text adds them as they are.
+            // Inline types other than Run and Hyperlink return null. Both paragraph copies skip
+            // these.
             if (inline != null)
             {
                 inline.FontFamily = Inline.FontFamily;
@@ -386,7 +386,11 @@ namespace NordeRia.Library
             }
             foreach (var inline in Paragraph.Inlines)
             {
-                para.Inlines.Add(Duplicate(inline));
+                var inl = Duplicate(inline);
+                if (inl != null)
+                {
+                    para.Inlines.Add(inl);
+                }
             }
 
             if (!string.IsNullOrWhiteSpace(FollowingText))
@@ -620,13 +624,13 @@ namespace NordeRia.Library
                         Size = 0U,
                         Color = "DDADAD"
                     },
-                    new DocumentFormat.OpenXml.Wordprocessing.BottomBorder()
+                    new DocumentFormat.OpenXml.Wordprocessing.LeftBorder()
                     {
                         Val = new EnumValue<Wordprocessing.BorderValues>(Wordprocessing.BorderValues.BasicThinLines),
                         Size = 0U,
                         Color = "DDADAD"
                     },
-                    new DocumentFormat.OpenXml.Wordprocessing.LeftBorder()
+                    new DocumentFormat.OpenXml.Wordprocessing.BottomBorder()
                     {
                         Val = new EnumValue<Wordprocessing.BorderValues>(Wordprocessing.BorderValues.BasicThinLines),
                         Size = 0U,
@@ -657,7 +661,9 @@ namespace NordeRia.Library
             };
 
             table.AppendChild(props);
-            table.AppendChild(shading);
+            props.AppendChild(shading);
+            // The grid the schema asks for after the properties, one column per cell width below.
+            table.AppendChild(new DocumentFormat.OpenXml.Wordprocessing.TableGrid(new DocumentFormat.OpenXml.Wordprocessing.GridColumn() { Width = "150" }, new DocumentFormat.OpenXml.Wordprocessing.GridColumn() { Width = "9650" }));
             //End Properties
 
             //Note Intro
@@ -665,18 +671,18 @@ namespace NordeRia.Library
             var runFonts1 = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
             DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
-            runProperties.Append(fontSize);
+            runProperties.FontSize = fontSize;
 
             // Set the Font Color to red
             var color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "#AA3333" };
-            runProperties.Append(color);
+            runProperties.Color = color;
 
             // Add the Bold element to the RunProperties
             var bold = new DocumentFormat.OpenXml.Wordprocessing.Bold();
-            runProperties.Append(bold);
+            runProperties.Bold = bold;
 
             // Set the Font of the Run
-            runProperties.Append(runFonts1);
+            runProperties.RunFonts = runFonts1;
 
             var intro = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
             // The same RunProperties object is used for the intro run only. Each note below builds
@@ -703,7 +709,7 @@ namespace NordeRia.Library
             // Each cell gets its own copy of the shading. An OpenXml element can have only one
             // parent.
             tableProp1.Append(shading.CloneNode(true));
-            noteIconImageCell.Append(tableProp1);
+            noteIconImageCell.PrependChild(tableProp1);
             introRow.Append(noteIconImageCell);
 
             DocumentFormat.OpenXml.Wordprocessing.TableCell noteCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell(intro);
@@ -715,7 +721,7 @@ namespace NordeRia.Library
                 }
             );
             tableProp2.Append(shading.CloneNode(true));
-            noteCell.Append(tableProp2);
+            noteCell.PrependChild(tableProp2);
             introRow.Append(noteCell);
             
             table.Append(introRow);
@@ -726,14 +732,14 @@ namespace NordeRia.Library
                 var noteFonts1 = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
                 DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize1 = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
-                noteProperties.Append(fontSize1);
+                noteProperties.FontSize = fontSize1;
 
                 // Set the Font Color to red
                 var color1 = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "#AA3333" };
-                noteProperties.Append(color1);
+                noteProperties.Color = color1;
 
                 // Set the Font of the Run
-                noteProperties.Append(noteFonts1);
+                noteProperties.RunFonts = noteFonts1;
 
                 //Important note row
                 DocumentFormat.OpenXml.Wordprocessing.TableRow noteRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
@@ -753,7 +759,7 @@ namespace NordeRia.Library
                     }
                 );
                 tableProp3.Append(shading.CloneNode(true));
-                attentionCell.Append(tableProp3);
+                attentionCell.PrependChild(tableProp3);
                 noteRow.Append(attentionCell);
                 
                 DocumentFormat.OpenXml.Wordprocessing.Paragraph para = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
@@ -775,7 +781,7 @@ namespace NordeRia.Library
                     }
                 );
                 tableProp4.Append(shading.CloneNode(true));
-                detailCell.Append(tableProp4);
+                detailCell.PrependChild(tableProp4);
                 noteRow.Append(detailCell);
 
                 table.Append(noteRow);
@@ -1132,7 +1138,7 @@ namespace NordeRia.Library
                     }
                     else if (elem.Name.LocalName.Contains("LineBreak"))
                     {
-                        paragraph.Append(new DocumentFormat.OpenXml.Wordprocessing.Break());
+                        paragraph.Append(new DocumentFormat.OpenXml.Wordprocessing.Run(new DocumentFormat.OpenXml.Wordprocessing.Break()));
                     }
                 }
             }
@@ -1595,12 +1601,38 @@ namespace NordeRia.Library
             // the current selection is left as it is and returned.
             if (range.Text.Length >= (index + length))
             {
-                TextPointer start = range.Start.GetPositionAtOffset(index, LogicalDirection.Forward);
-                TextPointer end = range.Start.GetPositionAtOffset((index + length), LogicalDirection.Forward);
+                TextPointer start = GetPositionAtTextOffset(range.Start, index);
+                TextPointer end = GetPositionAtTextOffset(range.Start, (index + length));
                 rtb.Selection.Select(start, end);
             }
 
             return rtb.Selection.Text;
+        }
+
+        /// <summary>
+        /// The position Offset characters of TextRange.Text after Position: each character counts
+        /// one, each paragraph end its line break, and the edges of elements nothing.
+        /// </summary>
+        private static TextPointer GetPositionAtTextOffset(TextPointer Position, int Offset)
+        {
+            while (Position != null && Offset > 0)
+            {
+                if (Position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.Text)
+                {
+                    int length = Position.GetTextRunLength(LogicalDirection.Forward);
+                    if (Offset <= length)
+                    {
+                        return Position.GetPositionAtOffset(Offset, LogicalDirection.Forward);
+                    }
+                    Offset -= length;
+                }
+                else if (Position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementEnd && Position.Parent is Paragraph)
+                {
+                    Offset -= Environment.NewLine.Length;
+                }
+                Position = Position.GetNextContextPosition(LogicalDirection.Forward);
+            }
+            return Position;
         }
 
         public static Run? GetRunFromSpan(this Inline inline)
@@ -1657,9 +1689,9 @@ namespace NordeRia.Library
             {
                 if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart)
                 {
-                    if (position.Parent is Run run)
+                    if (position.GetAdjacentElement(LogicalDirection.Forward) is Run run)
                         yield return run;
-                    else if (position.Parent is Paragraph para)
+                    else if (position.GetAdjacentElement(LogicalDirection.Forward) is Paragraph para)
                         yield return para;
                 }
 

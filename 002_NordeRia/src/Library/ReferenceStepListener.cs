@@ -4,6 +4,7 @@ using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Data;
 using System.ComponentModel;
+using System.Text.RegularExpressions;
 
 namespace NordeRia.Library
 {
@@ -268,7 +269,7 @@ namespace NordeRia.Library
         }
         public void RefreshBinding()
         {
-            string referenceSearchText = string.IsNullOrEmpty(_ReferenceText) ? string.Empty : _ReferenceText.ToLower().Replace("[", string.Empty).Replace("]", string.Empty).Replace("step", string.Empty).Replace("function", string.Empty).Replace("appendix", string.Empty).Trim();
+            string referenceSearchText = string.IsNullOrEmpty(_ReferenceText) ? string.Empty : Regex.Replace(_ReferenceText.ToLower().Replace("[", string.Empty).Replace("]", string.Empty).Trim(), @"^(step|function|appendix)\b", string.Empty).Trim();
 
             //off to the races
             if (string.IsNullOrEmpty(referenceSearchText) || string.IsNullOrWhiteSpace(referenceSearchText))

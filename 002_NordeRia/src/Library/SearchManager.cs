@@ -126,6 +126,9 @@ namespace NordeRia.Library
 
                         inLineText = inLine.Text.ToLower();
 
+                        // A run's text starts at its own ContentStart, whatever came before it.
+                        k = 0;
+
                     }
                     else if (inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) || inline.GetType().Equals(typeof(System.Windows.Documents.Span)))
                     {
