@@ -98,8 +98,8 @@ namespace Capture.Tests
                 paragraph.AppendXmlParagraph(XElement.Parse("<Paragraph xmlns=\"http://schemas.microsoft.com/winfx/2006/xaml/presentation\"><Run>One</Run><LineBreak /><Run>Two</Run></Paragraph>"));
                 doc.MainDocumentPart.Document.Body.Append(paragraph);
 
-                // Each element holds its children where the schema puts them (values are not checked here).
-                Assert.Empty(new OpenXmlValidator().Validate(doc).Where(error => error.Id.Contains("ElementContent")).Select(error => error.Path.XPath));
+                // Each element holds its children and values as the schema says (unique ids are not checked here).
+                Assert.Empty(new OpenXmlValidator(FileFormatVersions.Office2010).Validate(doc).Where(error => error.Id.StartsWith("Sch_")).Select(error => error.Path.XPath));
             }
         }
 

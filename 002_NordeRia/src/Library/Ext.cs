@@ -612,7 +612,7 @@ namespace NordeRia.Library
             DocumentFormat.OpenXml.Wordprocessing.TableStyle tblStyle = new DocumentFormat.OpenXml.Wordprocessing.TableStyle() { Val = "TableGrid" };
             DocumentFormat.OpenXml.Wordprocessing.Shading shading = new Wordprocessing.Shading()
                                                                     {
-                                                                        Color = "aut",
+                                                                        Color = "auto",
                                                                         Fill = "E5C1C1",
                                                                         Val = DocumentFormat.OpenXml.Wordprocessing.ShadingPatternValues.Clear
                                                                     };
@@ -674,7 +674,7 @@ namespace NordeRia.Library
             runProperties.FontSize = fontSize;
 
             // Set the Font Color to red
-            var color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "#AA3333" };
+            var color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
             runProperties.Color = color;
 
             // Add the Bold element to the RunProperties
@@ -735,7 +735,7 @@ namespace NordeRia.Library
                 noteProperties.FontSize = fontSize1;
 
                 // Set the Font Color to red
-                var color1 = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "#AA3333" };
+                var color1 = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
                 noteProperties.Color = color1;
 
                 // Set the Font of the Run
