@@ -435,11 +435,12 @@ namespace NordeRia
                 CheckForUpdate();
 
                 // Panic-save handlers try to save the editor's workflow. When there is no main
-                // window or editor, a null workflow is passed.
+                // window or editor, a null workflow is passed. The main window is read on the UI
+                // thread, since the domain and task handlers may run on another one.
                 AppDomain.CurrentDomain.UnhandledException += (sender, args) =>
                 {
                     var ex = args.ExceptionObject as Exception;
-                    PanicSaveUtility.PanicSave((System.Windows.Application.Current?.MainWindow as MainWindow)?.Editor?.Workflow, ex);
+                    PanicSaveUtility.PanicSave(System.Windows.Application.Current?.Dispatcher.Invoke(() => (System.Windows.Application.Current?.MainWindow as MainWindow)?.Editor?.Workflow), ex);
                 };
 
                 System.Windows.Application.Current.DispatcherUnhandledException += (sender, args) =>
@@ -452,7 +453,7 @@ namespace NordeRia
 
                 TaskScheduler.UnobservedTaskException += (sender, args) =>
                 {
-                    PanicSaveUtility.PanicSave((System.Windows.Application.Current?.MainWindow as MainWindow)?.Editor?.Workflow, args.Exception);
+                    PanicSaveUtility.PanicSave(System.Windows.Application.Current?.Dispatcher.Invoke(() => (System.Windows.Application.Current?.MainWindow as MainWindow)?.Editor?.Workflow), args.Exception);
                     args.SetObserved();
                 };
                 // ContextIdle priority defers the prompt until the dispatcher is idle, after the
@@ -977,14 +978,15 @@ namespace NordeRia
                 System.Threading.Thread.Sleep(1000);
                 try
                 {
-                    var w = System.Windows.Application.Current.MainWindow as MainWindow;
+                    var w = System.Windows.Application.Current.Dispatcher.Invoke(() => System.Windows.Application.Current.MainWindow) as MainWindow;
                     // With no main window the workflow is null, and the bundle is collected
-                    // without it.
+                    // without it. The main window, the settings window and its switches are
+                    // read on the UI thread, whichever thread reports the crash.
                     var workFlow = w?.Editor.Workflow;
-                    var cfg = new Configuration();
+                    var cfg = System.Windows.Application.Current.Dispatcher.Invoke(() => new Configuration());
 
                     var collector = new CrashCollector();
-                    var bundle = collector.Collect(ex,workFlow, cfg);
+                    var bundle = System.Windows.Application.Current.Dispatcher.Invoke(() => collector.Collect(ex,workFlow, cfg));
 
                     // The bundle is named CaptureCrash_ followed by the UTC time as
                     // yyyyMMdd_HHmmss. Two crashes within one second map to the same file name.
