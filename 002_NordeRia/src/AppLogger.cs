@@ -25,18 +25,17 @@ public static class AppLogger
         if (AppSettings.GetSetting("RetainLog") == "true")
         {
             string retainment = AppSettings.GetSetting("txtRetainPriod");
-            if (retainment != null && retainment != "")
+            // A retention that is not a whole number prunes nothing.
+            if (retainment != null && retainment != "" && int.TryParse(retainment, out int retentionDays))
             {
-                // Convert.ToInt32 throws on a non-numeric setting, and that aborts initialization
-                // before any logger exists.
-                CleanupOldArchives(Convert.ToInt32(retainment));
+                CleanupOldArchives(retentionDays);
             }
         }
 
         string logDir = "C:\\CaptureLogs";
         string customPath = AppSettings.GetSetting("txtLogDirectory");
-        // An empty string is not null and is used as the folder as it stands.
-        if (customPath != null)
+        // An empty folder setting keeps the default folder.
+        if (!string.IsNullOrEmpty(customPath))
         {
             logDir = customPath;
         }
@@ -118,7 +117,7 @@ public static class AppLogger
     {
         string logDir = "C:\\CaptureLogs";
         string customPath = AppSettings.GetSetting("txtLogDirectory");
-        if (customPath != null)
+        if (!string.IsNullOrEmpty(customPath))
         {
             logDir = customPath;
         }
@@ -172,7 +171,7 @@ public static class AppLogger
     {
         string logDir = "C:\\CaptureLogs";
         string customPath = AppSettings.GetSetting("txtLogDirectory");
-        if (customPath != null)
+        if (!string.IsNullOrEmpty(customPath))
         {
             logDir = customPath;
         }

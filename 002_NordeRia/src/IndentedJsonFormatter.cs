@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Serilog.Events;
 using Serilog.Formatting;
+using Serilog.Formatting.Json;
 using System.IO;
 /// <summary>
 /// Serilog formatter that writes each event as one indented JSON object, so a single event spans
@@ -36,9 +37,11 @@ public class IndentedJsonFormatter : ITextFormatter
             foreach (var property in logEvent.Properties)
             {
                 jsonWriter.WritePropertyName(property.Key);
-                // The value's ToString() text is written verbatim, not encoded again as a JSON
-                // string.
-                jsonWriter.WriteRawValue(property.Value.ToString());
+                // Serilog's value formatter writes the value as JSON: strings escaped, dates
+                // quoted, structures as objects.
+                var value = new StringWriter();
+                new JsonValueFormatter().Format(property.Value, value);
+                jsonWriter.WriteRawValue(value.ToString());
             }
             jsonWriter.WriteEndObject();
         }

@@ -7,17 +7,58 @@ using System.Resources;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using NordeRia;
+using NordeRia.Library;
+using Serilog.Events;
 using Xunit;
 
 namespace Capture.Tests
 {
     /// <summary>
-    /// The WPF-free part of the program's start: the start window each App names, and the crash
-    /// recovery files App offers at the next start.
+    /// The WPF-free part of the program's start: the start window each App names, the logger it
+    /// starts, and the crash recovery files App offers at the next start.
     /// </summary>
     public class AppTests
     {
+        [Fact]
+        public void LoggerStartsOnABlankLogFolderAndAWordyRetention()
+        {
+            string[] keys = { "RetainLog", "txtRetainPriod", "txtLogDirectory" };
+            string[] kept = keys.Select(AppSettings.GetSetting).ToArray();
+            AppSettings.SetSetting("RetainLog", "true");
+            AppSettings.SetSetting("txtRetainPriod", "two weeks");
+            AppSettings.SetSetting("txtLogDirectory", string.Empty);
+            try
+            {
+                // A wordy retention prunes nothing, and a blank folder keeps the logger's default one.
+                Assert.Equal($"log-{DateTime.Now:yyyyMMdd}.json", AppLogger.Initialize());
+                Assert.True(Directory.Exists("C:\\CaptureLogs"));
+            }
+            finally
+            {
+                for (int i = 0; i < keys.Length; i++)
+                {
+                    if (kept[i] == null) AppSettings.RemoveSetting(keys[i]); else AppSettings.SetSetting(keys[i], kept[i]);
+                }
+            }
+        }
+
+        [Fact]
+        public void LogEventIsWrittenAsJsonWhateverItsPropertiesHold()
+        {
+            var at = new DateTime(2024, 5, 1, 13, 30, 0);
+            Assert.True(new Serilog.LoggerConfiguration().CreateLogger().BindMessageTemplate("Saved {path} at {at} as {@step}",
+                new object[] { "C:\\Flows\\Payroll\n.hpac", at, new { Text = "Open \"Total\"" } }, out var template, out var properties));
+            var output = new StringWriter();
+            new IndentedJsonFormatter().Format(new LogEvent(DateTimeOffset.Now, LogEventLevel.Information, null, template, properties), output);
+
+            JToken logged = JObject.Parse(output.ToString())["Properties"];
+            Assert.Equal("C:\\Flows\\Payroll\n.hpac", (string)logged["path"]);
+            Assert.Equal(at, (DateTime)logged["at"]);
+            Assert.Equal("Open \"Total\"", (string)logged["step"]["Text"]);
+        }
+
         [Fact]
         public void RecoveryFileWrittenOnACrashIsTheNewestListedAndReadsBackAsAppReadsIt()
         {
