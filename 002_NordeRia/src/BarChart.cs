@@ -46,7 +46,7 @@ namespace NordeRia
             // Measure and Arrange are run by hand so ActualHeight holds a real value before the
             // label is placed; a fresh label would otherwise report zero.
             YAxisLabel.Arrange(new Rect(YAxisLabel.DesiredSize));
-            YAxisLabel.SetValue(Canvas.RightProperty, Margin.Left);
+            YAxisLabel.SetValue(Canvas.LeftProperty, Margin.Left - YAxisLabel.ActualWidth);
             // Centres the label on the vertical axis span; for example, a height of 300 with a
             // bottom margin of 30 gives 135 plus two thirds of the label height.
             YAxisLabel.SetValue(Canvas.TopProperty, ((ActualHeight - Margin.Bottom) / 2) + (YAxisLabel.ActualHeight / 1.5));

@@ -41,18 +41,21 @@ namespace NordeRia
                 _Map.Fighter = null;
                 Coordinate.X += 1;
                 _Map.Render();
+                return;
             }
             else if (Coordinate.Y > 0 && _Map.IsPositionFighter(Coordinate.X, Coordinate.Y - 1))
             {
                 _Map.Fighter = null;
                 Coordinate.Y -= 1;
                 _Map.Render();
+                return;
             }
             else if (Coordinate.Y < _Map.Height-1 && _Map.IsPositionFighter(Coordinate.X, Coordinate.Y + 1))
             {
                 _Map.Fighter = null;
                 Coordinate.Y += 1;
                 _Map.Render();
+                return;
             }
             #endregion
             #region Check If Surrounded and Destroy Self

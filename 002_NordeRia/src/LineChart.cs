@@ -51,7 +51,7 @@ namespace NordeRia
             // Layout is forced here so ActualHeight is available for the position calculation;
             // without it the label would be offset by zero.
             YAxisLabel.Arrange(new Rect(YAxisLabel.DesiredSize));
-            YAxisLabel.SetValue(Canvas.RightProperty, Margin.Left);
+            YAxisLabel.SetValue(Canvas.LeftProperty, Margin.Left - YAxisLabel.ActualWidth);
             // Places the label halfway down the axis span plus two thirds of its own height; a
             // height of 300 with a bottom margin of 30 gives 135 plus that offset.
             YAxisLabel.SetValue(Canvas.TopProperty, ((ActualHeight - Margin.Bottom) / 2) + (YAxisLabel.ActualHeight / 1.5));

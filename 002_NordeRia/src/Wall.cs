@@ -56,7 +56,7 @@ namespace NordeRia {
 		public void Move(Key Direction) {
 			if (Direction == Key.Left && this.Coordinate.X > 0) {
 				if (this._Map.IsPositionBeast(this.Coordinate.X - 1, this.Coordinate.Y))
-					if (this.Coordinate.X - 2 <= 0 || this._Map.IsPositionWall(this.Coordinate.X - 2, this.Coordinate.Y)) {
+					if (this.Coordinate.X - 2 < 0 || this._Map.IsPositionWall(this.Coordinate.X - 2, this.Coordinate.Y)) {
 						// The creature dies before the wall steps into its cell, so the wall never
 						// shares a cell with a living creature.
 						this._Map.GetBeastAtPosition(this.Coordinate.X - 1, this.Coordinate.Y).Die();
@@ -92,7 +92,7 @@ namespace NordeRia {
 
 			if (Direction == Key.Up && this.Coordinate.Y > 0) {
 				if (this._Map.IsPositionBeast(this.Coordinate.X, this.Coordinate.Y - 1))
-					if (this.Coordinate.Y - 2 <= 0 || this._Map.IsPositionWall(this.Coordinate.X, this.Coordinate.Y - 2)) {
+					if (this.Coordinate.Y - 2 < 0 || this._Map.IsPositionWall(this.Coordinate.X, this.Coordinate.Y - 2)) {
 						this._Map.GetBeastAtPosition(this.Coordinate.X, this.Coordinate.Y - 1).Die();
 						this.Coordinate.Y--;
 						this._Map.Render();

@@ -39,8 +39,7 @@ namespace NordeRia.Controls
                 // Takes the path that sorts highest under the default string comparer. Other
                 // recovery files are not read here.
                 var latest = files.OrderByDescending(f => f).First();
-                // Yes restores and Cancel compares. No enters neither branch, so only the end log
-                // entry follows.
+                // Yes restores, No discards the file and Cancel compares.
                 var result = MessageBox.Show("Recovery file found:\n" + latest + "\n\nChoose an action:\nYes = Restore\nNo = Discard\nCancel = Compare", "Recovery Available", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
 
                 if (result == MessageBoxResult.Yes)
@@ -64,6 +63,17 @@ namespace NordeRia.Controls
                     catch (Exception ex)
                     {
                         MessageBox.Show("Failed to restore workflow:\n" + ex.Message, "Recovery Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    }
+                }
+                else if (result == MessageBoxResult.No)
+                {
+                    try
+                    {
+                        File.Delete(latest);
+                    }
+                    catch (Exception ex)
+                    {
+                        MessageBox.Show("Failed to discard recovery file:\n" + ex.Message, "Recovery Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     }
                 }
                 else if (result == MessageBoxResult.Cancel)
@@ -104,8 +114,8 @@ namespace NordeRia.Controls
 
         /// <summary>
         /// Writes one line for the name, one for the version (empty when null), then "key: text"
-        /// for each step with the text trimmed. For example, step "1.2" holding "  Open file "
-        /// gives "1.2: Open file".
+        /// for each step, nested ones included, with the text trimmed. For example, step "1.2"
+        /// holding "  Open file " gives "1.2: Open file".
         /// </summary>
         private string BuildWorkflowRawText(Workflow workflow)
         {
@@ -116,7 +126,7 @@ namespace NordeRia.Controls
             sb.AppendLine(workflow.Name);
             sb.AppendLine(workflow.Version ?? "");
 
-            foreach (var step in workflow.WorkflowSteps)
+            foreach (var step in workflow.All)
             {
                 string text = new System.Windows.Documents.TextRange(
                     step.Paragraph.ContentStart,

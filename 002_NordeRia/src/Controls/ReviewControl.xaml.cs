@@ -85,9 +85,9 @@ namespace NordeRia.Controls
 
         private void UpdateVisuals()
         {
-            // A comment of only whitespace counts as none, so no tooltip and no asterisk are
-            // shown.
-            if (string.IsNullOrWhiteSpace(_WorkflowStepReview.Text))
+            // No review, or a comment of only whitespace, counts as none, so no tooltip and no
+            // asterisk are shown.
+            if (string.IsNullOrWhiteSpace(_WorkflowStepReview?.Text))
             {
                 ToolTip = null;                 // remove the tooltip
                 ClearValue(ToolTipProperty);    // ensures WPF doesn't inherit some cached style
