@@ -100,8 +100,7 @@ namespace NordeRia
             {
                 AppSettings.SetSetting(setting.Value, setting.Key.Text.Trim());
             }
-            // The logger takes any stored folder as it stands, so an empty one is removed and the
-            // default folder used.
+            // An empty folder is removed, so the default folder is used.
             if (txtLogDirectory.Text.Trim() == string.Empty)
             {
                 AppSettings.RemoveSetting("txtLogDirectory");

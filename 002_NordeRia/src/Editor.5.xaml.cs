@@ -309,7 +309,9 @@ public partial class Editor
                 {
                     win.UpdateAppendix();
                 }
-                _Workflow.SaveAs();
+                // A cancelled or failed save has no toast; a failure has been shown already.
+                if (!_Workflow.SaveAs())
+                    return;
             }
             catch (Exception ex)
             {
@@ -338,7 +340,9 @@ public partial class Editor
                 {
                     win.UpdateAppendix();
                 }
-                _Workflow.SaveLocally(false, SaveFlag, CallingFn);
+                // A cancelled or failed save has no toast; a failure has been shown already.
+                if (!_Workflow.SaveLocally(false, SaveFlag, CallingFn))
+                    return;
             }
             catch (Exception ex)
             {

@@ -570,10 +570,9 @@ namespace NordeRia.Library
             File.Move(tempPath, path, true);
         }
 
-        public void SaveAs()
+        public bool SaveAs()
         {
-            if (ChooseFilePath())
-                SaveLocally(false, false, "SaveAs");
+            return ChooseFilePath() && SaveLocally(false, false, "SaveAs");
         }
 
         bool ChooseFilePath()
@@ -591,9 +590,10 @@ namespace NordeRia.Library
         /// <summary>
         /// The "AutoSave" caller writes the recovery copy; any other writes the workflow's file,
         /// asking for one first when it has none. saveFlag is set by callers that handle
-        /// HasChanges themselves; closewindow closes the main window once saved.
+        /// HasChanges themselves; closewindow closes the main window once saved. Returns false
+        /// when no file is chosen or the save fails, which the user has been told.
         /// </summary>
-        public void SaveLocally(bool closewindow, bool saveFlag, string callingFn)
+        public bool SaveLocally(bool closewindow, bool saveFlag, string callingFn)
         {
             EventId eventId = new EventId("SaveLocally".GetHashCode(), "SaveLocally");
             Guid correlationId = Guid.NewGuid();
@@ -603,10 +603,10 @@ namespace NordeRia.Library
                 if (callingFn == "AutoSave")
                 {
                     AutoSave();
-                    return;
+                    return true;
                 }
                 if (string.IsNullOrEmpty(FilePath) && !ChooseFilePath())
-                    return;
+                    return false;
                 // GenerateFileContent gives "" when it fails; the file is then kept as it was.
                 string content = GenerateFileContent(0, true);
                 if (string.IsNullOrEmpty(content))
@@ -619,11 +619,13 @@ namespace NordeRia.Library
                 // window can't be closed again, so it is closed once that handler has returned.
                 if (closewindow)
                     MainWindow.Current.Dispatcher.BeginInvoke(new Action(MainWindow.Current.Close));
+                return true;
             }
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "Workflow:An error occurred at SaveLocally.{@eventId} {@correlationId}", eventId, correlationId);
                 MessageBox.Show(Application.Current.MainWindow, $"Failed to save:\r\n\r\n{ex.Message}", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
             }
         }
 
@@ -986,9 +988,10 @@ namespace NordeRia.Library
                 HubId = hubWorkflowId;
                 GenerateVersion();
                 Editor.IsLoading = true;
-                await Synchronize(comment, HubConnection.User != null ? HubConnection.User.Id : -1);
+                bool synchronized = await Synchronize(comment, HubConnection.User != null ? HubConnection.User.Id : -1);
                 Editor.IsLoading = false;
-                HasChanges = false;
+                if (synchronized)
+                    HasChanges = false;
             }
             catch (Exception ex)
             {
@@ -998,9 +1001,10 @@ namespace NordeRia.Library
 
         /// <summary>
         /// Logs the step changes since the last version, uploads the file with its versions and
-        /// adds the version's CaptureDocuments row with the comments.
+        /// adds the version's CaptureDocuments row with the comments. Returns false when that
+        /// fails, which the user has been told.
         /// </summary>
-        public async Task Synchronize(string comments, int userId)
+        public async Task<bool> Synchronize(string comments, int userId)
         {
             EventId eventId = new EventId("Synchronize".GetHashCode(), "Synchronize");
             Guid correlationId = Guid.NewGuid();
@@ -1010,12 +1014,14 @@ namespace NordeRia.Library
                 CreateStepChanges();
                 await NordeRia.Library.Hub.Workflow.UploadToHub(this, true);
                 NordeRia.Library.Hub.Workflow.InsertRecordForHub(this, comments, userId);
+                return true;
             }
             catch (Exception ex)
             {
                 AppLogger.Logger.Error(ex, "Workflow:An error occurred at Synchronize.{@eventId} {@correlationId}", eventId, correlationId);
                 MessageBox.Show(Application.Current.MainWindow, $"Failed to synchronize:\r\n\r\n{ex.Message}", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
                 App.Report(ex);
+                return false;
             }
         }
 

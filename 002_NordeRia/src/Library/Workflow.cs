@@ -457,10 +457,10 @@ namespace NordeRia.Library
                             // Saving locally only
                             else if (msg.strConfirmationValue.ToString() == "SaveLocally")
                             {
-                                SaveLocally(closewindow, false, msg.strConfirmationValue.ToString());
-                                // HasChanges is cleared only after the local save call has
-                                // returned.
-                                HasChanges = false;
+                                // HasChanges is cleared only after the local save has
+                                // succeeded.
+                                if (SaveLocally(closewindow, false, msg.strConfirmationValue.ToString()))
+                                    HasChanges = false;
                                 return;
                             }
                             //don't save either
@@ -548,8 +548,12 @@ namespace NordeRia.Library
                     await Task.Delay(250);
                     // GetComments is read again after the window has closed, and this second read
                     // is the value sent to Synchronize.
-                    await Synchronize(scw.GetComments(), Id);
+                    bool synchronized = await Synchronize(scw.GetComments(), Id);
                     this.Editor.IsLoading = false; // Collapasing the spinner icon. 
+                    // A failed synchronization has been shown to the user; the changes stay
+                    // unsaved and the window stays open.
+                    if (!synchronized)
+                        return;
 
                     HasChanges = false;
                     windowClosed = true;
