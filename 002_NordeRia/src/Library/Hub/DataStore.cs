@@ -116,8 +116,7 @@ namespace NordeRia.Library.Hub
         /// </summary>
         public static async Task<tresult> PostAsync<tresult>(PostBody pb, string host = null)
         {
-            using (DataStore ds = Create())
-                return await PostAsync<tresult>(client, pb, host ?? hostUrl).ConfigureAwait(false);
+            return await PostAsync<tresult>(client, pb, host ?? hostUrl).ConfigureAwait(false);
         }
 
         private static async Task<tresult> PostAsync<tresult>(HttpClient client, PostBody pb, string hostUrl)
