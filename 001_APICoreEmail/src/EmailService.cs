@@ -22,12 +22,10 @@ namespace API.Core.Email
         /// <param name="config">The configuration.</param>
         public EmailService(IConfiguration config)
         {
-            // Binds Host, Port, Username, Sender from the section; a missing section yields null
-            // here and the next line then throws.
+            // Binds Host, Port, Username, Password, Sender from the section; a missing section
+            // yields null here and the next line then throws.
             _smtpConfig = config.GetSection("TALTETRA:Smtp").Get<EmailSmtpConfiguration>();
-            // The password key is read separately because the config property is named Hashword,
-            // so binding alone would leave it unset.
-            _smtpConfig.Hashword = config.GetValue<string>("TALTETRA:Smtp:Password");
+            _smtpConfig.Password = config.GetValue<string>("TALTETRA:Smtp:Password");
         }
         
         /// <summary>
@@ -43,7 +41,7 @@ namespace API.Core.Email
                 // sent.
                 using (var client = new SmtpClient(_smtpConfig.Host, _smtpConfig.Port))
                 {
-                    client.Credentials = new NetworkCredential(_smtpConfig.Username, _smtpConfig.Hashword);
+                    client.Credentials = new NetworkCredential(_smtpConfig.Username, _smtpConfig.Password);
                     // TLS is always required, so the server must support it on the configured
                     // port.
                     client.EnableSsl = true;

@@ -11,9 +11,9 @@ namespace API.Core.Email
         /// </summary>
         public string Username { get; set; }
         /// <summary>
-        ///     Gets or sets the hashword.
+        ///     Gets or sets the password.
         /// </summary>
-        public string Hashword { get; set; }
+        public string Password { get; set; }
         /// <summary>
         ///     Gets or sets the host.
         /// </summary>
