@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -61,22 +60,12 @@ namespace API.Core.Email.Models
         /// <returns>A string that represents this instance.</returns>
         public string GetHtmlBody()
         {
-            // A failure to read or fill the template is rethrown below, so SendEmail fails
-            // instead of sending an empty body.
-            string output = string.Empty;
-            try
-            {
-                output = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),_template));
-                // Every value is HTML-encoded before insertion, so user text cannot inject markup.
-                // Replace is plain substring matching, so a tag that is a prefix of another would
-                // be hit too, and the order of the calls decides which wins.
-                output = output.Replace(_emailTag, WebUtility.HtmlEncode(_email)).Replace(_nameTag, WebUtility.HtmlEncode(_name)).Replace(_messageTag, WebUtility.HtmlEncode(_message)).Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber)).Replace(_userNameTag, WebUtility.HtmlEncode(_userName)).Replace(_veltavexNameTag, WebUtility.HtmlEncode(_veltavexName));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-            return output;
+            var output = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),_template));
+
+            // Every value is HTML-encoded before insertion, so user text cannot inject markup.
+            // Replace is plain substring matching, so a tag that is a prefix of another would
+            // be hit too, and the order of the calls decides which wins.
+            return output.Replace(_emailTag, WebUtility.HtmlEncode(_email)).Replace(_nameTag, WebUtility.HtmlEncode(_name)).Replace(_messageTag, WebUtility.HtmlEncode(_message)).Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber)).Replace(_userNameTag, WebUtility.HtmlEncode(_userName)).Replace(_veltavexNameTag, WebUtility.HtmlEncode(_veltavexName));
         }
 
         /// <summary>

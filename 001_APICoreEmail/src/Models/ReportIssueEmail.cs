@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -64,22 +63,12 @@ namespace API.Core.Email.Models
         /// <returns>A string that represents this instance.</returns>
         public string GetHtmlBody()
         {
-            // A template that cannot be read or filled is rethrown by the catch below, so the
-            // report is not sent with an empty body.
-            string output = string.Empty;
-            try
-            {
-                output = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), _template));
-                // Seven placeholders are filled, each HTML-encoded. Tags are matched as raw
-                // substrings, so a template token such as #nameX would also be rewritten by the
-                // #name replacement.
-                output = output.Replace(_emailTag, WebUtility.HtmlEncode(_email)).Replace(_nameTag, WebUtility.HtmlEncode(_name)).Replace(_messageTag, WebUtility.HtmlEncode(_message)).Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber)).Replace(_isUserLoggedInTag, WebUtility.HtmlEncode(_isUserLoggedIn)).Replace(_userNameTag, WebUtility.HtmlEncode(_userName)).Replace(_clientNameTag, WebUtility.HtmlEncode(_clientName));
-            }
-            catch (Exception)
-            {
-                throw;
-            }
-            return output;
+            var output = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), _template));
+
+            // Seven placeholders are filled, each HTML-encoded. Tags are matched as raw
+            // substrings, so a template token such as #nameX would also be rewritten by the
+            // #name replacement.
+            return output.Replace(_emailTag, WebUtility.HtmlEncode(_email)).Replace(_nameTag, WebUtility.HtmlEncode(_name)).Replace(_messageTag, WebUtility.HtmlEncode(_message)).Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber)).Replace(_isUserLoggedInTag, WebUtility.HtmlEncode(_isUserLoggedIn)).Replace(_userNameTag, WebUtility.HtmlEncode(_userName)).Replace(_clientNameTag, WebUtility.HtmlEncode(_clientName));
         }
 
         /// <summary>

@@ -113,8 +113,7 @@ namespace API.Core.Email.Models
         /// <returns>A string that represents this instance.</returns>
         public string GetHtmlBody()
         {
-            // No catch here; a missing file throws through to SendEmail, as the report and alert
-            // emails rethrow it.
+            // A missing file throws through to SendEmail.
             var output = File.ReadAllText(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), _template));
 
             // Nine placeholders, each HTML-encoded. The order differs from the field order but
