@@ -116,9 +116,9 @@ namespace TorleVex.Services
                 r.TryGetValue("CreatedDate", out var createdStr);
                 r.TryGetValue("IsPublished", out var publishedStr);
                 r.TryGetValue("Comments", out var comments);
-                r.TryGetValue("CreatedBy", out var pubByStr);
+                r.TryGetValue("CreatedBy", out var createdByStr);
                 r.TryGetValue("PublishedDate", out var pubDateStr);
-                r.TryGetValue("PublishedBy", out var pubByIdStr);
+                r.TryGetValue("PublishedBy", out var publishedByStr);
 
                 // A row with no Version is skipped entirely, and its author ids are not collected.
                 if (!string.IsNullOrWhiteSpace(version))
@@ -126,14 +126,14 @@ namespace TorleVex.Services
                     int? createdId = null;
                     // Only positive parsed ids are kept; anything else leaves the id null and out
                     // of the lookup.
-                    if (int.TryParse(pubByStr, out var cId) && cId > 0)
+                    if (int.TryParse(createdByStr, out var cId) && cId > 0)
                     {
                         createdId = cId;
                         authorIds.Add(cId);
                     }
 
                     int? publishedById = null;
-                    if (int.TryParse(pubByIdStr, out var pId) && pId > 0)
+                    if (int.TryParse(publishedByStr, out var pId) && pId > 0)
                     {
                         publishedById = pId;
                         authorIds.Add(pId);
