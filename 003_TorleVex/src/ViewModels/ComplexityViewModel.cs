@@ -617,13 +617,13 @@ namespace TorleVex.ViewModels
                         // Populate functions
                         foreach (var f in parseResult.Functions)
                         {
-                            var ff = NordeRia.Library.Function.Create(captureWorkflow);
-                            ff.Name = f.Key;
-                            foreach (var stepn in f.Value)
+                            var function = NordeRia.Library.Function.Create(captureWorkflow);
+                            function.Name = f.Key;
+                            foreach (var functionStep in f.Value)
                             {
-                                Workflow.ParseWorkflowStep(stepn.Key, stepn.Content, stepn.ReviewText, stepn.ReviewColor, ff);
+                                Workflow.ParseWorkflowStep(functionStep.Key, functionStep.Content, functionStep.ReviewText, functionStep.ReviewColor, function);
                             }
-                            captureWorkflow.Functions.Add(ff);
+                            captureWorkflow.Functions.Add(function);
                         }
                     });
 
@@ -770,13 +770,13 @@ namespace TorleVex.ViewModels
                         // Populate functions
                         foreach (var f in parseResult.Functions)
                         {
-                            var ff = NordeRia.Library.Function.Create(captureWorkflow);
-                            ff.Name = f.Key;
-                            foreach (var stepn in f.Value)
+                            var function = NordeRia.Library.Function.Create(captureWorkflow);
+                            function.Name = f.Key;
+                            foreach (var functionStep in f.Value)
                             {
-                                Workflow.ParseWorkflowStep(stepn.Key, stepn.Content, stepn.ReviewText, stepn.ReviewColor, ff);
+                                Workflow.ParseWorkflowStep(functionStep.Key, functionStep.Content, functionStep.ReviewText, functionStep.ReviewColor, function);
                             }
-                            captureWorkflow.Functions.Add(ff);
+                            captureWorkflow.Functions.Add(function);
                         }
                     }, System.Windows.Threading.DispatcherPriority.Normal, token);
 
