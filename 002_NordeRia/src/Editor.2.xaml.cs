@@ -48,30 +48,30 @@ namespace NordeRia
                     loadedParagraphs.Clear();
                     loadedKeys.Clear();
                 }
-                var saveSteps = _Workflow.All.ToList();
-                for (int i = 0; i < saveSteps.Count; i++)
+                var allSteps = _Workflow.All.ToList();
+                for (int i = 0; i < allSteps.Count; i++)
                 {
-                    var currentStep = saveSteps[i];
+                    var currentStep = allSteps[i];
                     // Steps whose key is already loaded are skipped. A refresh without clearing
                     // therefore only appends new steps.
                     if (!loadedParagraphs.Any(t => t.Item1 == currentStep.Key))
                     {
-                        if (saveSteps[i].KeyRun != null)
+                        if (allSteps[i].KeyRun != null)
                         {
-                            KeyTxt.Inlines.Add(saveSteps[i].KeyRun);
+                            KeyTxt.Inlines.Add(allSteps[i].KeyRun);
                         }
                         // Key runs and paragraphs are added in the same order, so the key column
                         // lines up with the text.
-                        Workflow.Document.Blocks.Add(saveSteps[i].Paragraph);
+                        Workflow.Document.Blocks.Add(allSteps[i].Paragraph);
 
-                        loadedParagraphs.Add(new Tuple<string, Paragraph>(saveSteps[i].Key, saveSteps[i].Paragraph));
-                        loadedKeys.Add(new Tuple<string, Run>(saveSteps[i].Key, saveSteps[i].KeyRun));
+                        loadedParagraphs.Add(new Tuple<string, Paragraph>(allSteps[i].Key, allSteps[i].Paragraph));
+                        loadedKeys.Add(new Tuple<string, Run>(allSteps[i].Key, allSteps[i].KeyRun));
                     }
                 }
 
                 // Wrap measures from renderedSteps, so it has to reflect what is now in the
                 // document.
-                renderedSteps = saveSteps;
+                renderedSteps = allSteps;
                 RefreshReview();
 
                 if (_Workflow.SelectedStep != null && _Workflow.SelectedStep.Paragraph != null && MainTxt.Document.Blocks.Any(bl => bl.Equals(_Workflow.SelectedStep.Paragraph)))
@@ -488,15 +488,15 @@ namespace NordeRia
                 for (int i = 0; i < renderedSteps.Count; i++)
                 {
                     var step = renderedSteps[i];
-                    var x = step.Paragraph.ElementStart.GetCharacterRect(LogicalDirection.Forward);
-                    var y = step.Paragraph.ElementEnd.GetCharacterRect(LogicalDirection.Forward);
+                    var startRect = step.Paragraph.ElementStart.GetCharacterRect(LogicalDirection.Forward);
+                    var endRect = step.Paragraph.ElementEnd.GetCharacterRect(LogicalDirection.Forward);
                     // An unusable start position, such as one off the layout, counts as 0 so the
                     // span calculation can still run.
-                    var kTop = ((x.Top == Double.PositiveInfinity) || (x.Top == Double.NegativeInfinity) || (x.Top == Double.NaN) || (x.Top == Double.MinValue) || (x.Top == Double.MaxValue)) ? 0D : Math.Round(x.Top, 2);
+                    var kTop = ((startRect.Top == Double.PositiveInfinity) || (startRect.Top == Double.NegativeInfinity) || (startRect.Top == Double.NaN) || (startRect.Top == Double.MinValue) || (startRect.Top == Double.MaxValue)) ? 0D : Math.Round(startRect.Top, 2);
                     // kBottom is the distance from the paragraph's first character to the top of
                     // its last line, not an absolute position. When that position is unusable, the
                     // paragraph falls back to one line height.
-                    var kBottom = ((y.Top == Double.PositiveInfinity) || (y.Top == Double.NegativeInfinity) || (y.Top == Double.NaN) || (y.Top == Double.MinValue) || (y.Top == Double.MaxValue)) ? lineHeight : Math.Round(y.Top, 2) - kTop;
+                    var kBottom = ((endRect.Top == Double.PositiveInfinity) || (endRect.Top == Double.NegativeInfinity) || (endRect.Top == Double.NaN) || (endRect.Top == Double.MinValue) || (endRect.Top == Double.MaxValue)) ? lineHeight : Math.Round(endRect.Top, 2) - kTop;
                     var spanLines = 1;
                     // Counts how many line heights fit in the paragraph's height, allowing ±1 of
                     // rounding. With Medium (18.67) and kBottom 56.01: 18.67 and 37.34 fall short,

@@ -54,7 +54,7 @@ namespace NordeRia {
                             // The step key is put at the start of the paragraph, also when it has
                             // no inlines. A step that fails is logged and left out, and the other
                             // steps still export.
-                            Run keyRunExample = new Run($"{workflowStep.Key}     ", paragraph.ContentStart);
+                            Run keyRun = new Run($"{workflowStep.Key}     ", paragraph.ContentStart);
                             rtfDoc.Blocks.Add(paragraph);
                             if (paragraphExample == null) paragraphExample = paragraph;
                         }
@@ -81,14 +81,14 @@ namespace NordeRia {
                         }
                     }
                     foreach (Appendix appendix in Workflow.Appendices) {
-                        Run functionRun = new Run(appendix.Name);
-                        Paragraph functionPara = paragraphExample?.Duplicate() ?? new Paragraph();
-                        functionPara.Inlines.Clear();
-                        functionPara.Inlines.Add(functionRun);
-                        functionPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#CC3333");
-                        if (productName.ToString().Contains("Test")) functionPara.Foreground = Brushes.White;
-                        else                                         functionPara.Foreground = Brushes.Black;
-                        rtfDoc.Blocks.Add(functionPara);
+                        Run appendixRun = new Run(appendix.Name);
+                        Paragraph appendixPara = paragraphExample?.Duplicate() ?? new Paragraph();
+                        appendixPara.Inlines.Clear();
+                        appendixPara.Inlines.Add(appendixRun);
+                        appendixPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#CC3333");
+                        if (productName.ToString().Contains("Test")) appendixPara.Foreground = Brushes.White;
+                        else                                         appendixPara.Foreground = Brushes.Black;
+                        rtfDoc.Blocks.Add(appendixPara);
 
                         // This paragraph is a target for the appendix RTF. Loading into its full
                         // range replaces the placeholder text. If the appendix document is empty,

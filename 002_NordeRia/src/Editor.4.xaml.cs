@@ -68,9 +68,9 @@ namespace NordeRia
                 AppLogger.Logger.Information("PreviewKeyUp initialized.{@eventId} {@correlationId}", eventId, correlationId);
                 // A typed token character marks its run "Encode", so it is saved as text.
                 ReplaceKeywordTokens();
-                var isAlphaTyp = e.Key >= Key.D0 && e.Key <= Key.D9;
+                var isDigit = e.Key >= Key.D0 && e.Key <= Key.D9;
                 var isAlpha = e.Key >= Key.A && e.Key <= Key.Z;
-                var capsPressed = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
+                var shiftPressed = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
                 var ctrlPressed = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
 
                 var WordCompleteFound = false;
@@ -78,13 +78,13 @@ namespace NordeRia
                 // The two settings are reread on every key release, so a change to them applies
                 // from the next key without reopening the editor.
                 AutocompleteEnabled = Convert.ToBoolean(AppSettings.GetSetting("AutoComplete"));
-                SetAutoCompletionMode = Convert.ToInt32(AppSettings.GetSetting("AutoCompletionMode"));
+                AutoCompletionMode = Convert.ToInt32(AppSettings.GetSetting("AutoCompletionMode"));
 
                 #region Add Field
                 // Only letter and digit keys without Ctrl, in a paragraph whose background is
                 // exactly Brushes.Transparent, drive completion; any other key skips straight to
                 // marking the event handled.
-                if (AutocompleteEnabled && SetAutoCompletionMode == 1 && ((isAlphaTyp) || isAlpha) && !ctrlPressed && MainTxt.CaretPosition.Paragraph != null && MainTxt.CaretPosition.Paragraph.Background == Brushes.Transparent)
+                if (AutocompleteEnabled && AutoCompletionMode == 1 && ((isDigit) || isAlpha) && !ctrlPressed && MainTxt.CaretPosition.Paragraph != null && MainTxt.CaretPosition.Paragraph.Background == Brushes.Transparent)
                 {
                     var suggestionFound = false;
                     var lineResult = "";
@@ -133,7 +133,7 @@ namespace NordeRia
                     else
                     if (CurrentWordAutoComplete.Length >= 3 && (SuggestionAutoComplete.Length > 0 || CompleteMatchAutoComplete == true))
                     {
-                        if (capsPressed)
+                        if (shiftPressed)
                         {
                             ActualWordAutoComplete += e.Key.ToString().ToUpper();
                         }
@@ -155,9 +155,9 @@ namespace NordeRia
                     if (CurrentWordAutoComplete.Length <= 1) return;
 
                     // The search uses the word without its last character.
-                    var sortResults = inlines.Where(i => CurrentWordAutoComplete.Length > 1 && i.GetText().Contains(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length - 1)));
+                    var matchingInlines = inlines.Where(i => CurrentWordAutoComplete.Length > 1 && i.GetText().Contains(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length - 1)));
                     Inline fieldRun = null;
-                    foreach (var field in sortResults)
+                    foreach (var field in matchingInlines)
                     {
                         // A match counts only when the caret is inside the run or inside the run
                         // that follows it. With a suggestion pending, the caret is moved to the

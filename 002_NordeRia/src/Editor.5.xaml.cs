@@ -99,29 +99,29 @@ public partial class Editor
             // _Workflow.SelectedStep afterwards rather than from the earlier step variable.
             addEnter(); addTab();
             // Adding the Yes and No branches
-            var wkSteps = _Workflow.SelectedStep;
-            wkSteps.Paragraph.Inlines.Add(new Run("Yes: ") { Tag = "StaticText" });
-            wkSteps.Paragraph.Inlines.Add(new Run("CONTINUE") { Tag = "Action" });
+            var yesStep = _Workflow.SelectedStep;
+            yesStep.Paragraph.Inlines.Add(new Run("Yes: ") { Tag = "StaticText" });
+            yesStep.Paragraph.Inlines.Add(new Run("CONTINUE") { Tag = "Action" });
             addEnter();
             // The second addEnter leaves the new step unindented, so the No branch sits at the
             // same level as the Yes branch.
-            var wkSteps2 = _Workflow.SelectedStep;
-            wkSteps2.Paragraph.Inlines.Add(new Run("No: ") { Tag = "StaticText" });
-            wkSteps2.Paragraph.Inlines.Add(new Run("REPORT ") { Tag = "Action" });
-            wkSteps2.Paragraph.Inlines.Add(new Run(" ") { Tag = "StaticText" });
-            wkSteps2.Paragraph.Inlines.Add(new Run("\"Error Message\"") { Tag = "Literal" });
+            var noStep = _Workflow.SelectedStep;
+            noStep.Paragraph.Inlines.Add(new Run("No: ") { Tag = "StaticText" });
+            noStep.Paragraph.Inlines.Add(new Run("REPORT ") { Tag = "Action" });
+            noStep.Paragraph.Inlines.Add(new Run(" ") { Tag = "StaticText" });
+            noStep.Paragraph.Inlines.Add(new Run("\"Error Message\"") { Tag = "Literal" });
             Workflow.Refresh();
 
             // The caret moves only to an inline tagged exactly "Placeholder"; this method's own
             // runs carry other tags ("FIELD", "Literal"), so the caret stays where it is unless
             // the line already held such an inline.
-            var FirstInLine = wkSteps2.Paragraph.Inlines.FirstInline;
-            while (FirstInLine != null && FirstInLine.Tag?.ToString() != "Placeholder")
-                FirstInLine = FirstInLine.NextInline;
-            if (FirstInLine != null)
+            var placeholderInline = noStep.Paragraph.Inlines.FirstInline;
+            while (placeholderInline != null && placeholderInline.Tag?.ToString() != "Placeholder")
+                placeholderInline = placeholderInline.NextInline;
+            if (placeholderInline != null)
             {
                 // Set caret to start of the Inline (safe caret)
-                MainTxt.CaretPosition = FirstInLine.ContentStart;
+                MainTxt.CaretPosition = placeholderInline.ContentStart;
             }
             SuggestionAutoComplete = string.Empty;
             CompleteMatchAutoComplete = false;
@@ -135,7 +135,7 @@ public partial class Editor
             ErrorMsgFlag++;
             // SubVerifyCount grows only while a parent verify key is set; an empty key means this
             // VERIFY is at top level.
-            if (PartentKey_Verify != "")
+            if (ParentKey_Verify != "")
             {
                 SubVerifyCount++;
             }
@@ -466,10 +466,10 @@ public partial class Editor
                 Environment.SetEnvironmentVariable("ClickOnce_ActivationData_0", string.Empty);
 
                 // Start a new process which is a copy of this one.
-                System.Diagnostics.Process currentProcess = new System.Diagnostics.Process();
-                currentProcess.StartInfo.FileName = System.Windows.Application.ResourceAssembly.GetName().Name.ToString();
+                System.Diagnostics.Process newProcess = new System.Diagnostics.Process();
+                newProcess.StartInfo.FileName = System.Windows.Application.ResourceAssembly.GetName().Name.ToString();
 
-                currentProcess.Start();
+                newProcess.Start();
                 // Polls every 100 ms until the child process reports a StartTime, which throws
                 // until the process is running. There is no timeout, so this waits as long as that
                 // property keeps failing.
@@ -477,7 +477,7 @@ public partial class Editor
                 {
                     try
                     {
-                        var startTime = currentProcess.StartTime;
+                        var startTime = newProcess.StartTime;
                         // If we get here then the process is running
                         break;
                     }

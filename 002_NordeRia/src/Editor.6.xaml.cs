@@ -271,19 +271,19 @@ namespace NordeRia
                 // one another in return.
                 if (Workflow.GetType().Equals(typeof(Workflow)))
                 {
-                    foreach (AppendixEditor Editor in ((MainWindow)MainWindow.Current).AppendixEditorWindows)
+                    foreach (AppendixEditor appendixEditor in ((MainWindow)MainWindow.Current).AppendixEditorWindows)
                     {
-                        Editor.RefreshLightDarkMode();
+                        appendixEditor.RefreshLightDarkMode();
                     }
 
-                    foreach (FunctionEditor Editor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
+                    foreach (FunctionEditor functionEditor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
                     {
-                        Editor.RefreshUserSettings();
+                        functionEditor.RefreshUserSettings();
                     }
 
-                    foreach (CompareView Editor in ((MainWindow)MainWindow.Current).CompareViewWindows)
+                    foreach (CompareView compareView in ((MainWindow)MainWindow.Current).CompareViewWindows)
                     {
-                        Editor.RefreshLightDarkMode();
+                        compareView.RefreshLightDarkMode();
                     }
 
                 }
@@ -433,9 +433,9 @@ namespace NordeRia
 
                 if (Workflow.GetType().Equals(typeof(Workflow)))
                 {
-                    foreach (FunctionEditor Editor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
+                    foreach (FunctionEditor functionEditor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
                     {
-                        Editor.RefreshUserSettings();
+                        functionEditor.RefreshUserSettings();
                     }
                 }
 

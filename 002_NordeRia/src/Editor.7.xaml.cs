@@ -44,14 +44,14 @@ namespace NordeRia
                 // The RTF on the clipboard now, which equals _ClipboardRTF when the editor's own
                 // copy is still there.
                 string clipboardCurrentRTF = string.Empty;
-                bool detectionPDF = false;
+                bool hasUnicodeText = false;
                 // Clipboard access can fail while another process holds it. The user is then told,
                 // and the paste stops before anything changes.
                 try
                 {
-                    // detectionPDF is true only when Unicode text is present. ANSI text is used
+                    // hasUnicodeText is true only when Unicode text is present. ANSI text is used
                     // only as a fallback and then goes in as one line.
-                    detectionPDF = !string.IsNullOrEmpty(Clipboard.GetText(TextDataFormat.UnicodeText));
+                    hasUnicodeText = !string.IsNullOrEmpty(Clipboard.GetText(TextDataFormat.UnicodeText));
                     clipboardText = string.IsNullOrEmpty(Clipboard.GetText(TextDataFormat.UnicodeText)) ? Clipboard.GetText(TextDataFormat.Text) : Clipboard.GetText(TextDataFormat.UnicodeText);
                     clipboardCurrentRTF = Clipboard.GetText(TextDataFormat.Rtf);
                 }
@@ -92,15 +92,15 @@ namespace NordeRia
                                     string cbSetting = AppSettings.GetSetting("ClipboardSteps");
                                     if (!string.IsNullOrEmpty(cbSetting))
                                     {
-                                        string[] cbObject = Serialization.Deserialize<string[]>(cbSetting);
-                                        if (cbObject != null)
+                                        string[] cbXamlArray = Serialization.Deserialize<string[]>(cbSetting);
+                                        if (cbXamlArray != null)
                                         {
                                             // The last stored paragraph may carry the step keys as
                                             // "$$KEYS$$:" followed by a comma-separated list. For
                                             // example, "$$KEYS$$:a,b,c" gives the keys a, b and c.
                                             // Only the text after the first colon is used, so a
                                             // key containing ':' is cut short.
-                                            var lastCbMessage = Serialization.FromXAMLString<Paragraph>(cbObject[cbObject.Length - 1]);
+                                            var lastCbMessage = Serialization.FromXAMLString<Paragraph>(cbXamlArray[cbXamlArray.Length - 1]);
                                             var keysLine = new StringBuilder();
                                             lastCbMessage.Inlines.ToList().ForEach(i => keysLine.Append(i.GetText()));
                                             string keysString = keysLine.ToString();
@@ -113,15 +113,15 @@ namespace NordeRia
                                                 detectionKeys = true;
                                             }
                                             var steps = new List<WorkflowStep>();
-                                            for (int i = 0; i < cbObject.Length; i++)
+                                            for (int i = 0; i < cbXamlArray.Length; i++)
                                             {
-                                                var p = Serialization.FromXAMLString<Paragraph>(cbObject[i]);
+                                                var p = Serialization.FromXAMLString<Paragraph>(cbXamlArray[i]);
                                                 // When the key list has exactly two fewer entries
                                                 // than the stored paragraphs, the last paragraph
                                                 // holds only the "$$KEYS$$:" line and is not turned
                                                 // into a step. Each kept paragraph at index i takes
                                                 // the key at the same index.
-                                                if (!(keys.Count() == cbObject.Length - 2 && i == cbObject.Length - 1))
+                                                if (!(keys.Count() == cbXamlArray.Length - 2 && i == cbXamlArray.Length - 1))
                                                 {
                                                     if (p != null && detectionKeys)
                                                     {
@@ -134,7 +134,7 @@ namespace NordeRia
                                                     // With keys present, the loop stops after the
                                                     // second-to-last paragraph, so the keys line is
                                                     // never added as a step whatever the key count.
-                                                    if (detectionKeys && i == cbObject.Length - 2) { break; }
+                                                    if (detectionKeys && i == cbXamlArray.Length - 2) { break; }
                                                 }
                                             }
                                             cbSteps = steps;
@@ -219,7 +219,7 @@ namespace NordeRia
                     // paste.
                     Workflow.TrackUndoableChange();
                     MainTxt.BeginChange();
-                    if (detectionPDF)
+                    if (hasUnicodeText)
                     {
                         // The Unicode text is split on any line-ending style, and each line
                         // becomes its own step.
@@ -288,12 +288,12 @@ namespace NordeRia
                     // returns before any change is tracked.
                     if (curStep.Level == 1 && cbSteps.Count > 1)
                     {
-                        int level0Steps = 0;
+                        int sameLevelCount = 0;
                         foreach (var cbStep in cbSteps)
                         {
-                            if (WorkflowStep.CompareStepLevels(cbStep, cbSteps[0]) == 0) { level0Steps += 1; }
+                            if (WorkflowStep.CompareStepLevels(cbStep, cbSteps[0]) == 0) { sameLevelCount += 1; }
                         }
-                        if (level0Steps > 1)
+                        if (sameLevelCount > 1)
                         {
                             var r = MessageBox.Show(MainWindow.Current, "You are currently attempting to paste multiple steps into a Parent step... Do you want to Proceed?", "Warning!!!?",
                                                     MessageBoxButton.YesNo, MessageBoxImage.Warning);
@@ -349,27 +349,27 @@ namespace NordeRia
                             WorkflowStep lastParent = null;
                             if (lastWfs.Parent != null)
                             {
-                                var parentX = lastWfs.Parent;
+                                var ancestor = lastWfs.Parent;
                                 // The walk climbs one ancestor per level of difference and stops
                                 // at the root. lastParent ends as the ancestor under which the new
                                 // step is inserted, immediately after it.
                                 for (int l = 0; l < (levelComp * -1); l++)
                                 {
-                                    if (parentX.Parent == null) { break; }
-                                    lastParent = parentX;
-                                    parentX = parentX.Parent;
+                                    if (ancestor.Parent == null) { break; }
+                                    lastParent = ancestor;
+                                    ancestor = ancestor.Parent;
                                 }
-                                if (parentX != null)
+                                if (ancestor != null)
                                 {
                                     if (lastParent != null)
                                     {
-                                        parentX.Insert(nWfs, parentX.WorkflowSteps.IndexOf(lastParent) + 1, false);
+                                        ancestor.Insert(nWfs, ancestor.WorkflowSteps.IndexOf(lastParent) + 1, false);
                                     }
                                     else
                                     {
                                         // When no climb happened, the parent is a top-level step,
                                         // so the step goes right after it as its sibling.
-                                        Workflow.WorkflowSteps.Insert(Workflow.WorkflowSteps.IndexOf(parentX) + 1, nWfs);
+                                        Workflow.WorkflowSteps.Insert(Workflow.WorkflowSteps.IndexOf(ancestor) + 1, nWfs);
                                     }
                                 }
                                 else
@@ -510,7 +510,7 @@ namespace NordeRia
         }
 
 
-        public string GetPlainTextFromSteps(List<WorkflowStep> ws)
+        public string GetPlainTextFromSteps(List<WorkflowStep> steps)
         {
             var eventId = new EventId("GetPlainTextFromSteps".GetHashCode(), nameof(GetPlainTextFromSteps));
             var correlationId = Guid.NewGuid();
@@ -520,7 +520,7 @@ namespace NordeRia
                 var sb = new StringBuilder();
                 // Every inline is cast to Run, so a step holding any other inline type ends in the
                 // catch and yields an empty string. Step texts are joined with no separator.
-                ws.ForEach(w => { w.Paragraph.Inlines.Cast<Run>().ToList().ForEach(i => { sb.Append(i.Text); }); });
+                steps.ForEach(w => { w.Paragraph.Inlines.Cast<Run>().ToList().ForEach(i => { sb.Append(i.Text); }); });
                 return sb.ToString();
             }
             catch (Exception ex)

@@ -270,12 +270,12 @@ namespace NordeRia
                             {
                                 if (inline.GetType().Equals(typeof(Hyperlink)))
                                 {
-                                    foreach (var inline2 in ((Hyperlink)inline).Inlines)
+                                    foreach (var linkInline in ((Hyperlink)inline).Inlines)
                                     {
-                                        var dupe2 = inline2.Duplicate();
-                                        if (dupe2.GetType().Equals(typeof(Run)))
+                                        var linkInlineCopy = linkInline.Duplicate();
+                                        if (linkInlineCopy.GetType().Equals(typeof(Run)))
                                         {
-                                            Run run = (Run)dupe2;
+                                            Run run = (Run)linkInlineCopy;
                                             paragraph.Inlines.Add(PlainText.TextToRun(Workflow, run.Text.Replace("[", string.Empty).Replace("]", string.Empty), true, true));
                                         }
                                     }
@@ -307,12 +307,12 @@ namespace NordeRia
                         {
                             if (inline.GetType().Equals(typeof(Hyperlink)))
                             {
-                                foreach (var inline2 in ((Hyperlink)inline).Inlines)
+                                foreach (var linkInline in ((Hyperlink)inline).Inlines)
                                 {
-                                    var dupe2 = inline2.Duplicate();
-                                    if (dupe2.GetType().Equals(typeof(Run)))
+                                    var linkInlineCopy = linkInline.Duplicate();
+                                    if (linkInlineCopy.GetType().Equals(typeof(Run)))
                                     {
-                                        Run run = (Run)dupe2;
+                                        Run run = (Run)linkInlineCopy;
                                         paragraph.Inlines.Add(PlainText.TextToRun(Workflow, run.Text.Replace("[", string.Empty).Replace("]", string.Empty), true, true));
                                     }
                                 }
@@ -335,12 +335,12 @@ namespace NordeRia
                         {
                             if (inline.GetType().Equals(typeof(Hyperlink)))
                             {
-                                foreach (var inline2 in ((Hyperlink)inline).Inlines)
+                                foreach (var linkInline in ((Hyperlink)inline).Inlines)
                                 {
-                                    var dupe2 = inline2.Duplicate();
-                                    if (dupe2.GetType().Equals(typeof(Run)))
+                                    var linkInlineCopy = linkInline.Duplicate();
+                                    if (linkInlineCopy.GetType().Equals(typeof(Run)))
                                     {
-                                        Run run = (Run)dupe2;
+                                        Run run = (Run)linkInlineCopy;
                                         paragraph.Inlines.Add(PlainText.TextToRun(Workflow, run.Text.Replace("[", string.Empty).Replace("]", string.Empty), true, true));
                                     }
                                 }
@@ -371,7 +371,7 @@ namespace NordeRia
                     // This list is not used after it is built.
                     var selection = Workflow.Document.Blocks.Where(block => block.Overlaps(MainTxt.Selection.Start, MainTxt.Selection.End)).ToList();
 
-                    bool PreseveHeader = false;
+                    bool preserveHeader = false;
                     for (int i = lastIndex; i >= index; i--)
                     {
                         var completeoverlap = Workflow.All[i].Paragraph.CompleteOverlap(MainTxt.Selection.Start, MainTxt.Selection.End);
@@ -380,11 +380,11 @@ namespace NordeRia
                         // step joins it when the selected text is removed below. A first step not
                         // fully covered is kept too. The loop stops there.
                         if (i == lastIndex && completeoverlap == false)
-                            PreseveHeader = true;
+                            preserveHeader = true;
 
                         // This uses the non-short-circuit &. Both sides are evaluated, which has
                         // no effect here because both are plain bools.
-                        if (i == index & (PreseveHeader || !completeoverlap))
+                        if (i == index & (preserveHeader || !completeoverlap))
                         {
                             break;
                         }
@@ -394,8 +394,8 @@ namespace NordeRia
                             // own text is cleared only when all of it is selected. A step without
                             // them is deleted whole when all of it is selected; a partly selected
                             // last step is kept, and only its selected text is removed below.
-                            bool any = Workflow.All[i].WorkflowSteps.Any(ws => ws.Paragraph.Inlines.Any());
-                            if (!any && completeoverlap)
+                            bool hasContentChildren = Workflow.All[i].WorkflowSteps.Any(ws => ws.Paragraph.Inlines.Any());
+                            if (!hasContentChildren && completeoverlap)
                             {
                                 Workflow.All[i].Delete();
                             }

@@ -231,22 +231,22 @@ namespace NordeRia {
                 // rewrites each of them.
                 foreach (string format in dataFormats) {
                     if (format.Equals("Rich Text Format", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("Rich Text Format")) {
-                        string selectionrtf = e.Data.GetData("Rich Text Format").ToString();
-                        using var rtb = new System.Windows.Forms.RichTextBox() { Rtf = selectionrtf };
+                        string droppedRtf = e.Data.GetData("Rich Text Format").ToString();
+                        using var rtb = new System.Windows.Forms.RichTextBox() { Rtf = droppedRtf };
 
                         // We need to replace any intentional line breaks with a space instead
                         e.Data.SetData("Rich Text Format", rtb.Text.Replace("\r", string.Empty).Replace("\n", " "));
                     } else if (format.Equals("Text", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("Text")) {
-                        string selectiontxt = e.Data.GetData("Text").ToString();
+                        string droppedText = e.Data.GetData("Text").ToString();
                         // Line breaks become single spaces, so "a\r\nb" becomes "a b" and the
                         // dropped text stays on one line.
-                        e.Data.SetData("Text", selectiontxt.Replace("\r", string.Empty).Replace("\n", " "));
+                        e.Data.SetData("Text", droppedText.Replace("\r", string.Empty).Replace("\n", " "));
                     } else if (format.Equals("UnicodeText", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("UnicodeText")) {
-                        string selectiontxt = e.Data.GetData("UnicodeText").ToString();
-                        e.Data.SetData("UnicodeText", selectiontxt.Replace("\r", string.Empty).Replace("\n", " "));
+                        string droppedText = e.Data.GetData("UnicodeText").ToString();
+                        e.Data.SetData("UnicodeText", droppedText.Replace("\r", string.Empty).Replace("\n", " "));
                     } else if (format.Equals("System.String", StringComparison.InvariantCultureIgnoreCase) && e.Data.GetDataPresent("System.String")) {
-                        string selectiontxt = e.Data.GetData("System.String").ToString();
-                        e.Data.SetData("System.String", selectiontxt.Replace("\r", string.Empty).Replace("\n", " "));
+                        string droppedText = e.Data.GetData("System.String").ToString();
+                        e.Data.SetData("System.String", droppedText.Replace("\r", string.Empty).Replace("\n", " "));
                     } else {
                         // Any format other than the text formats handled above is blanked, and the
                         // drop effect is set to None.
@@ -308,8 +308,8 @@ namespace NordeRia {
         private void KeyTxtMouseMove(object sender, System.Windows.Input.MouseEventArgs e) {
             // Either Control key switches the cursor, and the check runs again on every mouse
             // move.
-            bool handsize = System.Windows.Input.Keyboard.IsKeyDown(Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightCtrl);
-            KeyTxt.Cursor = handsize ? Cursors.SizeAll : Cursors.Arrow;
+            bool ctrlDown = System.Windows.Input.Keyboard.IsKeyDown(Key.LeftCtrl) || System.Windows.Input.Keyboard.IsKeyDown(Key.RightCtrl);
+            KeyTxt.Cursor = ctrlDown ? Cursors.SizeAll : Cursors.Arrow;
         }
 
         /// <summary>

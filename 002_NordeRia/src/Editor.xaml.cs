@@ -42,12 +42,12 @@ namespace NordeRia
         public string[] ActionWords = new string[] { "press", "type", "verify", "store", "scroll", "continue", "click", "execute", "report", "navigate" };
         public bool OpeningWorkflow = false;
         public bool AutocompleteEnabled = false;
-        public int SetAutoCompletionMode = 0;
+        public int AutoCompletionMode = 0;
         public bool CompleteMatchAutoComplete = false;
         public string SuggestionAutoComplete = "";
         public string CurrentWordAutoComplete = "";
         public string ActualWordAutoComplete = "";
-        private string PartentKey_Verify = "";
+        private string ParentKey_Verify = "";
         private bool IsScrollToActive = false;
         private int conditionFlag = 0;
         private int valueFlag = 0;
