@@ -365,10 +365,8 @@ namespace NordeRia
                     }
                 }
 
-                FormattedText formattedText = null;
-
                 var text = MainTxt.Document.GetText(true);
-                formattedText = new FormattedText(
+                FormattedText formattedText = new FormattedText(
                     text,
                     System.Globalization.CultureInfo.CurrentCulture,
                     MainTxt.Document.FlowDirection,

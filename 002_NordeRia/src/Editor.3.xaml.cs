@@ -71,8 +71,8 @@ namespace NordeRia {
                         functionPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#663366");
                         // The header text is white only when productName contains "Test", and
                         // black in every other case.
-                        if (productName.ToString().Contains("Test")) functionPara.Foreground = Brushes.White;
-                        else                                         functionPara.Foreground = Brushes.Black;
+                        if (productName.Contains("Test")) functionPara.Foreground = Brushes.White;
+                        else                              functionPara.Foreground = Brushes.Black;
                         rtfDoc.Blocks.Add(functionPara);
                         foreach (WorkflowStep workflowStep in function.All) {
                             Paragraph paragraph = workflowStep.Paragraph.Duplicate();
@@ -86,8 +86,8 @@ namespace NordeRia {
                         appendixPara.Inlines.Clear();
                         appendixPara.Inlines.Add(appendixRun);
                         appendixPara.Background = (SolidColorBrush)new BrushConverter().ConvertFrom("#CC3333");
-                        if (productName.ToString().Contains("Test")) appendixPara.Foreground = Brushes.White;
-                        else                                         appendixPara.Foreground = Brushes.Black;
+                        if (productName.Contains("Test")) appendixPara.Foreground = Brushes.White;
+                        else                              appendixPara.Foreground = Brushes.Black;
                         rtfDoc.Blocks.Add(appendixPara);
 
                         // This paragraph is a target for the appendix RTF. Loading into its full
@@ -205,8 +205,7 @@ namespace NordeRia {
             // The finally block always clears the flag, even after an exception.
             if (_isHandlingSelectionChanged) return;
             AppLogger.Logger.Information("MainTxt_SelectionChanged Start");
-            DateTime now = DateTime.Now;
-            _lastSelectionChange        = now;
+            _lastSelectionChange        = DateTime.Now;
             _isHandlingSelectionChanged = true;
             EventId eventId = new EventId("MainTxt_SelectionChanged".GetHashCode(), "MainTxt_SelectionChanged");
             Guid correlationId = Guid.NewGuid();
@@ -216,9 +215,8 @@ namespace NordeRia {
                 // both ends included, and that span's parent block is still in the document.
                 // Otherwise it is reset to false.
                 if (liveLiteralSpan != null && MainTxt.Document.Blocks.Contains(liveLiteralSpan.Parent as Block)) {
-                    bool insideQuotes = MainTxt.CaretPosition.CompareTo(liveLiteralSpan.ContentStart) >= 0 &&
-                                        MainTxt.CaretPosition.CompareTo(liveLiteralSpan.ContentEnd) <= 0;
-                    isInsideQuotes = insideQuotes;
+                    isInsideQuotes = MainTxt.CaretPosition.CompareTo(liveLiteralSpan.ContentStart) >= 0 &&
+                                     MainTxt.CaretPosition.CompareTo(liveLiteralSpan.ContentEnd) <= 0;
                 }
                 else {
                     isInsideQuotes = false;

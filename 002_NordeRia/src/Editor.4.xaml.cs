@@ -90,7 +90,6 @@ namespace NordeRia
                     var lineResult = "";
 
                     #region Append Last Key Press Till Now on Field
-                    var name = MainTxt.Name;
                     var lastTypedWord = new TextRange(MainTxt.CaretPosition.GetLineStartPosition(0), MainTxt.CaretPosition).Text;
                     // Line breaks become spaces so the last split element is the word being typed;
                     // with "open ver" the last element is "ver".
@@ -228,8 +227,7 @@ namespace NordeRia
                                     // of its text stays.
                                     fieldRun.Tag = "PlainText";
                                     ((Run)fieldRun).Text = ((Run)fieldRun).Text.Remove(wordIndex, CurrentWordAutoComplete.Length).Insert(wordIndex, ActualWordAutoComplete);
-                                    var caretposition = ((Run)fieldRun).ContentEnd;
-                                    MainTxt.CaretPosition = caretposition;
+                                    MainTxt.CaretPosition = ((Run)fieldRun).ContentEnd;
                                 }
                             }
                             SuggestionAutoComplete = string.Empty;
@@ -267,7 +265,7 @@ namespace NordeRia
                                 fieldBefore = ((Inline)MainTxt.CaretPosition.Parent).PreviousInline.GetText();
                             }
 
-                            replaceRun.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length)), CurrentWordAutoComplete.Length + textInRun.Length);
+                            replaceRun.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete), CurrentWordAutoComplete.Length + textInRun.Length);
                         }
 
                         // Text that followed the caret is kept as a PlainText run after the field,
@@ -341,7 +339,7 @@ namespace NordeRia
                                 fieldBefore = ((Inline)MainTxt.CaretPosition.Parent).PreviousInline.GetText();
                             }
 
-                            replaceRunMatch.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete.Substring(0, CurrentWordAutoComplete.Length)), CurrentWordAutoComplete.Length + textInRun.Length);
+                            replaceRunMatch.Text = fieldBefore.Remove(fieldBefore.LastIndexOf(CurrentWordAutoComplete), CurrentWordAutoComplete.Length + textInRun.Length);
                         }
 
                         if (!string.IsNullOrEmpty(textInRun))
@@ -568,7 +566,7 @@ namespace NordeRia
             {
                 AppLogger.Logger.Error(ex, "Exception at HandleSafeBackspace.{@eventId} {@correlationId}", eventId, correlationId);
                 // Ako je neočekivan izuzetak, nećemo se rušiti celo — možda je TextPointer stigao do kraja dok je radio GetPositionAtOffset:
-                MessageBox.Show("Error:" + ex.Message.ToString());
+                MessageBox.Show("Error:" + ex.Message);
             }
         }
 

@@ -169,7 +169,6 @@ public partial class Editor
             _BlockPageSizing = false;
             Refresh(true, true);
             tabbing = false;
-            var currentInLine = MainTxt.CaretPosition.Parent;
             var placeholders = MainTxt.CaretPosition.Paragraph.Inlines
                               .Where(i => i.Tag?.ToString() == "Placeholder")
                               .ToList();
@@ -467,7 +466,7 @@ public partial class Editor
 
                 // Start a new process which is a copy of this one.
                 System.Diagnostics.Process newProcess = new System.Diagnostics.Process();
-                newProcess.StartInfo.FileName = System.Windows.Application.ResourceAssembly.GetName().Name.ToString();
+                newProcess.StartInfo.FileName = System.Windows.Application.ResourceAssembly.GetName().Name;
 
                 newProcess.Start();
                 // Polls every 100 ms until the child process reports a StartTime, which throws
@@ -510,7 +509,7 @@ public partial class Editor
             {
                 StartInfo =
                     {
-                        FileName = System.Windows.Application.ResourceAssembly.GetName().Name.ToString(),
+                        FileName = System.Windows.Application.ResourceAssembly.GetName().Name,
                     }
             };
             System.Windows.MessageBox.Show(myProcess.StartInfo.FileName);

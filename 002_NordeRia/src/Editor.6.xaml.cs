@@ -92,7 +92,7 @@ namespace NordeRia
 
                     // A product name containing "Test" gets its own side panel colours in both
                     // modes.
-                    if (productName.ToString().Contains("Test"))
+                    if (productName.Contains("Test"))
                     {
                         KeyTxt.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#006699") : Tools.ToSolidColorBrush("#006699");
                         ReviewContainer.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#006699") : Tools.ToSolidColorBrush("#222222");
@@ -113,7 +113,7 @@ namespace NordeRia
                     Grid.SetColumnSpan(MainTxt, 4);
                     GridSplitter.Visibility = Visibility.Collapsed;
 
-                    if (productName.ToString().Contains("Test"))
+                    if (productName.Contains("Test"))
                     {
                         ReviewContainer.Background = Tools.ToSolidColorBrush("#006699");
                     }
@@ -122,7 +122,7 @@ namespace NordeRia
                         ReviewContainer.Background = Brushes.Transparent;
                     }
 
-                    if (productName.ToString().Contains("Test"))
+                    if (productName.Contains("Test"))
                     {
                         KeyTxt.Background = Brushes.White;
                     }
@@ -220,7 +220,7 @@ namespace NordeRia
                 BackgroundColorBtn.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#CCCCCC") : Tools.ToSolidColorBrush("#333333");
                 BackgroundColorTxt.Foreground = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#000000") : Tools.ToSolidColorBrush("#FFFFFF");
 
-                if (productName.ToString().Contains("Test"))
+                if (productName.Contains("Test"))
                 {
                     KeyTxt.Foreground = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#FFFFFF") : Tools.ToSolidColorBrush("#FFFFFF");
                 }
@@ -234,7 +234,7 @@ namespace NordeRia
                 {
                     ReviewContainer.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#CCCCCC") : Tools.ToSolidColorBrush("#222222");
 
-                    if (productName.ToString().Contains("Test"))
+                    if (productName.Contains("Test"))
                     {
                         KeyTxt.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#006699") : Tools.ToSolidColorBrush("#006699");
                         ReviewContainer.Background = Workflow.IsLightMode ? Tools.ToSolidColorBrush("#006699") : Tools.ToSolidColorBrush("#222222");
@@ -248,9 +248,9 @@ namespace NordeRia
                 }
                 else
                 {
-                    ReviewContainer.Background = productName.ToString().Contains("Test") ? Tools.ToSolidColorBrush("#006699") : Brushes.Transparent;
+                    ReviewContainer.Background = productName.Contains("Test") ? Tools.ToSolidColorBrush("#006699") : Brushes.Transparent;
 
-                    if (productName.ToString().Contains("Test"))
+                    if (productName.Contains("Test"))
                     {
                         KeyTxt.Background = Tools.ToSolidColorBrush("#006699");
                     }
@@ -271,17 +271,17 @@ namespace NordeRia
                 // one another in return.
                 if (Workflow.GetType().Equals(typeof(Workflow)))
                 {
-                    foreach (AppendixEditor appendixEditor in ((MainWindow)MainWindow.Current).AppendixEditorWindows)
+                    foreach (AppendixEditor appendixEditor in MainWindow.Current.AppendixEditorWindows)
                     {
                         appendixEditor.RefreshLightDarkMode();
                     }
 
-                    foreach (FunctionEditor functionEditor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
+                    foreach (FunctionEditor functionEditor in MainWindow.Current.FunctionEditorWindows)
                     {
                         functionEditor.RefreshUserSettings();
                     }
 
-                    foreach (CompareView compareView in ((MainWindow)MainWindow.Current).CompareViewWindows)
+                    foreach (CompareView compareView in MainWindow.Current.CompareViewWindows)
                     {
                         compareView.RefreshLightDarkMode();
                     }
@@ -433,7 +433,7 @@ namespace NordeRia
 
                 if (Workflow.GetType().Equals(typeof(Workflow)))
                 {
-                    foreach (FunctionEditor functionEditor in ((MainWindow)MainWindow.Current).FunctionEditorWindows)
+                    foreach (FunctionEditor functionEditor in MainWindow.Current.FunctionEditorWindows)
                     {
                         functionEditor.RefreshUserSettings();
                     }

@@ -313,7 +313,7 @@ namespace NordeRia
                             var hlink = (Hyperlink)i;
                             // Inside a pasted hyperlink, nested spans are flattened: their inlines
                             // move up to the hyperlink and the empty span is removed.
-                            foreach (var hInline in ((Span)hlink).Inlines.ToList())
+                            foreach (var hInline in hlink.Inlines.ToList())
                             {
                                 if (hInline is Span)
                                 {
@@ -321,9 +321,9 @@ namespace NordeRia
                                     foreach (var inInline in span.Inlines.ToList())
                                     {
                                         span.Inlines.Remove(inInline);
-                                        ((Span)hlink).Inlines.Add(inInline);
+                                        hlink.Inlines.Add(inInline);
                                     }
-                                    ((Span)hlink).Inlines.Remove(span);
+                                    hlink.Inlines.Remove(span);
                                 }
                             }
                         }
@@ -428,7 +428,7 @@ namespace NordeRia
                             if (inline is Hyperlink)
                             {
                                 var hlink = (Hyperlink)inline;
-                                foreach (var hInline in ((Span)hlink).Inlines.ToList())
+                                foreach (var hInline in hlink.Inlines.ToList())
                                 {
                                     if (hInline is Span)
                                     {
@@ -436,9 +436,9 @@ namespace NordeRia
                                         foreach (var inInline in span.Inlines.ToList())
                                         {
                                             span.Inlines.Remove(inInline);
-                                            ((Span)hlink).Inlines.Add(inInline);
+                                            hlink.Inlines.Add(inInline);
                                         }
-                                        ((Span)hlink).Inlines.Remove(span);
+                                        hlink.Inlines.Remove(span);
                                     }
                                 }
                             }
@@ -463,7 +463,7 @@ namespace NordeRia
                         if (inline is Hyperlink)
                         {
                             var hlink = (Hyperlink)i;
-                            foreach (var hInline in ((Span)hlink).Inlines.ToList())
+                            foreach (var hInline in hlink.Inlines.ToList())
                             {
                                 if (hInline is Span)
                                 {
@@ -471,9 +471,9 @@ namespace NordeRia
                                     foreach (var inInline in span.Inlines.ToList())
                                     {
                                         span.Inlines.Remove(inInline);
-                                        ((Span)hlink).Inlines.Add(inInline);
+                                        hlink.Inlines.Add(inInline);
                                     }
-                                    ((Span)hlink).Inlines.Remove(span);
+                                    hlink.Inlines.Remove(span);
                                 }
                             }
                         }

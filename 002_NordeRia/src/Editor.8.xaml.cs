@@ -91,7 +91,6 @@ namespace NordeRia
                     // Clear and SetDataObject throw when another process holds the clipboard open;
                     // the catch reports that case to the user.
                     System.Windows.Clipboard.Clear();
-                    StringBuilder keys = new StringBuilder();
                     DataObject clip = new DataObject();
                     using (Stream s = new MemoryStream())
                     {
@@ -99,8 +98,6 @@ namespace NordeRia
                         // as UTF-8 gives the same text.
                         MainTxt.Selection.Save(s, DataFormats.Rtf);
                         clip.SetText(Encoding.UTF8.GetString(((MemoryStream)s).ToArray()), TextDataFormat.Rtf);
-
-                        var data = Encoding.UTF8.GetString(((MemoryStream)s).ToArray());
 
                     }
                     if (clip != null)
@@ -213,8 +210,6 @@ namespace NordeRia
                                 }
                                 else
                                 {
-                                    string mainText = MainTxt.Selection.Text;
-
                                     var textInRun = string.Empty;
 
                                     // The selection starts inside this inline's range but ends
