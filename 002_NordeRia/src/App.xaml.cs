@@ -178,13 +178,13 @@ namespace NordeRia
                 for (int i = 0; i < ps.Count(); i++)
                 {
                     // we get the folder of every instance
-                    string prbFolder = GetExecutablePath(ps[i]);
+                    string processFolder = GetExecutablePath(ps[i]);
 
                     // if the process is not the current proccess
                     // and its running from the same folder OR is running from the same process name no matter where
                     // we then know it is another instance of the same program we're running right now.
                     // We need to be sure it is not the same process
-                    if (ps[i].Id.Equals(MyProcess.Id) == false && MyFolder.Equals(prbFolder, StringComparison.InvariantCultureIgnoreCase))
+                    if (ps[i].Id.Equals(MyProcess.Id) == false && MyFolder.Equals(processFolder, StringComparison.InvariantCultureIgnoreCase))
                     {
                         // We check if the process owns a main window.
                         // If not, then it is not the program that started it
@@ -693,9 +693,9 @@ namespace NordeRia
                     _retryWorker = new CrashRetryWorker(_bugService.ProcessZipAsync);
                     AppLogger.Logger?.Information("Crash-to-AzDO wire-up started (Manifest: {manifestPath}).", manifestPath);
                 }
-                catch (Exception wcfPipeLineEx)
+                catch (Exception crashSetupEx)
                 {
-                    AppLogger.Logger?.Error(wcfPipeLineEx, "Failed to initialize Crash-to-AzDO services.");
+                    AppLogger.Logger?.Error(crashSetupEx, "Failed to initialize Crash-to-AzDO services.");
                 }
 
             }
@@ -1099,7 +1099,7 @@ namespace NordeRia
         }
         internal static string NormalizePackageVersion(string version, string reference)
         {
-            if (System.Version.TryParse(version, out var pkg) && System.Version.TryParse(reference, out var v500))
+            if (System.Version.TryParse(version, out _) && System.Version.TryParse(reference, out _))
             {
                 var verParts = version.Split('.');
                 var refParts = reference.Split('.');

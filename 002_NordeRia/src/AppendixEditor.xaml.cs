@@ -23,7 +23,7 @@ namespace NordeRia
 {
     public partial class AppendixEditor : Window
     {
-        private bool isAppenidValue = false;
+        private bool isAppendixValueCleared = false;
         private const double _PageWidthOffset = 300.0;
 
         private SearchManager _SearchManager = new SearchManager();
@@ -55,7 +55,7 @@ namespace NordeRia
         {
             SetPageWidthDynamically();
             _LastInput = DateTime.Now;
-            this.isAppenidValue = false;
+            this.isAppendixValueCleared = false;
         }
 
         private void OnPaste(object sender, DataObjectPastingEventArgs e)
@@ -130,17 +130,17 @@ namespace NordeRia
                 ? Tools.ToSolidColorBrush("#FFFFFF")
                 : Tools.ToSolidColorBrush("#333333");
 
-            SolidColorBrush backgroundColorBrush = _Appendix.Owner.IsLightMode
+            SolidColorBrush foregroundColorBrush = _Appendix.Owner.IsLightMode
                 ? Tools.ToSolidColorBrush("#000000")
                 : Tools.ToSolidColorBrush("#FFFFFF");
 
-            AppendixValueTxt.Foreground = backgroundColorBrush;
+            AppendixValueTxt.Foreground = foregroundColorBrush;
 
             // The foreground is applied to every run, which overwrites any colour the RTF carried;
             // it is run again after each load.
             new TextRange(AppendixValueTxt.Document.ContentStart, AppendixValueTxt.Document.ContentEnd).ApplyPropertyValue(
                 TextElement.ForegroundProperty,
-                backgroundColorBrush);
+                foregroundColorBrush);
         }
 
         public void RefreshTitle()
@@ -211,15 +211,15 @@ namespace NordeRia
         }
         private void ExportAppendixClick(object sender, RoutedEventArgs e)
         {
-            var Save = new Microsoft.Win32.SaveFileDialog();
-            Save.DefaultExt = ".hpac";
-            Save.Filter = "Capture (*.hpac)|*.hpac|RTF Files(*.rtf)|*.rtf";
-            Save.Title = "Save As..";
+            var saveDialog = new Microsoft.Win32.SaveFileDialog();
+            saveDialog.DefaultExt = ".hpac";
+            saveDialog.Filter = "Capture (*.hpac)|*.hpac|RTF Files(*.rtf)|*.rtf";
+            saveDialog.Title = "Save As..";
 
-            var result = Save.ShowDialog();
+            var result = saveDialog.ShowDialog();
             if (result == true)
             {
-                var filePath = Save.FileName;
+                var filePath = saveDialog.FileName;
 
                 try
                 {
@@ -291,7 +291,7 @@ namespace NordeRia
             editorControl.Appendix.Document = e.NewValue.ToString();
 
             // The reload is deferred so it does not run inside the property change. Because it
-            // replaces the editor content it raises TextChanged, which resets isAppenidValue.
+            // replaces the editor content it raises TextChanged, which resets isAppendixValueCleared.
             editorControl.Dispatcher.BeginInvoke(() =>
             {                   
                 try
@@ -359,10 +359,10 @@ namespace NordeRia
             using (MemoryStream ms = new MemoryStream())
             {
                 textRange.Save(ms, DataFormats.Rtf);
-                // isAppenidValue is true only after "Clear Appendix" and false again after any
+                // isAppendixValueCleared is true only after "Clear Appendix" and false again after any
                 // text change, so a clear followed by no typing is stored as an empty string
                 // instead of the RTF of an empty document.
-                newValue = this.isAppenidValue ? string.Empty : Encoding.ASCII.GetString(ms.ToArray());
+                newValue = this.isAppendixValueCleared ? string.Empty : Encoding.ASCII.GetString(ms.ToArray());
             }
 
             string oldValue = this.GetValue(ValueProperty) == null
@@ -527,10 +527,10 @@ namespace NordeRia
                     // The two entries swap positions by index; both appendices must still be in
                     // Appendices, or IndexOf returns -1 and the indexer throws.
                     int itemIndex = this._Appendix.Owner.Appendices.IndexOf(appendix);
-                    int currendIndex = this._Appendix.Owner.Appendices.IndexOf(this.Appendix);
+                    int currentIndex = this._Appendix.Owner.Appendices.IndexOf(this.Appendix);
 
                     this._Appendix.Owner.Appendices[itemIndex] = this.Appendix;
-                    this._Appendix.Owner.Appendices[currendIndex] = appendix;
+                    this._Appendix.Owner.Appendices[currentIndex] = appendix;
 
                     this.Appendix.Refresh();
                     appendix.Refresh();
@@ -655,7 +655,7 @@ namespace NordeRia
         private void CleaAppendixValue(object sender, RoutedEventArgs e)
         {
             AppendixValueTxt.Document.Blocks.Clear();
-            isAppenidValue = true;
+            isAppendixValueCleared = true;
         }
 
         public void DeleteSelectedRowsFromTable()

@@ -116,7 +116,7 @@ namespace NordeRia
                 Thread.Sleep(100);
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    int tm = 3 - Convert.ToInt32(Math.Floor(DateTime.Now.Subtract(_InitializeTime).TotalSeconds));
+                    int secondsLeft = 3 - Convert.ToInt32(Math.Floor(DateTime.Now.Subtract(_InitializeTime).TotalSeconds));
                     DisplayTxt.Text = String.Format(@"
 
 
@@ -130,7 +130,7 @@ namespace NordeRia
 
 
 
-                    Starting in {1}...", _Difficulty, tm).ToUpper();
+                    Starting in {1}...", _Difficulty, secondsLeft).ToUpper();
                 }));
             }
 
@@ -173,23 +173,23 @@ namespace NordeRia
             {
                 // The level number changes only if at least one setting moved, so it stops at the
                 // limits. The map is rebuilt either way, even mid-game.
-                bool bDif = false;
+                bool difficultyChanged = false;
                 if (_Speed > 100)
                 {
                     _Speed -= 50;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
                 if (_WallCount > 10)
                 {
                     _WallCount -= 10;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
                 if (_NumBeasts < 20)
                 {
                     _NumBeasts += 5;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
-                if (bDif)
+                if (difficultyChanged)
                 {
                     _Difficulty += 1;
                 }
@@ -197,23 +197,23 @@ namespace NordeRia
             }
             else if (e.Key == Key.Subtract || e.Key == Key.OemMinus)
             {
-                bool bDif = false;
+                bool difficultyChanged = false;
                 if (_Speed < 1000)
                 {
                     _Speed += 50;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
                 if (_WallCount < 200)
                 {
                     _WallCount += 10;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
                 if (_NumBeasts > 5)
                 {
                     _NumBeasts -= 5;
-                    bDif = true;
+                    difficultyChanged = true;
                 }
-                if (bDif)
+                if (difficultyChanged)
                 {
                     _Difficulty -= 1;
                 }

@@ -52,20 +52,20 @@ namespace NordeRia {
 		/// This method calls when we want to show the track list grid
 		/// </summary>
 		public static ChangeTrackingWindow ShowData() {
-			var ChangeTrackingWindow = new ChangeTrackingWindow(); ;
-			ChangeTrackingWindow.TrackListItems("PageLoad");//The tracklist items will displayed
-			ChangeTrackingWindow.Show();
-			return ChangeTrackingWindow;
+			var window = new ChangeTrackingWindow();
+			window.TrackListItems("PageLoad");//The tracklist items will displayed
+			window.Show();
+			return window;
 		}
 		/// <summary>
 		/// This method is called when we want to hide and display the specified text
 		/// </summary>
 		public static ChangeTrackingWindow HideData() {
-			var ChangeTracking = new ChangeTrackingWindow {
+			var window = new ChangeTrackingWindow {
 				txtloaddata = { Text = "No Changes to be tracked in Change Tracker" }
 			};
-			ChangeTracking.Show();
-			return ChangeTracking;
+			window.Show();
+			return window;
 		}
 		/// <summary>
 		/// chroom button hover event when we hover the mouse cursor

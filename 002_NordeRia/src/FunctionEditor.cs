@@ -216,7 +216,7 @@ namespace NordeRia
 
         /// <summary>
         /// Runs when the edit box loses keyboard focus. It checks the trimmed name and puts the
-        /// original text back when the name is a duplicate, is rejected by IsValid, or is
+        /// original text back when the name is a duplicate, is rejected by IsRejectedName, or is
         /// "Untitled".
         /// </summary>
         private void FunctionNameTxtEdit_LostFocus(object sender, RoutedEventArgs e)
@@ -235,19 +235,19 @@ namespace NordeRia
                     return;
                 }
 
-                var _functions = _Function.Owner.Functions;
+                var functions = _Function.Owner.Functions;
 
                 if (newFunctionValue != "Untitled")
                 {
                     // Case-insensitive count over the owner's functions. Only a count above one is
                     // treated as a clash.
-                    int isExist = _functions.Count(x => x.Name.ToLower() == newFunctionValue.ToLower());
-                    if (isExist > 1)
+                    int sameNameCount = functions.Count(x => x.Name.ToLower() == newFunctionValue.ToLower());
+                    if (sameNameCount > 1)
                     {
                         MessageBox.Show("Function name is already provided or exist in workflow", "Function Name", MessageBoxButton.OK, MessageBoxImage.Information);
                         tb.Text = _originalValue;
                     }
-                    else if (IsValid(newFunctionValue))
+                    else if (IsRejectedName(newFunctionValue))
                     {
                         MessageBox.Show("Please provide valid unique function name and function name should not be exist as it is in workflow steps", "Function Name", MessageBoxButton.OK, MessageBoxImage.Information);
                         tb.Text = _originalValue;
@@ -297,7 +297,7 @@ namespace NordeRia
         /// fewer, belongs to a workflow with a single empty step, or appears in some step's text
         /// outside hyperlink runs.
         /// </summary>
-        private bool IsValid(string value)
+        private bool IsRejectedName(string value)
         {
             if (string.IsNullOrWhiteSpace(value) || (value.Length <= 3))
             {

@@ -114,26 +114,26 @@ namespace NordeRia
             AppLogger.Logger.Information("MainWindow: OpenFunction initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
             // Each function has at most one editor window. Opening it again brings the existing
             // window to the front instead of creating another.
-            if (_FunctionEditorWindows.Any(function => function.Function == Function))
+            if (_FunctionEditorWindows.Any(editor => editor.Function == Function))
             {
-                FunctionEditor function = _FunctionEditorWindows.Where(function => function.Function == Function).FirstOrDefault();
-                function.Activate();
-                return function;
+                FunctionEditor openEditor = _FunctionEditorWindows.Where(editor => editor.Function == Function).FirstOrDefault();
+                openEditor.Activate();
+                return openEditor;
             }
 
             UseCaseTracker.Track("User opened function '{0}'", Function.Name);
-            FunctionEditor wind = new FunctionEditor() { Function = Function };
-            _FunctionEditorWindows.Add(wind);
+            FunctionEditor editor = new FunctionEditor() { Function = Function };
+            _FunctionEditorWindows.Add(editor);
             // This Closed handler removes the window from the list, so the list only holds windows
             // that are still open.
-            wind.Closed += FunctionEditorClosed;
-            wind.Show();
+            editor.Closed += FunctionEditorClosed;
+            editor.Show();
 
             // The editor is placed after Show, offset 25 pixels right and down from the main
             // window, so it appears cascaded over it.
-            wind.Left = this.Left + 25;
-            wind.Top = this.Top + 25;
-            return wind;
+            editor.Left = this.Left + 25;
+            editor.Top = this.Top + 25;
+            return editor;
         }
         #endregion
         #region Window Events
@@ -296,9 +296,9 @@ namespace NordeRia
                         // removed that function.
                         if (Editor.Workflow.RemoveFunction(function))
                         {
-                            if (_FunctionEditorWindows.Any(wind => wind.Function == function))
+                            if (_FunctionEditorWindows.Any(editor => editor.Function == function))
                             {
-                                _FunctionEditorWindows.Where(wind => wind.Function == function).FirstOrDefault().Close();
+                                _FunctionEditorWindows.Where(editor => editor.Function == function).FirstOrDefault().Close();
                             }
 
                             RefreshFunctionsMenu();

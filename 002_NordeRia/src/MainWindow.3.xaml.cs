@@ -453,15 +453,15 @@ namespace NordeRia
 
         private void ConfigClick(object sender, RoutedEventArgs e)
         {
-            if (_ConfigClick != null)
+            if (_ConfigurationWindow != null)
             {
-                _ConfigClick.Close();
+                _ConfigurationWindow.Close();
             }
-            _ConfigClick = Configuration.ShowData();
-            _ConfigClick.Activate();
-            _ConfigClick.Closed += (ss, ee) =>
+            _ConfigurationWindow = Configuration.ShowData();
+            _ConfigurationWindow.Activate();
+            _ConfigurationWindow.Closed += (ss, ee) =>
             {
-                _ConfigClick = null;
+                _ConfigurationWindow = null;
                 // The auto-complete state is read again after the configuration window closes, to
                 // pick up any change made there.
                 SetAutoCompleteAction();

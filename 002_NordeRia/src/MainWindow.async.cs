@@ -342,8 +342,8 @@ namespace NordeRia
             var correlationId = Guid.NewGuid();
             AppLogger.Logger.Information("MainWindow: VersionsCompareMenuItemClick initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
             var mi = (MenuItem)sender;
-            var capdoc = mi.Tag as VersionTracking;
-            var win = new CompareView(capdoc.UnparsedWorkflow, Editor.Workflow.GenerateFileContent(0, false, true, true, true, true, true, true, true));
+            var versionTracking = mi.Tag as VersionTracking;
+            var win = new CompareView(versionTracking.UnparsedWorkflow, Editor.Workflow.GenerateFileContent(0, false, true, true, true, true, true, true, true));
             _CompareViewWindows.Add(win);
             win.Closed += this.CompareViewClosed;
             win.Show();
@@ -366,10 +366,10 @@ namespace NordeRia
                     {
                         if (Editor.Workflow.RemoveAppendix(appendix))
                         {
-                            if (_AppendixEditorWindows.Any(wind => (wind.Appendix == appendix)))
+                            if (_AppendixEditorWindows.Any(editor => (editor.Appendix == appendix)))
                             {
-                                var wind = _AppendixEditorWindows.FirstOrDefault(wind => (wind.Appendix == appendix));
-                                wind.Close();
+                                var editor = _AppendixEditorWindows.FirstOrDefault(editor => (editor.Appendix == appendix));
+                                editor.Close();
                             }
                             RefreshAppendicesMenu();
                         }
@@ -458,11 +458,11 @@ namespace NordeRia
             try
             {
                 AppLogger.Logger.Information("MainWindow: OpenAppendix initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
-                if (_AppendixEditorWindows.Any(appendix => appendix.Appendix == Appendix))
+                if (_AppendixEditorWindows.Any(editor => editor.Appendix == Appendix))
                 {
-                    var appendix = _AppendixEditorWindows.FirstOrDefault(appendix => appendix.Appendix == Appendix);
-                    appendix.Activate();
-                    return appendix;
+                    var openEditor = _AppendixEditorWindows.FirstOrDefault(editor => editor.Appendix == Appendix);
+                    openEditor.Activate();
+                    return openEditor;
                 }
                 else
                 {

@@ -38,13 +38,13 @@ namespace NordeRia
         private HelpWindow _HelpWindow;
         private CaptureWindow _CaptureWindow;
         private FileDialogue _FileDialogue;
-        private Configuration _ConfigClick;
+        private Configuration _ConfigurationWindow;
         private Configuration configuration;
 
         private DispatcherTimer _timer;
         private int seconds;
 
-        private string HeaderScreen;
+        private string _AuthMenuHeader;
         /// <summary>
         /// The menu item whose job waits for the Hub sign-in.
         /// </summary>
@@ -162,7 +162,7 @@ namespace NordeRia
 
         private void SignInBtn_Click(object sender, RoutedEventArgs e)
         {
-            if (!HubConnection.Authenticate(UsernameTxt.Text, PasswordTxt.Password, "SignIn", HeaderScreen))
+            if (!HubConnection.Authenticate(UsernameTxt.Text, PasswordTxt.Password, "SignIn", _AuthMenuHeader))
             {
                 MessageBox.Show(this, "Could not sign in to HUB with that username and password.", "Capture", MessageBoxButton.OK, MessageBoxImage.Error);
                 return;
@@ -521,11 +521,11 @@ namespace NordeRia
                 {
                     // e.Source is cast to HeaderedItemsControl, so this throws when the event
                     // comes from a control without a header. The catch below only logs it.
-                    HeaderScreen = ((System.Windows.Controls.HeaderedItemsControl)e.Source).Header.ToString();
+                    _AuthMenuHeader = ((System.Windows.Controls.HeaderedItemsControl)e.Source).Header.ToString();
 
                     // If hub authentication fails, the auth frame is shown and nothing is opened
                     // or saved.
-                    if (HubConnection.Authenticate(UsernameTxt.Text, PasswordTxt.Password, "Open", HeaderScreen))
+                    if (HubConnection.Authenticate(UsernameTxt.Text, PasswordTxt.Password, "Open", _AuthMenuHeader))
                     {
                         if (VELTAVEX == "Save to HUB")
                         {
@@ -581,7 +581,7 @@ namespace NordeRia
             // it again leaves the earlier timer still ticking.
             _timer = new DispatcherTimer();
             _timer.Interval = TimeSpan.FromSeconds(Interval);
-            _timer.Tick += new EventHandler(SaveLocallyClick);
+            _timer.Tick += new EventHandler(AutoSaveTimerTick);
             _timer.Start();
         }
 
@@ -589,7 +589,7 @@ namespace NordeRia
         {
             _timer = new DispatcherTimer();
             _timer.Interval = TimeSpan.FromSeconds(Interval);
-            _timer.Tick += new EventHandler(SaveLocallyClick);
+            _timer.Tick += new EventHandler(AutoSaveTimerTick);
             _timer.Start();
         }
 
@@ -692,7 +692,7 @@ namespace NordeRia
             Editor.SaveLocally(false, "SaveLocally");
         }
 
-        private void SaveLocallyClick(object sender, EventArgs e)
+        private void AutoSaveTimerTick(object sender, EventArgs e)
         {
             // The timer keeps ticking, but saves happen only while AutoSave is "true" and an
             // interval is set, so turning the option off takes effect without stopping the timer.
@@ -768,10 +768,10 @@ namespace NordeRia
                 // sent for review.
                 if (Editor != null && Editor.Workflow != null && Editor.Workflow.HubId > 0 && Team.Current != null && Team.Current.User != null)
                 {
-                    var hubWorflow = NordeRia.Library.Hub.Workflow.GetById(Editor.Workflow.HubId);
-                    if (hubWorflow != null)
+                    var hubWorkflow = NordeRia.Library.Hub.Workflow.GetById(Editor.Workflow.HubId);
+                    if (hubWorkflow != null)
                     {
-                        WorkflowApprovalRequest.Create(hubWorflow);
+                        WorkflowApprovalRequest.Create(hubWorkflow);
                     }
                     else
                     {

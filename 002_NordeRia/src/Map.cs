@@ -18,20 +18,20 @@ namespace NordeRia
         //Grid
         public int Width = 71;
         public int Height = 31;
-        private char[][] _Map;
+        private char[][] _Grid;
         private Random _Random = new Random();
 
         public Map(int BeastCount, int WallCount)
         {
             this.Beasts = new Beast[BeastCount];
-            _Map = new char[Height][];
+            _Grid = new char[Height][];
 
             for (int j = 0; j < Height; j++)
             {
-                _Map[j] = new char[Width];
+                _Grid[j] = new char[Width];
                 for (int i = 0; i < Width; i++)
                 {
-                    _Map[j][i] = ' ';
+                    _Grid[j][i] = ' ';
                 }
             }
 
@@ -45,10 +45,10 @@ namespace NordeRia
                 {
                     if (j == 0 || i == 0 || j == Height - 1 || i == Width - 1)
                     {
-                        _Map[j][i] = '░';
+                        _Grid[j][i] = '░';
                         Walls[wallCounter] = new Wall(this, new Coordinate(i, j));
                         //Make sure this is fresh
-                        _Map[Walls[wallCounter].Coordinate.Y][Walls[wallCounter].Coordinate.X] = '░';
+                        _Grid[Walls[wallCounter].Coordinate.Y][Walls[wallCounter].Coordinate.X] = '░';
                         wallCounter++;
                     }
                 }
@@ -60,7 +60,7 @@ namespace NordeRia
             {
                 Walls[i] = new Wall(this, GetRandomOpenPosition());
                 //Make sure this is fresh
-                _Map[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
+                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
             }
 
             for (int i = 0; i < Beasts.Length; i++)
@@ -68,11 +68,11 @@ namespace NordeRia
                 // Every third beast is super. 5 beasts give one (index 2), and 20 give six.
                 Beasts[i] = new Beast(this, GetRandomOpenPosition(), ((i + 1) % 3 == 0));
                 //Make sure this is fresh
-                _Map[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] =  Beasts[i].IsSuperBeast ? '♦' : '◊';
+                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] =  Beasts[i].IsSuperBeast ? '♦' : '◊';
             }
 
             this.Fighter = new Fighter(this, GetRandomOpenPosition());
-            _Map[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
+            _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
         }
 
         /// <summary>
@@ -82,31 +82,31 @@ namespace NordeRia
         {
             for (int j = 0; j < Height; j++)
             {
-                _Map[j] = new char[Width];
+                _Grid[j] = new char[Width];
                 for (int i = 0; i < Width; i++)
                 {
-                    _Map[j][i] = ' ';
+                    _Grid[j][i] = ' ';
                 }
             }
 
             // Later writes win: walls cover beasts, and the fighter is drawn on top.
             for (int i = 0; i < Beasts.Length; i++)
             {
-                _Map[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] = Beasts[i].IsSuperBeast ? '♦' : '◊';
+                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] = Beasts[i].IsSuperBeast ? '♦' : '◊';
             }
 
             for (int i = 0; i < Walls.Length; i++)
             {
-                _Map[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
+                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
             }
 
             if (this.Fighter != null)
-                _Map[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
+                _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
 
             StringBuilder sb = new StringBuilder();
             for (int j = 0; j < Height; j++)
             {
-                sb.AppendLine(string.Join(string.Empty, _Map[j]));
+                sb.AppendLine(string.Join(string.Empty, _Grid[j]));
             }
             return sb.ToString();
         }
@@ -124,44 +124,44 @@ namespace NordeRia
         public bool IsPositionFree(int X, int Y)
         {
             // Only the far edges are range-checked. Callers keep X and Y non-negative.
-            if (_Map == null || Y >= _Map.Length || _Map[Y] == null || X >= _Map[Y].Length)
+            if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Map[Y][X] == ' ');
+            return (_Grid[Y][X] == ' ');
         }
 
 
         public bool IsPositionWall(int X, int Y)
         {
-            if (_Map == null || Y >= _Map.Length || _Map[Y] == null || X >= _Map[Y].Length)
+            if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Map[Y][X] == '░');
+            return (_Grid[Y][X] == '░');
         }
 
         public bool IsPositionBeast(int X, int Y)
         {
-            if (_Map == null || Y >= _Map.Length || _Map[Y] == null || X >= _Map[Y].Length)
+            if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Map[Y][X] == '◊');
+            return (_Grid[Y][X] == '◊');
         }
 
         public bool IsPositionSuperBeast(int X, int Y)
         {
-            if (_Map == null || Y >= _Map.Length || _Map[Y] == null || X >= _Map[Y].Length)
+            if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Map[Y][X] == '♦');
+            return (_Grid[Y][X] == '♦');
         }
 
         public bool IsPositionFighter(int X, int Y)
         {
             // Returns false once Fighter is null, even before Render clears the old mark.
-            if (Fighter == null || Y >= _Map.Length || _Map[Y] == null || X >= _Map[Y].Length)
+            if (Fighter == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Map[Y][X] == '•');
+            return (_Grid[Y][X] == '•');
         }
 
         public Beast GetBeastAtPosition(int X, int Y)

@@ -21,7 +21,7 @@ namespace NordeRia.Controls
         /// A dialog that records the user's choice in strConfirmationValue. That value stays null
         /// if the window is closed with X or by CloseDialog.
         /// </summary>
-        Workflow wfName;
+        Workflow workflow;
         Editor editor;
         private string productName;
         public string strConfirmationValue { get; private set; }
@@ -40,11 +40,11 @@ namespace NordeRia.Controls
         public ConfirmationMessageBox()
         {
             InitializeComponent();
-            ReturnTitle();
-            wfName = new Workflow();
+            RefreshTitle();
+            workflow = new Workflow();
             // The message reads the name from Workflow.Current, not from the new instance created
             // above.
-            if (wfName != null)
+            if (workflow != null)
             {
                 // Assign the Message to Text block
                 txtSaveFile.Text = "Save file " + NordeRia.Library.Workflow.Current.Name.ToString() + "?";
@@ -54,7 +54,7 @@ namespace NordeRia.Controls
            
         }
 
-        public void ReturnTitle()
+        public void RefreshTitle()
         {
             AssemblyTitleAttribute assemblyTitleAttribute = Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute))
                     as AssemblyTitleAttribute;
@@ -91,7 +91,7 @@ namespace NordeRia.Controls
         public ConfirmationMessageBox(int autoCloseTimeSeconds)
         {
             InitializeComponent();
-            ReturnTitle();
+            RefreshTitle();
             btnSaveHub.Visibility = btnSavelocal.Visibility = btnSave.Visibility =  Visibility.Collapsed;
         }
 
@@ -128,7 +128,7 @@ namespace NordeRia.Controls
         // Click on Save to Hub button
         private void SavetoHub_Click(object sender, RoutedEventArgs e)
         {
-            wfName = new Workflow();
+            workflow = new Workflow();
 
             _ = Workflow.Current.Name;
             // Callers compare against the enum name as a string, so renaming an enum member
