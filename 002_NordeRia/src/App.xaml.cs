@@ -811,7 +811,7 @@ namespace NordeRia
                 {
                     try
                     {
-                        appVersion = string.Format("v {0}", Version.ToString());
+                        appVersion = string.Format("v {0}", Version);
                     }
                     catch (Exception ex)
                     {
@@ -830,7 +830,7 @@ namespace NordeRia
                 }
                 else if (Debugger.IsAttached)
                 {
-                    ReportMessage.AppendLine(string.Format("`Debug Mode`", appVersion));
+                    ReportMessage.AppendLine("`Debug Mode`");
                 }
 
                 if (!string.IsNullOrEmpty(Message))

@@ -148,11 +148,11 @@ namespace NordeRia
             // A product title containing "Test" switches the window to the test styling: blue
             // frame, white title text, watermark and the TestIcon setting. Both icon settings must
             // hold valid absolute URIs or the Uri constructor throws.
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 TitleBarText.Text = $"Test Capture - {_Appendix.Owner.Name}";
                 Title = $"{_Appendix.Owner.Name} - {_Appendix.FullName} - Test Capture";                
-                Brush textWhite = this.TitleBarText.Foreground = this.NameTxt.Foreground = new SolidColorBrush(Colors.White);
+                this.TitleBarText.Foreground = this.NameTxt.Foreground = new SolidColorBrush(Colors.White);
                 this.FrameOuter.Background = Tools.ToSolidColorBrush("#006699");
                 Icon = new BitmapImage(new Uri(ConfigurationManager.AppSettings["TestIcon"]));
                 this.txtWaterMark.Visibility = Visibility.Visible;
@@ -201,7 +201,7 @@ namespace NordeRia
         {
             if (Appendix.Owner.RemoveAppendix(_Appendix))
             {
-                (MainWindow.Current as MainWindow).RefreshAppendicesMenu();
+                MainWindow.Current.RefreshAppendicesMenu();
                 this.Close();
             }
         }
@@ -465,7 +465,7 @@ namespace NordeRia
 
         private void AppendixNameTxt_OnSourceUpdated(object sender, DataTransferEventArgs e)
         {
-            (MainWindow.Current as MainWindow).RefreshAppendicesMenu();
+            MainWindow.Current.RefreshAppendicesMenu();
             RefreshTitle();
         }
 
@@ -536,7 +536,7 @@ namespace NordeRia
                     appendix.Refresh();
                 }
 
-                (MainWindow.Current as MainWindow).RefreshAppendicesMenu();
+                MainWindow.Current.RefreshAppendicesMenu();
             }
 
         }
@@ -544,14 +544,14 @@ namespace NordeRia
         private void NameTxt_OnSourceUpdated(object sender, DataTransferEventArgs e)
         {
             RefreshTitle();
-            (NordeRia.MainWindow.Current as MainWindow).RefreshFunctionsMenu();
+            MainWindow.Current.RefreshFunctionsMenu();
         }
 
         private void NameTxtEdit_LostFocus(object sender, RoutedEventArgs e)
         {
             this.TitleBarNameContainer.Visibility = Visibility.Visible;
             this.NameEditContainer.Visibility = Visibility.Collapsed;
-            (MainWindow.Current as MainWindow).RefreshAppendicesMenu();
+            MainWindow.Current.RefreshAppendicesMenu();
         }
 
         private void ClickXHideFindPanel(object sender, MouseButtonEventArgs e)

@@ -28,7 +28,7 @@ namespace NordeRia {
 			// The window shares the editor's change list, so each refresh reads whatever the
 			// editor has added since.
 			this.ConsolidatedRefreshList = MainWindow.Current.Editor.ConsolidatedChangeList;
-			if (this.productName.ToString().Contains("Test"))
+			if (this.productName.Contains("Test"))
 			{
 				this.TitleBarText.Text = this.TxtCapture.Text = "Test Capture - Change Tracker";
 				this.TxtCapture.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.Red);
@@ -120,16 +120,16 @@ namespace NordeRia {
 			// not adjacent are kept. For example "a","a ","b","a" yields "a", "b", "a".
 			foreach (var change in ConsolidatedRefreshList) {
 				if (prevchange != change.Trim())
-					ConcatenateString = ConcatenateString + change.Trim().ToString() + Environment.NewLine;
+					ConcatenateString = ConcatenateString + change.Trim() + Environment.NewLine;
 				prevchange = change.Trim();
 			}
 			// The header text changes only when the built text differs from the previous run; the
 			// "no new changes" note appears only for a manual refresh with identical text.
-			if (Convert.ToString(UpdatedConcatenateString) != Convert.ToString(ConcatenateString)) {
+			if (UpdatedConcatenateString != ConcatenateString) {
 				txtloaddata.Text = "The following are the changes made in the provided VELTAVEX:";
 				txtlbl.Text = string.Empty;
 			}
-			else if (Convert.ToString(UpdatedConcatenateString) == Convert.ToString(ConcatenateString) && LoadContent == "Refresh")
+			else if (UpdatedConcatenateString == ConcatenateString && LoadContent == "Refresh")
 				txtlbl.Text = "No new changes are present";
 			// The whole document is replaced on every call, so the list always mirrors the current
 			// change list rather than appending to it.

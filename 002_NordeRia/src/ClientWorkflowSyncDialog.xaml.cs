@@ -14,7 +14,7 @@ namespace NordeRia {
 			InitializeComponent();
 			var assemblyTitleAttribute = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>();
 			this.productName = assemblyTitleAttribute.Title;
-			if (this.productName.ToString().Contains("Test"))
+			if (this.productName.Contains("Test"))
 			{
 				this.TitleBarText.Text = "Test Capture - Client WorkflowSync Dialog";
 				this.TitleBarText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);
@@ -72,7 +72,7 @@ namespace NordeRia {
 			// The editor's hub id is assigned here, before Show returns, so the link is made even
 			// if the caller ignores the returned id.
 			DialogResult = true;
-			MainWindow.Current.Editor.Workflow.HubId = Convert.ToInt32(((Workflow)WorkflowsDropDown.SelectedValue).Id);
+			MainWindow.Current.Editor.Workflow.HubId = ((Workflow)WorkflowsDropDown.SelectedValue).Id;
 			MainWindow.Current.IsSynchroniseIndicator = true;
 		}
 		private void MinimizeBtnClick(object sender, MouseButtonEventArgs e) {

@@ -31,7 +31,7 @@ namespace NordeRia
             var info = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyTitleAttribute>();
             productName = info.Title;
             Closing += OnWindowClosing;
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 TitleBarText.Text = "Test Capture";
                 FrameOuter.Background = "#006699".ToSolidColorBrush();
@@ -188,7 +188,7 @@ namespace NordeRia
         /// </summary>
         public void RefreshTitle()
         {
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 this.TitleBarText.Text = $"Test Capture - {_Function.Owner.Name}";
                 this.Title = $"{_Function.Owner.Name} - {_Function.Name} - Test Capture";

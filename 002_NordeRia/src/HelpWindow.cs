@@ -27,7 +27,7 @@ namespace NordeRia
             var helpAssembly = typeof(HelpWindow).Assembly;
             var info = helpAssembly.GetCustomAttribute<AssemblyTitleAttribute>();
             productName = info.Title;
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 TitleBarText.Text = "Test Capture - Help";
                 TitleBarText.Foreground = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Colors.White);

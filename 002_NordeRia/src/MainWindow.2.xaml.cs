@@ -51,8 +51,7 @@ namespace NordeRia
                     return;
                 }
 
-                var Function = Editor.Workflow.AddFunction(wf, false);
-                OpenFunction(Function);
+                OpenFunction(Editor.Workflow.AddFunction(wf, false));
                 RefreshFunctionsMenu();
             }
         }
@@ -191,11 +190,10 @@ namespace NordeRia
                         // "Open All" only appears when there are two or more functions.
                         if (Editor.Workflow.Functions.Count > 1)
                         {
-                            MenuItem menuItem = new MenuItem();
-                            menuItem.Header = "  Open All";
-                            menuItem.FontWeight = FontWeights.Bold;
+                            MenuItem item = new MenuItem();
+                            item.Header = "  Open All";
+                            item.FontWeight = FontWeights.Bold;
 
-                            MenuItem item = menuItem;
                             TextBlock icon = new TextBlock() { Text = "📐", FontFamily = new System.Windows.Media.FontFamily("Segoe UI Symbol") };
                             icon.SnapsToDevicePixels = true;
                             icon.Margin = new Thickness(0);
@@ -212,11 +210,10 @@ namespace NordeRia
 
                         for (int i = 0; i < Editor.Workflow.Functions.Count; i++)
                         {
-                            MenuItem menuItem = new MenuItem();
-                            menuItem.Header = string.Format(" {0}", Editor.Workflow.Functions[i].Name);
-                            menuItem.Tag = Editor.Workflow.Functions[i];
+                            MenuItem item = new MenuItem();
+                            item.Header = string.Format(" {0}", Editor.Workflow.Functions[i].Name);
+                            item.Tag = Editor.Workflow.Functions[i];
 
-                            MenuItem item = menuItem;
                             // The two icons alternate from row to row, which makes long lists
                             // easier to scan.
                             TextBlock icon = new TextBlock() { Text = i % 2 == 0 ? "📏" : "📐", FontFamily = new System.Windows.Media.FontFamily("Segoe UI Symbol") };

@@ -27,8 +27,7 @@ namespace NordeRia.Controls
 				if (!string.IsNullOrEmpty(ActionVerbTextBox.Text.ToLower()))
 				{
 					string pattern = @"^\b\w{4,}\b$";
-					var validationResult = Regex.IsMatch(ActionVerbTextBox.Text.ToLower().Trim(), pattern);
-					if (validationResult)
+					if (Regex.IsMatch(ActionVerbTextBox.Text.ToLower().Trim(), pattern))
 					{
 						if (!GlobalActionVerbs.ActionVerbs.Any(x => x.ActionVerb.ToLower() == ActionVerbTextBox.Text.ToLower().Trim()))
 						{

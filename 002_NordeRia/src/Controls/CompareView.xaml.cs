@@ -42,7 +42,7 @@ namespace NordeRia.Controls
             AssemblyTitleAttribute assemblyTitleAttribute = Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute))
                     as AssemblyTitleAttribute;
             productName = assemblyTitleAttribute.Title;
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 TitleBarText.Text = "Test Capture";
                 TitleBarText.Foreground = new SolidColorBrush(Colors.White);

@@ -59,7 +59,7 @@ namespace NordeRia.Controls
             AssemblyTitleAttribute assemblyTitleAttribute = Attribute.GetCustomAttribute(Assembly.GetExecutingAssembly(), typeof(AssemblyTitleAttribute))
                     as AssemblyTitleAttribute;
             productName = assemblyTitleAttribute.Title;
-            if (productName.ToString().Contains("Test"))
+            if (productName.Contains("Test"))
             {
                 TitleBarText.Text = "Test Capture - Confirmation Message";
                 TitleBarText.Foreground = new SolidColorBrush(Colors.White);
@@ -75,7 +75,7 @@ namespace NordeRia.Controls
             }
 
             //Save to Hub 
-            if (string.IsNullOrEmpty(MainWindow.Current.UsernameTxt.Text.ToString()))
+            if (string.IsNullOrEmpty(MainWindow.Current.UsernameTxt.Text))
                 btnSaveHub.IsEnabled = false;
             else
             {

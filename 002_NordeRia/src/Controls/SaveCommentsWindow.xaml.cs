@@ -25,7 +25,7 @@ namespace NordeRia.Controls
         {
             InitializeComponent();
 
-            UsernameTextBox.Text = MainWindow.Current.UsernameTxt.Text.ToString();
+            UsernameTextBox.Text = MainWindow.Current.UsernameTxt.Text;
 
             // Get product info
             var assembly = typeof(NordeRia.HelpWindow).Assembly;
@@ -34,7 +34,7 @@ namespace NordeRia.Controls
 
             // Case-sensitive match on the assembly title. Any title containing "Test" gets the
             // blue frame and the TEST watermark.
-            if (!productName.ToString().Contains("Test"))
+            if (!productName.Contains("Test"))
             {
                 this.Title = "Capture - Add Comment";
                 TitleBarText.Foreground = Library.Tools.ToSolidColorBrush("#AAAAAA");
