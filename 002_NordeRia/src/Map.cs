@@ -45,10 +45,10 @@ namespace NordeRia
                 {
                     if (j == 0 || i == 0 || j == Height - 1 || i == Width - 1)
                     {
-                        _Grid[j][i] = '░';
+                        _Grid[j][i] = Wall.Display;
                         Walls[wallCounter] = new Wall(this, new Coordinate(i, j));
                         //Make sure this is fresh
-                        _Grid[Walls[wallCounter].Coordinate.Y][Walls[wallCounter].Coordinate.X] = '░';
+                        _Grid[Walls[wallCounter].Coordinate.Y][Walls[wallCounter].Coordinate.X] = Wall.Display;
                         wallCounter++;
                     }
                 }
@@ -60,7 +60,7 @@ namespace NordeRia
             {
                 Walls[i] = new Wall(this, GetRandomOpenPosition());
                 //Make sure this is fresh
-                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
+                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = Wall.Display;
             }
 
             for (int i = 0; i < Beasts.Length; i++)
@@ -68,11 +68,11 @@ namespace NordeRia
                 // Every third beast is super. 5 beasts give one (index 2), and 20 give six.
                 Beasts[i] = new Beast(this, GetRandomOpenPosition(), ((i + 1) % 3 == 0));
                 //Make sure this is fresh
-                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] =  Beasts[i].IsSuperBeast ? '♦' : '◊';
+                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] =  Beasts[i].IsSuperBeast ? Beast.SuperBeastDisplay : Beast.Display;
             }
 
             this.Fighter = new Fighter(this, GetRandomOpenPosition());
-            _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
+            _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = Fighter.Display;
         }
 
         /// <summary>
@@ -92,16 +92,16 @@ namespace NordeRia
             // Later writes win: walls cover beasts, and the fighter is drawn on top.
             for (int i = 0; i < Beasts.Length; i++)
             {
-                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] = Beasts[i].IsSuperBeast ? '♦' : '◊';
+                _Grid[Beasts[i].Coordinate.Y][Beasts[i].Coordinate.X] = Beasts[i].IsSuperBeast ? Beast.SuperBeastDisplay : Beast.Display;
             }
 
             for (int i = 0; i < Walls.Length; i++)
             {
-                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = '░';
+                _Grid[Walls[i].Coordinate.Y][Walls[i].Coordinate.X] = Wall.Display;
             }
 
             if (this.Fighter != null)
-                _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = '•';
+                _Grid[this.Fighter.Coordinate.Y][this.Fighter.Coordinate.X] = Fighter.Display;
 
             StringBuilder sb = new StringBuilder();
             for (int j = 0; j < Height; j++)
@@ -136,7 +136,7 @@ namespace NordeRia
             if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Grid[Y][X] == '░');
+            return (_Grid[Y][X] == Wall.Display);
         }
 
         public bool IsPositionBeast(int X, int Y)
@@ -144,7 +144,7 @@ namespace NordeRia
             if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Grid[Y][X] == '◊');
+            return (_Grid[Y][X] == Beast.Display);
         }
 
         public bool IsPositionSuperBeast(int X, int Y)
@@ -152,7 +152,7 @@ namespace NordeRia
             if (_Grid == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Grid[Y][X] == '♦');
+            return (_Grid[Y][X] == Beast.SuperBeastDisplay);
         }
 
         public bool IsPositionFighter(int X, int Y)
@@ -161,7 +161,7 @@ namespace NordeRia
             if (Fighter == null || Y >= _Grid.Length || _Grid[Y] == null || X >= _Grid[Y].Length)
                 return false;
 
-            return (_Grid[Y][X] == '•');
+            return (_Grid[Y][X] == Fighter.Display);
         }
 
         public Beast GetBeastAtPosition(int X, int Y)
