@@ -3,8 +3,7 @@ using System.Windows;
 namespace NordeRia
 {
     /// <summary>
-    /// The window "Unit Test" in the main menu opens. No file says what it shows, so it is the
-    /// plainest window: an empty test window owned by the main window.
+    /// The window "Unit Test" in the main menu opens: an empty test window owned by the main window.
     /// </summary>
     public class NordeRiaTest : Window
     {

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using System.Net;
 using System.Reflection;
@@ -52,30 +51,18 @@ namespace API.Core.Email.Models
         /// </summary>
         public string GetHtmlBody()
         {
-            // A template that can't be read is rethrown below, so no empty body is sent.
-            string message = string.Empty;
-            try
-            {
-                // Read the contents of the template
-                message = File.ReadAllText(
-                    (Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), _template))
-                );
+            // Read the contents of the template
+            var message = File.ReadAllText(
+                (Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), _template))
+            );
 
-                // Replace the tags with the data
-                message = message.Replace(_emailTag, WebUtility.HtmlEncode(_email))
-                    .Replace(_nameTag, WebUtility.HtmlEncode(_name))
-                    .Replace(_messageTag, WebUtility.HtmlEncode(_message))
-                    .Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber))
-                    .Replace(_userNameTag, WebUtility.HtmlEncode(_userName))
-                    .Replace(_veltavexNameTag, WebUtility.HtmlEncode(_veltavexName));
-            }
-            // This should never really happen, but may as well account for it
-            // It could happen if the application's location changes, removing our template
-            catch (Exception)
-            {
-                throw;
-            }
-            return message;
+            // Replace the tags with the data
+            return message.Replace(_emailTag, WebUtility.HtmlEncode(_email))
+                .Replace(_nameTag, WebUtility.HtmlEncode(_name))
+                .Replace(_messageTag, WebUtility.HtmlEncode(_message))
+                .Replace(_contactNumberTag, WebUtility.HtmlEncode(_contactNumber))
+                .Replace(_userNameTag, WebUtility.HtmlEncode(_userName))
+                .Replace(_veltavexNameTag, WebUtility.HtmlEncode(_veltavexName));
         }
 
         public string GetSubject()
