@@ -510,7 +510,7 @@ namespace NordeRia
            
             // The hub is queried every time the mouse moves over this control, and the tooltip
             // reports whether it could be reached.
-            bool canConnect = Library.Hub.Client.GetUserDetails();
+            bool canConnect = Library.Hub.Client.CanReachHub();
             if (canConnect) 
             {
                 HubAuthentication.ToolTip = "Connect to HUB";

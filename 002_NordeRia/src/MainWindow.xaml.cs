@@ -517,7 +517,7 @@ namespace NordeRia
                     SignInCancelBtn.Content = "Cancel";
                 }
 
-                if (NordeRia.Library.Hub.Client.GetUserDetails())
+                if (NordeRia.Library.Hub.Client.CanReachHub())
                 {
                     // e.Source is cast to HeaderedItemsControl, so this throws when the event
                     // comes from a control without a header. The catch below only logs it.

@@ -64,10 +64,10 @@ namespace NordeRia.Library
             return Encoding.UTF8.GetString(outputStream.ToArray());
         }
 
-        public static bool IsAtLineEndPosition(this RichTextBox Document)
+        public static bool IsAtLineEndPosition(this RichTextBox box)
         {
             // If the caret is not in a paragraph, the range is empty, so this returns true.
-            var tr = new TextRange(Document.CaretPosition, Document.CaretPosition.Paragraph == null ? Document.CaretPosition : Document.CaretPosition.Paragraph.ContentEnd);
+            var tr = new TextRange(box.CaretPosition, box.CaretPosition.Paragraph == null ? box.CaretPosition : box.CaretPosition.Paragraph.ContentEnd);
             return tr.IsEmpty;
         }
 
@@ -121,18 +121,18 @@ namespace NordeRia.Library
             return inlines.ToArray();
         }
 
-        public static void MoveTo(this RichTextBox Document, Paragraph Paragraph)
+        public static void MoveTo(this RichTextBox box, Paragraph Paragraph)
         {
             try
             {
                 // Only top-level paragraphs are searched, so a paragraph inside a list, table or
                 // section is not found, and the caret does not move.
-                var para = (from p in Document.Document.Blocks.OfType<Paragraph>()
+                var para = (from p in box.Document.Blocks.OfType<Paragraph>()
                             where p == Paragraph
                             select p).FirstOrDefault();
                 if (para != null)
                 {
-                    Document.CaretPosition = para.ContentStart;
+                    box.CaretPosition = para.ContentStart;
                     para.BringIntoView();
                 }
             } catch { }
@@ -366,7 +366,7 @@ namespace NordeRia.Library
         }
 
 
-        public static Paragraph Duplicate(this Paragraph Paragraph, string PreceedingText, string FollowingText)
+        public static Paragraph Duplicate(this Paragraph Paragraph, string PrecedingText, string FollowingText)
         {
             var para = new Paragraph()
             {
@@ -380,9 +380,9 @@ namespace NordeRia.Library
                 Padding = Paragraph.Padding
             };
 
-            if (!string.IsNullOrWhiteSpace(PreceedingText))
+            if (!string.IsNullOrWhiteSpace(PrecedingText))
             {
-                para.Inlines.Add(new Run(PreceedingText) { FontFamily = Paragraph.FontFamily, FontSize = Paragraph.FontSize, FontWeight = Paragraph.FontWeight, FontStyle = Paragraph.FontStyle, Background = Paragraph.Background, Foreground = Paragraph.Foreground });
+                para.Inlines.Add(new Run(PrecedingText) { FontFamily = Paragraph.FontFamily, FontSize = Paragraph.FontSize, FontWeight = Paragraph.FontWeight, FontStyle = Paragraph.FontStyle, Background = Paragraph.Background, Foreground = Paragraph.Foreground });
             }
             foreach (var inline in Paragraph.Inlines)
             {
@@ -405,12 +405,12 @@ namespace NordeRia.Library
         {
             // Any brush that is not a solid color returns black, with no alpha, whatever
             // AlphaChannel is set to.
-            if (!(Brush is SolidColorBrush skBrush))
+            if (!(Brush is SolidColorBrush solidBrush))
             {
                 return "#000000";
             }
 
-            return ToHexColor(skBrush.Color, AlphaChannel);
+            return ToHexColor(solidBrush.Color, AlphaChannel);
         }
 
         public static SolidColorBrush ToSolidColorBrush(this string HexColor)
@@ -460,15 +460,15 @@ namespace NordeRia.Library
         }
 
         /// <summary>
-        /// Interrogate a flow document to extract the text from each paragraph
+        /// Interrogate a paragraph to extract its text
         /// </summary>
-        /// <param name="Document"></param>
+        /// <param name="paragraph"></param>
         /// <returns></returns>
-        public static string GetText(this Paragraph document, bool IncludeLineBreaks = false)
+        public static string GetText(this Paragraph paragraph, bool IncludeLineBreaks = false)
         {
-            if (document == null) return string.Empty;
+            if (paragraph == null) return string.Empty;
 
-            var textRange = new TextRange(document.ContentStart, document.ContentEnd);
+            var textRange = new TextRange(paragraph.ContentStart, paragraph.ContentEnd);
             if (!IncludeLineBreaks)
             {
                 return textRange.Text.Replace("\r", string.Empty).Replace("\n", string.Empty);
@@ -522,15 +522,15 @@ namespace NordeRia.Library
             return foundElement;
         }
 
-        public static bool StepsAreSame(this IEnumerable<string> initalList, IEnumerable<string> comparedList)
+        public static bool StepsAreSame(this IEnumerable<string> initialList, IEnumerable<string> comparedList)
         {
-            var inserted = initalList.Except(comparedList);
-            var deleted = comparedList.Except(initalList);
+            var inserted = initialList.Except(comparedList);
+            var deleted = comparedList.Except(initialList);
 
             // The count is compared as well, because Except works on sets. But lists with
             // different duplicates and the same length, such as [a,a,b] and [a,b,b], still count
             // as the same. Order is ignored.
-            return !inserted.Any() && !deleted.Any() && initalList.Count() == comparedList.Count();
+            return !inserted.Any() && !deleted.Any() && initialList.Count() == comparedList.Count();
         }
 
         public static DocumentFormat.OpenXml.Wordprocessing.Text? FindElementByValue(this DocumentFormat.OpenXml.OpenXmlElement root, string value)
@@ -579,9 +579,9 @@ namespace NordeRia.Library
 
         public static void AppendAppendices(this DocumentFormat.OpenXml.Packaging.WordprocessingDocument doc, IEnumerable<Appendix> appendices)
         {
-            foreach (var app in appendices)
+            foreach (var appendix in appendices)
             {
-                doc.AppendAppendix(app);
+                doc.AppendAppendix(appendix);
             }
         }
 
@@ -668,7 +668,7 @@ namespace NordeRia.Library
 
             //Note Intro
             var runProperties = new DocumentFormat.OpenXml.Wordprocessing.RunProperties();
-            var runFonts1 = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
+            var introFonts = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
             DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
             runProperties.FontSize = fontSize;
@@ -682,7 +682,7 @@ namespace NordeRia.Library
             runProperties.Bold = bold;
 
             // Set the Font of the Run
-            runProperties.RunFonts = runFonts1;
+            runProperties.RunFonts = introFonts;
 
             var intro = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
             // The same RunProperties object is used for the intro run only. Each note below builds
@@ -698,7 +698,7 @@ namespace NordeRia.Library
                         )
                     )
                 );
-            DocumentFormat.OpenXml.Wordprocessing.TableCellProperties tableProp1 = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
+            DocumentFormat.OpenXml.Wordprocessing.TableCellProperties introIconCellProps = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
                 new DocumentFormat.OpenXml.Wordprocessing.TableCellWidth() 
                 { 
                     Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa, 
@@ -708,20 +708,20 @@ namespace NordeRia.Library
 
             // Each cell gets its own copy of the shading. An OpenXml element can have only one
             // parent.
-            tableProp1.Append(shading.CloneNode(true));
-            noteIconImageCell.PrependChild(tableProp1);
+            introIconCellProps.Append(shading.CloneNode(true));
+            noteIconImageCell.PrependChild(introIconCellProps);
             introRow.Append(noteIconImageCell);
 
             DocumentFormat.OpenXml.Wordprocessing.TableCell noteCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell(intro);
-            DocumentFormat.OpenXml.Wordprocessing.TableCellProperties tableProp2 = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
+            DocumentFormat.OpenXml.Wordprocessing.TableCellProperties introTextCellProps = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
                 new DocumentFormat.OpenXml.Wordprocessing.TableCellWidth()
                 {
                     Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa,
                     Width = "9650"
                 }
             );
-            tableProp2.Append(shading.CloneNode(true));
-            noteCell.PrependChild(tableProp2);
+            introTextCellProps.Append(shading.CloneNode(true));
+            noteCell.PrependChild(introTextCellProps);
             introRow.Append(noteCell);
             
             table.Append(introRow);
@@ -729,7 +729,7 @@ namespace NordeRia.Library
             foreach (var note in importantNotes)
             {
                 var noteProperties = new DocumentFormat.OpenXml.Wordprocessing.RunProperties();
-                var noteFonts1 = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
+                var noteFonts = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
                 DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize1 = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
                 noteProperties.FontSize = fontSize1;
@@ -739,7 +739,7 @@ namespace NordeRia.Library
                 noteProperties.Color = color1;
 
                 // Set the Font of the Run
-                noteProperties.RunFonts = noteFonts1;
+                noteProperties.RunFonts = noteFonts;
 
                 //Important note row
                 DocumentFormat.OpenXml.Wordprocessing.TableRow noteRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
@@ -751,15 +751,15 @@ namespace NordeRia.Library
                         )
                     );
 
-                DocumentFormat.OpenXml.Wordprocessing.TableCellProperties tableProp3 = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
+                DocumentFormat.OpenXml.Wordprocessing.TableCellProperties noteIconCellProps = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
                     new DocumentFormat.OpenXml.Wordprocessing.TableCellWidth()
                     {
                         Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa,
                         Width = "150"
                     }
                 );
-                tableProp3.Append(shading.CloneNode(true));
-                attentionCell.PrependChild(tableProp3);
+                noteIconCellProps.Append(shading.CloneNode(true));
+                attentionCell.PrependChild(noteIconCellProps);
                 noteRow.Append(attentionCell);
                 
                 DocumentFormat.OpenXml.Wordprocessing.Paragraph para = new DocumentFormat.OpenXml.Wordprocessing.Paragraph();
@@ -773,15 +773,15 @@ namespace NordeRia.Library
                 }
 
                 DocumentFormat.OpenXml.Wordprocessing.TableCell detailCell = new DocumentFormat.OpenXml.Wordprocessing.TableCell(para);
-                DocumentFormat.OpenXml.Wordprocessing.TableCellProperties tableProp4 = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
+                DocumentFormat.OpenXml.Wordprocessing.TableCellProperties noteTextCellProps = new DocumentFormat.OpenXml.Wordprocessing.TableCellProperties(
                     new DocumentFormat.OpenXml.Wordprocessing.TableCellWidth()
                     {
                         Type = DocumentFormat.OpenXml.Wordprocessing.TableWidthUnitValues.Dxa,
                         Width = "9650"
                     }
                 );
-                tableProp4.Append(shading.CloneNode(true));
-                detailCell.PrependChild(tableProp4);
+                noteTextCellProps.Append(shading.CloneNode(true));
+                detailCell.PrependChild(noteTextCellProps);
                 noteRow.Append(detailCell);
 
                 table.Append(noteRow);
@@ -890,8 +890,8 @@ namespace NordeRia.Library
             // The caller must pass an id that is not already in use. The code assumes the part's
             // Numbering root already exists.
             var numberingInstance = new DocumentFormat.OpenXml.Wordprocessing.NumberingInstance() { NumberID = listId };
-            var abstractNumber1 = new DocumentFormat.OpenXml.Wordprocessing.AbstractNumId() { Val = abstractNumber };
-            numberingInstance.Append(abstractNumber1,
+            var abstractNumId = new DocumentFormat.OpenXml.Wordprocessing.AbstractNumId() { Val = abstractNumber };
+            numberingInstance.Append(abstractNumId,
                 new DocumentFormat.OpenXml.Wordprocessing.LevelOverride() { StartOverrideNumberingValue = new DocumentFormat.OpenXml.Wordprocessing.StartOverrideNumberingValue() { Val = 1 } });
             numberingPart.Numbering.Append(numberingInstance);
         }
@@ -909,16 +909,16 @@ namespace NordeRia.Library
             
             // The numbering level is the number of dots in the key. "3" gives level 0 with the
             // MiniHead style, and "3.2.1" gives level 2 with the Numbered style.
-            var listCount = workflowStep.Key.Count(c => c.Equals('.'));
+            var numberingLevel = workflowStep.Key.Count(c => c.Equals('.'));
             var paraProps = new DocumentFormat.OpenXml.Wordprocessing.ParagraphProperties();
             var paragraphStyleId = new DocumentFormat.OpenXml.Wordprocessing.ParagraphStyleId()
                 {
-                    Val = listCount == 0 ? "MiniHead" : "Numbered"
+                    Val = numberingLevel == 0 ? "MiniHead" : "Numbered"
                 };
             var paraNumProps = new DocumentFormat.OpenXml.Wordprocessing.NumberingProperties();
             var numberingLevelReference = new DocumentFormat.OpenXml.Wordprocessing.NumberingLevelReference()
                 {
-                    Val = listCount
+                    Val = numberingLevel
                 };
             var numberingId = new DocumentFormat.OpenXml.Wordprocessing.NumberingId()
                 {
@@ -1021,27 +1021,27 @@ namespace NordeRia.Library
                             prop.Append(new DocumentFormat.OpenXml.Wordprocessing.Bold());
                             prop.Append(new DocumentFormat.OpenXml.Wordprocessing.Underline() { Val = Wordprocessing.UnderlineValues.Single });
 
-                            var newRun = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
+                            var fieldBeginRun = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
                             var fieldChar = new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.Begin };
-                            newRun.Append(fieldChar);
+                            fieldBeginRun.Append(fieldChar);
 
-                            var run2 = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
+                            var fieldCodeRun = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
                             var instrText = new DocumentFormat.OpenXml.Wordprocessing.FieldCode() { Space = SpaceProcessingModeValues.Preserve };
                             // The bookmark name is the reference text with brackets and spaces
                             // removed, so "[3.2]" becomes "3.2". The \h switch makes the field a
                             // hyperlink and \n inserts the paragraph number.
                             instrText.Text = $" REF {run.Text.Replace("[", "").Replace("]", "").Replace(" ","")} \\h \\n";
                             
-                            run2.Append(prop);
-                            run2.Append(instrText);
+                            fieldCodeRun.Append(prop);
+                            fieldCodeRun.Append(instrText);
 
-                            var run3 = new DocumentFormat.OpenXml.Wordprocessing.Run();
-                            var fieldChar1 = new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.End };
-                            run3.Append(fieldChar1);
+                            var fieldEndRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
+                            var fieldEnd = new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.End };
+                            fieldEndRun.Append(fieldEnd);
 
-                            paragraph.Append(newRun);
-                            paragraph.Append(run2);
-                            paragraph.Append(run3);
+                            paragraph.Append(fieldBeginRun);
+                            paragraph.Append(fieldCodeRun);
+                            paragraph.Append(fieldEndRun);
                         }
                         else if (wordVersion > 14)
                         {
@@ -1388,15 +1388,15 @@ namespace NordeRia.Library
 
             // Rows are found through descendant name searches. A nested table inside a cell would
             // also match, and its rows would be added to this table.
-            var mayContainRowGroupsODrRows = xmlTable.DescendantsFromPartialName("TableRowGroup");
-            foreach (var rowGroup in mayContainRowGroupsODrRows)
+            var rowGroups = xmlTable.DescendantsFromPartialName("TableRowGroup");
+            foreach (var rowGroup in rowGroups)
             {
-                var containsRows = rowGroup.DescendantsFromPartialName("TableRow");
-                foreach (var row in containsRows)
+                var rows = rowGroup.DescendantsFromPartialName("TableRow");
+                foreach (var row in rows)
                 {
                     var tableRow = new DocumentFormat.OpenXml.Wordprocessing.TableRow();
-                    var containsCells = row.DescendantsFromPartialName("TableCell");
-                    foreach (var cell in containsCells)
+                    var cells = row.DescendantsFromPartialName("TableCell");
+                    foreach (var cell in cells)
                     {
                         // Each cell becomes one paragraph with its concatenated plain text.
                         // Formatting, line breaks and cell spans are lost.
@@ -1703,9 +1703,9 @@ namespace NordeRia.Library
         {
             if (doc == null) throw new ArgumentNullException("doc");
             
-            FormattedText ft = new FormattedText(GetText(doc), System.Globalization.CultureInfo.CurrentCulture, doc.FlowDirection, new Typeface(doc.FontFamily, doc.FontStyle, doc.FontWeight, doc.FontStretch), doc.FontSize, doc.Foreground);
+            FormattedText ft = new FormattedText(GetRunsAndParagraphsText(doc), System.Globalization.CultureInfo.CurrentCulture, doc.FlowDirection, new Typeface(doc.FontFamily, doc.FontStyle, doc.FontWeight, doc.FontStretch), doc.FontSize, doc.Foreground);
 
-            // The offsets must follow the same order and lengths as the private GetText, or
+            // The offsets must follow the same order and lengths as the private GetRunsAndParagraphsText, or
             // formatting is applied to the wrong characters. A newline in this case is two
             // characters.
             int offset = 0;
@@ -1730,7 +1730,7 @@ namespace NordeRia.Library
             return ft;
         }
 
-        private static string GetText(FlowDocument doc)
+        private static string GetRunsAndParagraphsText(FlowDocument doc)
         {
             StringBuilder sb = new StringBuilder();
             foreach (TextElement te in GetRunsAndParagraphs(doc))

@@ -20,7 +20,7 @@ namespace NordeRia.Library
         {
             _Workflow = Workflow;
             _KeyStepReferenceListener = KeyStepReferenceListener;
-            this.Opened += KeyStepContextMenu_Opened;
+            this.Opened += ReferenceStepContextMenu_Opened;
         }
 
         /// <summary>
@@ -43,10 +43,10 @@ namespace NordeRia.Library
         /// </summary>
         private void AddAttachment(object sender, RoutedEventArgs e)
         {
-            Attachment NewAppendix = MainWindow.Current.AddAttachment();
-            if (NewAppendix != null)
+            Attachment NewAttachment = MainWindow.Current.AddAttachment();
+            if (NewAttachment != null)
             {
-                _KeyStepReferenceListener.SetBinding(NewAppendix);
+                _KeyStepReferenceListener.SetBinding(NewAttachment);
             }
         }
 
@@ -104,7 +104,7 @@ namespace NordeRia.Library
         /// appendices and attachments. Items added since the last open appear, and removed ones
         /// disappear.
         /// </summary>
-        private void KeyStepContextMenu_Opened(object sender, RoutedEventArgs e)
+        private void ReferenceStepContextMenu_Opened(object sender, RoutedEventArgs e)
         {
 
             // Without clearing, every open would append a second copy of all the submenus.
@@ -153,7 +153,7 @@ namespace NordeRia.Library
 
                 // Each step's own submenu starts with a bold "Set to Step" entry. Clicking the
                 // step item itself only opens its children and binds nothing.
-                MenuItem Select = new MenuItem()
+                MenuItem SelectItem = new MenuItem()
                 {
                     Header = string.Format("Set to Step {0}", KeyStep.Key),
                     FontWeight = FontWeights.Bold,
@@ -172,8 +172,8 @@ namespace NordeRia.Library
                 };
                 // Only this inner entry gets a Click handler, so binding a step always goes
                 // through Select with the step in Tag.
-                Select.Click += this.Select;
-                Item.Items.Add(Select);
+                SelectItem.Click += this.Select;
+                Item.Items.Add(SelectItem);
                 // The separator divides the "Set to Step" entry from the child step items that the
                 // second pass adds below it. Leaf steps get none.
                 if (KeyStep.WorkflowSteps.Count > 0)
@@ -218,7 +218,7 @@ namespace NordeRia.Library
                     }
                 };
 
-                MenuItem AddFunction = new MenuItem()
+                MenuItem AddFunctionItem = new MenuItem()
                 {
                     Header = "Add Function...",
                     Icon = new TextBlock()
@@ -233,8 +233,8 @@ namespace NordeRia.Library
                         Foreground = Tools.ToSolidColorBrush("#CC0000")
                     }
                 };
-                AddFunction.Click += this.AddFunction;
-                Functions.Items.Add(AddFunction);
+                AddFunctionItem.Click += this.AddFunction;
+                Functions.Items.Add(AddFunctionItem);
 
                 // The separator is only added when a list of existing functions follows the "Add
                 // Function..." entry.
@@ -289,7 +289,7 @@ namespace NordeRia.Library
                 }
             };
 
-            MenuItem AddAppendix = new MenuItem()
+            MenuItem AddAppendixItem = new MenuItem()
             {
                 Header = "Add Appendix...",
                 Icon = new TextBlock()
@@ -304,8 +304,8 @@ namespace NordeRia.Library
                     Foreground = Tools.ToSolidColorBrush("#CC0000")
                 }
             };
-            AddAppendix.Click += this.AddAppendix;
-            Appendices.Items.Add(AddAppendix);
+            AddAppendixItem.Click += this.AddAppendix;
+            Appendices.Items.Add(AddAppendixItem);
 
             if (_Workflow.Appendices.Count > 0)
             {
@@ -354,7 +354,7 @@ namespace NordeRia.Library
                 }
             };
 
-            MenuItem AddAttachment = new MenuItem()
+            MenuItem AddAttachmentItem = new MenuItem()
             {
                 Header = "Add Attachment...",
                 Icon = new TextBlock()
@@ -369,8 +369,8 @@ namespace NordeRia.Library
                     Foreground = Tools.ToSolidColorBrush("#666666")
                 }
             };
-            AddAttachment.Click += this.AddAttachment;
-            Attachments.Items.Add(AddAttachment);
+            AddAttachmentItem.Click += this.AddAttachment;
+            Attachments.Items.Add(AddAttachmentItem);
 
             if (_Workflow.Attachments.Count > 0)
             {

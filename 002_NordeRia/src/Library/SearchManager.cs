@@ -108,42 +108,42 @@ namespace NordeRia.Library
 
             foreach (var block in CurrentRichTextBox.Document.Blocks)
             {
-                var k = 0;
+                var textOffset = 0;
 
                 var startTextPointer = CurrentRichTextBox.Document.ContentStart;
 
-                var nextTextPointer = CurrentRichTextBox.Document.ContentStart;
+                var endTextPointer = CurrentRichTextBox.Document.ContentStart;
 
                 foreach (var inline in block.GetInlines())
                 {
-                    dynamic inLine;
+                    dynamic searchedElement;
 
                     var inLineText = string.Empty;
 
                     if (inline.GetType().Equals(typeof(System.Windows.Documents.Run)))
                     {
-                        inLine = (System.Windows.Documents.Run)inline;
+                        searchedElement = (System.Windows.Documents.Run)inline;
 
-                        inLineText = inLine.Text.ToLower();
+                        inLineText = searchedElement.Text.ToLower();
 
                         // A run's text starts at its own ContentStart, whatever came before it.
-                        k = 0;
+                        textOffset = 0;
 
                     }
                     else if (inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) || inline.GetType().Equals(typeof(System.Windows.Documents.Span)))
                     {
-                        inLine = inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) ? (System.Windows.Documents.Hyperlink)inline : (System.Windows.Documents.Span)inline;
+                        searchedElement = inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) ? (System.Windows.Documents.Hyperlink)inline : (System.Windows.Documents.Span)inline;
 
                         //inline is a collection of inlines:
-                        foreach (var hyperlink in inLine.Inlines)
+                        foreach (var child in searchedElement.Inlines)
                         {
-                            if (hyperlink.GetType().Equals(typeof(System.Windows.Documents.Run)))
+                            if (child.GetType().Equals(typeof(System.Windows.Documents.Run)))
                             {
-                                if (((System.Windows.Documents.Run)hyperlink).Text.ToLower().Contains(searchTxt))
+                                if (((System.Windows.Documents.Run)child).Text.ToLower().Contains(searchTxt))
                                 {
-                                    inLineText = ((System.Windows.Documents.Run)hyperlink).Text.ToLower();
+                                    inLineText = ((System.Windows.Documents.Run)child).Text.ToLower();
 
-                                    k = 1;
+                                    textOffset = 1;
 
                                     break;
                                 }
@@ -164,11 +164,11 @@ namespace NordeRia.Library
 
                     while (inLineText.Contains(searchTxt))
                     {
-                        startTextPointer = inLine.ContentStart.GetPositionAtOffset(inLineText.IndexOf(searchTxt) + k);
+                        startTextPointer = searchedElement.ContentStart.GetPositionAtOffset(inLineText.IndexOf(searchTxt) + textOffset);
 
-                        nextTextPointer = startTextPointer.GetPositionAtOffset(searchTxt.Length);
+                        endTextPointer = startTextPointer.GetPositionAtOffset(searchTxt.Length);
 
-                        AddResult(new SearchMatch(startTextPointer, nextTextPointer, searchTxt));
+                        AddResult(new SearchMatch(startTextPointer, endTextPointer, searchTxt));
 
                         inLineText = ReplaceFirst(inLineText, searchTxt, blankSpacesString);
                     }

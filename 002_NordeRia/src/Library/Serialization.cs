@@ -48,11 +48,11 @@ namespace NordeRia.Library
 
         }
 
-        public static T FromXAMLString<T>(this string Object)
+        public static T FromXAMLString<T>(this string xaml)
         {
             try
             {
-                return (T)XamlReader.Load(System.Xml.XmlReader.Create(new StringReader(Object)));
+                return (T)XamlReader.Load(System.Xml.XmlReader.Create(new StringReader(xaml)));
             }
             catch (Exception e)
             {

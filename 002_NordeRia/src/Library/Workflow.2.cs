@@ -37,7 +37,7 @@ namespace NordeRia.Library
 		private string _LocalFilePath = string.Empty;
 		public string PreviousTempFile = string.Empty;
 		private List<string> _AutoSavedFiles = new List<string>();
-		private string _AutoSaveLocalFilePath = string.Empty;
+		private string _AutoSaveFileName = string.Empty;
 		private bool _RunBackgroundWorker = true;
 		List<string> _EmailIds = new List<string>();
 
@@ -160,11 +160,11 @@ namespace NordeRia.Library
 
                         if (step.ReviewControl != null && step.ReviewControl.WorkflowStepReview != null)
                         {
-                            WorkflowStepReview WSR = step.ReviewControl.WorkflowStepReview;
+                            WorkflowStepReview review = step.ReviewControl.WorkflowStepReview;
                             // Reviewed steps get four fields: key, text, review text and colour.
                             // Other steps get only key and text. The review text loses its line
                             // breaks to keep the record on one line.
-                            sb.AppendLine(string.Format("{0}|{1}|{2}|{3}", step.Key, Line.ToString(), WSR.Text.Replace("\r", "").Replace("\n", ""), WSR.Color));
+                            sb.AppendLine(string.Format("{0}|{1}|{2}|{3}", step.Key, Line.ToString(), review.Text.Replace("\r", "").Replace("\n", ""), review.Color));
                         }
                         else sb.AppendLine(string.Format("{0}|{1}", step.Key, Line.ToString()));
                     }
@@ -510,9 +510,9 @@ namespace NordeRia.Library
 
             // Cache age 0 forces a fresh build. includeVersions stays false, so a snapshot never
             // embeds earlier snapshots.
-            string Document = GenerateFileContent();
+            string content = GenerateFileContent();
             // Editor is dereferenced without a null check, so this needs an attached editor.
-            VersionTracking vt = NordeRia.Library.VersionTracking.Create(lastSavedDate, Version, Document, Editor.VersionTxt.Text);
+            VersionTracking vt = NordeRia.Library.VersionTracking.Create(lastSavedDate, Version, content, Editor.VersionTxt.Text);
             VersionTracking.Add(vt);
 
             MainWindow.Current.RefreshVersionsMenu();

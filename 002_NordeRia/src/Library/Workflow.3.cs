@@ -140,7 +140,7 @@ namespace NordeRia.Library
         public event WorkflowStepAdded WorkflowStepAdded;
         public event EventHandler Refreshed;
 
-        #region Auto-Save and Reocvery Files
+        #region Auto-Save and Recovery Files
 
         /// <summary>
         /// Builds a file name only, with no directory: "Plan.v2.docx" becomes "Plan. -
@@ -183,7 +183,7 @@ namespace NordeRia.Library
 
                 // The process id must stay the last dot-separated part before the extension;
                 // RecoveryFiles parses it there.
-                _AutoSaveLocalFilePath = string.Format("{0} - {1} (Auto-Saved).{2}.hpac-auto",
+                _AutoSaveFileName = string.Format("{0} - {1} (Auto-Saved).{2}.hpac-auto",
                     name, DateTime.Now.Ticks, App.ProcessId);
             }
             catch (Exception e)
@@ -340,7 +340,7 @@ namespace NordeRia.Library
 
         #endregion
 
-        #region INotifyPropert
+        #region INotifyPropertyChanged
 
         public event PropertyChangedEventHandler PropertyChanged;
 

@@ -640,9 +640,9 @@ namespace NordeRia.Library
             _AutoSaveRunning = true;
             try
             {
-                if (string.IsNullOrEmpty(_AutoSaveLocalFilePath))
+                if (string.IsNullOrEmpty(_AutoSaveFileName))
                     GenerateAutoSaveName(Name);
-                string path = Path.Combine(_AutoSaveDirectoryPath, _AutoSaveLocalFilePath);
+                string path = Path.Combine(_AutoSaveDirectoryPath, _AutoSaveFileName);
                 string content = GenerateFileContent(0, true);
                 if (string.IsNullOrEmpty(content))
                     return;

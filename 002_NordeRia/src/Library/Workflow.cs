@@ -171,7 +171,7 @@ namespace NordeRia.Library
                         workflow.WorkflowSteps.Add(step);
                     }
 
-                    // Dranolio-width space is added for each level below the top. This indents the
+                    // A zero-width space is added for each level below the top. This indents the
                     // key without any visible characters, which is why they are removed from
                     // content at the start.
                     StringBuilder sbTabs = new StringBuilder();
@@ -183,8 +183,8 @@ namespace NordeRia.Library
                     step.KeyRun = new Run(string.Format("{0}{1}   \r\n", sbTabs.ToString(), key)) { FontSize = 14 };
 
                     step.Workflow = workflow;
-                    // isOpen is true only while Update runs.
-                    step.isOpen = true;
+                    // isLoading is true only while Update runs.
+                    step.isLoading = true;
                     if (!string.IsNullOrWhiteSpace(reviewText))
                     {
                         step.WorkflowStepReviewText = reviewText;
@@ -194,7 +194,7 @@ namespace NordeRia.Library
                         step.WorkflowStepReviewColor = reviewColor;
                     }
                     step.Update();
-                    step.isOpen = false;
+                    step.isLoading = false;
                     // Refresh runs before the VERIFY branches are added, so at this point the
                     // workflow sees the step without its children.
                     workflow.Refresh();
@@ -261,7 +261,7 @@ namespace NordeRia.Library
             {
                 AppLogger.Logger.Information("Workflow: Undo initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
 
-                int re = Editor.MainTxt.Document.ContentStart.GetOffsetToPosition(Editor.CaretPosition);
+                int caretOffset = Editor.MainTxt.Document.ContentStart.GetOffsetToPosition(Editor.CaretPosition);
                 App.Output($"Undo triggered");
 
                 // Change tracking is switched off while the snapshot is applied, so that restoring
@@ -287,10 +287,10 @@ namespace NordeRia.Library
 
                     // Reference text is rebuilt after the step set has been replaced, because
                     // references point at steps that have just been recreated.
-                    foreach (var ReferneceStepListener in GetAllReferenceListeners())
+                    foreach (var listener in GetAllReferenceListeners())
                     {
-                        ReferneceStepListener.UndoReferenceText();
-                        ReferneceStepListener.RefreshBinding();
+                        listener.UndoReferenceText();
+                        listener.RefreshBinding();
                     }
 
                     // The restored texts are the baseline, as in Redo, so the editor's refresh
@@ -299,12 +299,12 @@ namespace NordeRia.Library
                     Refresh();
                     LastStepsForUndo = All.Select(r => r.Text).ToList();
 
-                    re = _UndoStack[_CurrentStackIndex].CaretPosition;
+                    caretOffset = _UndoStack[_CurrentStackIndex].CaretPosition;
                 }
 
                 _TrackChanges = true;
 
-                return re;
+                return caretOffset;
             }
             catch (Exception ex)
             {
@@ -326,7 +326,7 @@ namespace NordeRia.Library
             {
                 AppLogger.Logger.Information("Workflow: Redo initialized successfully.{@eventId} {@correlationId}", eventId, correlationId);
 
-                int re = Editor.MainTxt.Document.ContentStart.GetOffsetToPosition(Editor.CaretPosition);
+                int caretOffset = Editor.MainTxt.Document.ContentStart.GetOffsetToPosition(Editor.CaretPosition);
 
                 App.Output($"Redo triggered");
                 _TrackChanges = false;
@@ -345,21 +345,21 @@ namespace NordeRia.Library
                         s.Update();
                     }
 
-                    foreach (var ReferneceStepListener in GetAllReferenceListeners())
+                    foreach (var listener in GetAllReferenceListeners())
                     {
-                        ReferneceStepListener.UndoReferenceText();
-                        ReferneceStepListener.RefreshBinding();
+                        listener.UndoReferenceText();
+                        listener.RefreshBinding();
                     }
 
                     Refresh();
                     LastStepsForUndo = All.Select(r => r.Text).ToList();
 
-                    re = _UndoStack[_CurrentStackIndex].CaretPosition;
+                    caretOffset = _UndoStack[_CurrentStackIndex].CaretPosition;
                 }
 
                 _TrackChanges = true;
 
-                return re;
+                return caretOffset;
             }
             catch (Exception ex)
             {
@@ -405,7 +405,7 @@ namespace NordeRia.Library
                         var hubRecords = db.Select("SELECT CaptureDocumentId FROM CaptureDocuments WHERE RobotId = {0}", HubId);
                         if (hubRecords.HasRows == false)
                         {
-                            Editor.IsLoading = true; // Visibling the spinner icon. 
+                            Editor.IsLoading = true; // Showing the spinner icon. 
                             try
                             {
                                 await NordeRia.Library.Hub.Workflow.UploadToHub(this, true);
@@ -418,7 +418,7 @@ namespace NordeRia.Library
 
                                 MessageBox.Show("Data not uploaded to Hub");
                             }
-                            Editor.IsLoading = false; // Collapasing the spinner icon. 
+                            Editor.IsLoading = false; // Collapsing the spinner icon. 
                         }
                     }
                 }
@@ -530,7 +530,7 @@ namespace NordeRia.Library
                 scw.Save += async (s, e) =>
                 {
                     string strUsername = scw.GetUsername();//Get username
-                    int Id = NordeRia.Library.Hub.Workflow.GetUserIDFromUsername(strUsername);
+                    int userId = NordeRia.Library.Hub.Workflow.GetUserIDFromUsername(strUsername);
                     // The version is generated before the content, so the content that gets
                     // compressed includes the new version. The compressed result is not used here.
                     GenerateVersion();
@@ -538,18 +538,18 @@ namespace NordeRia.Library
 
                     this.Editor.SessionStart = DateTime.Now;
                     MetricsTracker.IncrementMetric(MetricTypes.DocumentSaved);
-                    this.Editor.IsLoading = true; // Visibling the spinner icon. 
+                    this.Editor.IsLoading = true; // Showing the spinner icon. 
 
                     scw.GetComments();
                     scw.Close();
-                    this.Editor.IsLoading = true; // Visibling the spinner icon. 
+                    this.Editor.IsLoading = true; // Showing the spinner icon. 
                     // The short delay gives the comments window time to close, and the spinner
                     // time to draw, before synchronization starts.
                     await Task.Delay(250);
                     // GetComments is read again after the window has closed, and this second read
                     // is the value sent to Synchronize.
-                    bool synchronized = await Synchronize(scw.GetComments(), Id);
-                    this.Editor.IsLoading = false; // Collapasing the spinner icon. 
+                    bool synchronized = await Synchronize(scw.GetComments(), userId);
+                    this.Editor.IsLoading = false; // Collapsing the spinner icon. 
                     // A failed synchronization has been shown to the user; the changes stay
                     // unsaved and the window stays open.
                     if (!synchronized)

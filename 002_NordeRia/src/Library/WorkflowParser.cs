@@ -64,15 +64,15 @@ namespace NordeRia.Library
 					}
 					IEnumerable<XElement> runs = element.Descendants( ns + "r" );
 					StringBuilder sb = new StringBuilder();
-					foreach( XElement textElement in runs )
+					foreach( XElement runElement in runs )
 					{
-						XElement textValueElement = textElement.Descendants( ns + "t" ).FirstOrDefault();
+						XElement textValueElement = runElement.Descendants( ns + "t" ).FirstOrDefault();
 						if( textValueElement == null )
 						{
 							continue;
 						}
 						string colorValue = "";
-						XElement colorElement = textElement.Descendants( ns + "color" ).FirstOrDefault();
+						XElement colorElement = runElement.Descendants( ns + "color" ).FirstOrDefault();
 						if( colorElement != null && colorElement.Attribute( ns + "val" ) != null )
 						{
 							colorValue = colorElement.Attribute( ns + "val" ).Value;
@@ -121,11 +121,11 @@ namespace NordeRia.Library
 					{
 						++stepOffset;
 					}
-					IEnumerable<XElement> paras = element.Descendants( ns + "t" );
+					IEnumerable<XElement> rowTexts = element.Descendants( ns + "t" );
 					StringBuilder tableBuilder = new StringBuilder();
-					foreach( XElement para in paras )
+					foreach( XElement rowText in rowTexts )
 					{
-						string text = para.Value.Trim();
+						string text = rowText.Value.Trim();
 						// Each cell's trimmed text is followed by a literal "\tab " marker,
 						// written as backslash-t-a-b and not as a tab character.
 						tableBuilder.Append( string.Format( @"{0}\tab ", text ) );
@@ -142,15 +142,15 @@ namespace NordeRia.Library
 			int nodeLevel = 0;
 			Stack<int> parents = new Stack<int>();
 			int number = 0;
-			string title = "0";
+			string currentKey = "0";
 			foreach( XElement numPr in numbers )
 			{
 				XNode nodeIlvl = numPr.Nodes().FirstOrDefault();
 				// <w:ilvl w:val="0"/>
-				XNode nodeIlvlVal = numPr.Nodes().Skip( 1 ).FirstOrDefault();
+				XNode nodeNumId = numPr.Nodes().Skip( 1 ).FirstOrDefault();
 				// <w:numId w:val="1"/>
 				int ilvlVal = Int32.Parse( Regex.Match( nodeIlvl.ToString(), @"(?<=w:val="").*?(?="")" ).Value );
-				int numIdVal = Int32.Parse( Regex.Match( nodeIlvlVal.ToString(), @"(?<=w:val="").*?(?="")" ).Value );
+				int numIdVal = Int32.Parse( Regex.Match( nodeNumId.ToString(), @"(?<=w:val="").*?(?="")" ).Value );
 				// Numbering with level 0 and numId 0 is skipped, and so is any numId above 1, so
 				// only list 1 produces step numbers.
 				if( ilvlVal == 0 && numIdVal == 0 ) // ignore
@@ -162,11 +162,11 @@ namespace NordeRia.Library
 					continue; // validation steps can be ignored
 				}
 				// Going one level deeper pushes the current counter and starts a child at 1, e.g.
-				// title "3" becomes "3.1". This assumes levels rise by one at a time.
+				// currentKey "3" becomes "3.1". This assumes levels rise by one at a time.
 				if( ilvlVal > nodeLevel )
 				{
 					nodeLevel = ilvlVal;
-					title += ".1";
+					currentKey += ".1";
 					parents.Push( number );
 					number = 1;
 				}
@@ -182,35 +182,35 @@ namespace NordeRia.Library
 						}
 						number = parents.Pop();
 						++number;
-						title = number.ToString();
+						currentKey = number.ToString();
 					}
 					else
 					{
-						// Stepping up one level drops the last two title segments and appends the
+						// Stepping up one level drops the last two currentKey segments and appends the
 						// parent's next number, e.g. "2.1.3" becomes "2.2".
 						number = parents.Pop();
 						++number;
-						int lastDecimalPlace = title.LastIndexOf( "." );
-						title = title.Substring( 0, lastDecimalPlace );
-						lastDecimalPlace = title.LastIndexOf( "." );
-						title = title.Substring( 0, lastDecimalPlace ) + "." + number.ToString();
+						int lastDecimalPlace = currentKey.LastIndexOf( "." );
+						currentKey = currentKey.Substring( 0, lastDecimalPlace );
+						lastDecimalPlace = currentKey.LastIndexOf( "." );
+						currentKey = currentKey.Substring( 0, lastDecimalPlace ) + "." + number.ToString();
 					}
 					nodeLevel = ilvlVal;
 				}
 				else
 				{
 					++number;
-					if( title.Contains( "." ) )
+					if( currentKey.Contains( "." ) )
 					{
-						int lastDecimalPlace = title.LastIndexOf( "." );
-						title = title.Substring( 0, lastDecimalPlace ) + "." + number.ToString();
+						int lastDecimalPlace = currentKey.LastIndexOf( "." );
+						currentKey = currentKey.Substring( 0, lastDecimalPlace ) + "." + number.ToString();
 					}
 					else
 					{
-						title = number.ToString();
+						currentKey = number.ToString();
 					}
 				}
-				stepList.Add( title );
+				stepList.Add( currentKey );
 			}
 			List<XElement> texts = doc.Root.Descendants( ns + "t" ).ToList();
 			// Header fields are read by fixed positions in the flat run of text elements, so any

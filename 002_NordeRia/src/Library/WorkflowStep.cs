@@ -31,7 +31,7 @@ namespace NordeRia.Library
         /// <summary>
         /// Set while the step is read from a file, so that its Update does not count as a change.
         /// </summary>
-        public bool isOpen;
+        public bool isLoading;
 
         /// <summary>
         /// The step whose key was Ctrl-clicked; releasing the mouse on another key moves it there.
@@ -178,7 +178,7 @@ namespace NordeRia.Library
             else if (KeyRun.Text != keyText)
             {
                 KeyRun.Text = keyText;
-                if (!isOpen && Workflow != null)
+                if (!isLoading && Workflow != null)
                 {
                     Workflow.HasChanges = true;
                 }

@@ -51,10 +51,10 @@ namespace NordeRia.Library.Hub
                         Key = installerKey
                     };
 
-                    using (var respose = await s3Client.GetObjectAsync(getReq))
+                    using (var response = await s3Client.GetObjectAsync(getReq))
                     using (var fs = new FileStream(localFilePath, FileMode.Create, FileAccess.Write, FileShare.None))
                     {
-                        await respose.ResponseStream.CopyToAsync(fs);
+                        await response.ResponseStream.CopyToAsync(fs);
                         return localFilePath;
                     }
                 }

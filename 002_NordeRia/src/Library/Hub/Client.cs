@@ -79,7 +79,7 @@ namespace NordeRia.Library.Hub
 		/// <summary>
 		/// Returns true only if the Users table has at least one row. Any error gives false.
 		/// </summary>
-		public static bool GetUserDetails()
+		public static bool CanReachHub()
 		{
 			try
 			{

@@ -134,9 +134,9 @@ namespace NordeRia.Library.Hub
                 string cmd = $"https://{hostUrl}/api/Values/" + " " + json;
 
 
-                HttpResponseMessage _posted = await client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).ConfigureAwait(false);
+                HttpResponseMessage response = await client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).ConfigureAwait(false);
 
-                resp = await _posted.Content.ReadAsStringAsync().ConfigureAwait(false);
+                resp = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                 var prox = resp.ToLower().Contains("proxy authorization required");
 
                 if (!resp.Contains("Null body much"))

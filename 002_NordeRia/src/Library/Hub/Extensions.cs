@@ -11,19 +11,19 @@ namespace NordeRia.Library.Hub
 
         public static string GetTimeZoneAbbreviation(this DateTime dt)
         {
-            string deststring = TimeZone.CurrentTimeZone.IsDaylightSavingTime(dt) ? TimeZone.CurrentTimeZone.DaylightName : TimeZone.CurrentTimeZone.StandardName;
+            string zoneName = TimeZone.CurrentTimeZone.IsDaylightSavingTime(dt) ? TimeZone.CurrentTimeZone.DaylightName : TimeZone.CurrentTimeZone.StandardName;
 
-            //abr is the return value - it's the string that we return
-            string abr = "";
+            //abbreviation is the return value - it's the string that we return
+            string abbreviation = "";
             //foreach word in the string in source
-            foreach (string s in deststring.Split(' '))
+            foreach (string s in zoneName.Split(' '))
             {
                 //if the word is bigger than zero,
                 if (s.Length >= 1)
-                    abr += s.Substring(0, 1);
+                    abbreviation += s.Substring(0, 1);
             }
             //return the string of first letters
-            return abr;
+            return abbreviation;
         }
 
         public static DateTime ToEndOfDay(this DateTime dateTime)

@@ -47,7 +47,7 @@ namespace NordeRia.Library.Hub
                 // Pass the same correlation id from the caller to tie this record to other log
                 // entries. Otherwise a new id is made for each run.
                 var cid = correlationId ?? Guid.NewGuid();
-                var obj = new
+                var record = new
                 {
                     CorrelationId = cid,
                     Timestamp = DateTime.UtcNow,
@@ -69,7 +69,7 @@ namespace NordeRia.Library.Hub
 
                 // Serialising before taking the lock keeps the lock held only for the write. The
                 // default settings write no indentation, so each record stays on one line.
-                var json = JsonConvert.SerializeObject(obj);
+                var json = JsonConvert.SerializeObject(record);
 
                 await _fileLock.WaitAsync().ConfigureAwait(false);
                 try
