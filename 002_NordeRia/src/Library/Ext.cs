@@ -67,8 +67,7 @@ namespace NordeRia.Library
         public static bool IsAtLineEndPosition(this RichTextBox box)
         {
             // If the caret is not in a paragraph, the range is empty, so this returns true.
-            var tr = new TextRange(box.CaretPosition, box.CaretPosition.Paragraph == null ? box.CaretPosition : box.CaretPosition.Paragraph.ContentEnd);
-            return tr.IsEmpty;
+            return new TextRange(box.CaretPosition, box.CaretPosition.Paragraph == null ? box.CaretPosition : box.CaretPosition.Paragraph.ContentEnd).IsEmpty;
         }
 
         public static Inline[] GetInlines(this Block Block)
@@ -193,7 +192,7 @@ namespace NordeRia.Library
             }
             catch (Exception X)
             {
-                MessageBox.Show("Error:" + X.Message.ToString());
+                MessageBox.Show("Error:" + X.Message);
                 return string.Empty;
             }
         }
@@ -670,16 +669,13 @@ namespace NordeRia.Library
             var runProperties = new DocumentFormat.OpenXml.Wordprocessing.RunProperties();
             var introFonts = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
-            DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
-            runProperties.FontSize = fontSize;
+            runProperties.FontSize = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
 
             // Set the Font Color to red
-            var color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
-            runProperties.Color = color;
+            runProperties.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
 
             // Add the Bold element to the RunProperties
-            var bold = new DocumentFormat.OpenXml.Wordprocessing.Bold();
-            runProperties.Bold = bold;
+            runProperties.Bold = new DocumentFormat.OpenXml.Wordprocessing.Bold();
 
             // Set the Font of the Run
             runProperties.RunFonts = introFonts;
@@ -731,12 +727,10 @@ namespace NordeRia.Library
                 var noteProperties = new DocumentFormat.OpenXml.Wordprocessing.RunProperties();
                 var noteFonts = new DocumentFormat.OpenXml.Wordprocessing.RunFonts() { Ascii = "Calibri" };
 
-                DocumentFormat.OpenXml.Wordprocessing.FontSize fontSize1 = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
-                noteProperties.FontSize = fontSize1;
+                noteProperties.FontSize = new DocumentFormat.OpenXml.Wordprocessing.FontSize() { Val = "20" };
 
                 // Set the Font Color to red
-                var color1 = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
-                noteProperties.Color = color1;
+                noteProperties.Color = new DocumentFormat.OpenXml.Wordprocessing.Color() { Val = "AA3333" };
 
                 // Set the Font of the Run
                 noteProperties.RunFonts = noteFonts;
@@ -1022,8 +1016,7 @@ namespace NordeRia.Library
                             prop.Append(new DocumentFormat.OpenXml.Wordprocessing.Underline() { Val = Wordprocessing.UnderlineValues.Single });
 
                             var fieldBeginRun = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
-                            var fieldChar = new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.Begin };
-                            fieldBeginRun.Append(fieldChar);
+                            fieldBeginRun.Append(new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.Begin });
 
                             var fieldCodeRun = new DocumentFormat.OpenXml.Wordprocessing.Run() { RsidRunAddition = "009B0519" };
                             var instrText = new DocumentFormat.OpenXml.Wordprocessing.FieldCode() { Space = SpaceProcessingModeValues.Preserve };
@@ -1036,8 +1029,7 @@ namespace NordeRia.Library
                             fieldCodeRun.Append(instrText);
 
                             var fieldEndRun = new DocumentFormat.OpenXml.Wordprocessing.Run();
-                            var fieldEnd = new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.End };
-                            fieldEndRun.Append(fieldEnd);
+                            fieldEndRun.Append(new Wordprocessing.FieldChar() { FieldCharType = Wordprocessing.FieldCharValues.End });
 
                             paragraph.Append(fieldBeginRun);
                             paragraph.Append(fieldCodeRun);
@@ -1380,8 +1372,7 @@ namespace NordeRia.Library
             {
                 var gridColumn = new DocumentFormat.OpenXml.Wordprocessing.GridColumn();
                 // If a column has no Width, the width is an empty string.
-                var width = col.AttributeValue("Width");
-                gridColumn.Width = width;
+                gridColumn.Width = col.AttributeValue("Width");
                 tableGrid.Append(gridColumn);
             }
             table.Append(tableGrid);
@@ -1586,7 +1577,7 @@ namespace NordeRia.Library
 
         public static XElement? DescendantFirstOrDefault(this XElement root, XName descendantName, bool partialName = false)
         {
-            return !partialName ? root.Descendants(descendantName).Select(e => e).FirstOrDefault() : root.Descendants().Where(e => e.Name.LocalName.ToUpper().Contains(descendantName.LocalName.ToUpper())).FirstOrDefault();
+            return !partialName ? root.Descendants(descendantName).FirstOrDefault() : root.Descendants().Where(e => e.Name.LocalName.ToUpper().Contains(descendantName.LocalName.ToUpper())).FirstOrDefault();
         }
 
         public static List<XElement> DescendantsFromPartialName(this XElement element, string descendantName)

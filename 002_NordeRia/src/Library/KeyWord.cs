@@ -106,13 +106,12 @@ namespace NordeRia.Library
         /// </summary>
         public Hyperlink TextToUnboundHyperlink(string Text)
         {
-            Hyperlink hyperlink = new Hyperlink(TextToRun(null, Text))
+            return new Hyperlink(TextToRun(null, Text))
             {
                 FontStyle = FontStyle,
                 FontWeight = FontWeight,
                 TextDecorations = TextDecorations
             };
-            return hyperlink;
         }
 
         /// <summary>

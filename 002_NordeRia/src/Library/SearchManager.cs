@@ -122,7 +122,7 @@ namespace NordeRia.Library
 
                     if (inline.GetType().Equals(typeof(System.Windows.Documents.Run)))
                     {
-                        searchedElement = (System.Windows.Documents.Run)inline;
+                        searchedElement = inline;
 
                         inLineText = searchedElement.Text.ToLower();
 
@@ -132,7 +132,7 @@ namespace NordeRia.Library
                     }
                     else if (inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) || inline.GetType().Equals(typeof(System.Windows.Documents.Span)))
                     {
-                        searchedElement = inline.GetType().Equals(typeof(System.Windows.Documents.Hyperlink)) ? (System.Windows.Documents.Hyperlink)inline : (System.Windows.Documents.Span)inline;
+                        searchedElement = inline;
 
                         //inline is a collection of inlines:
                         foreach (var child in searchedElement.Inlines)

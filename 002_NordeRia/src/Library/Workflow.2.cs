@@ -105,9 +105,9 @@ namespace NordeRia.Library
                             if (run is Run)
                             {
                                 Run r = run as Run;
-                                if (KeyWord.KeyWords.Any(kw => kw.Name.Equals(((Run)run).Tag)))
-                                    Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(((Run)run).Tag)).ToPlainText(((Run)run), step.Paragraph.Inlines.FirstInline == run, step.Paragraph.Inlines.LastInline == run).RemoveInvalidTokens());
-                                else if (((Run)run).Tag != null && ((Run)run).Tag.ToString() == "Encode")
+                                if (KeyWord.KeyWords.Any(kw => kw.Name.Equals(r.Tag)))
+                                    Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(r.Tag)).ToPlainText(r, step.Paragraph.Inlines.FirstInline == run, step.Paragraph.Inlines.LastInline == run).RemoveInvalidTokens());
+                                else if (r.Tag != null && r.Tag.ToString() == "Encode")
                                 {
                                     string decoded = r.Text;
                                     foreach (string token in Editor.ReplaceTokens)
@@ -118,7 +118,7 @@ namespace NordeRia.Library
                                 }
                                 // The grey rest of a pending autocomplete suggestion is not saved.
                                 else if (!"Suggestion".Equals(r.Tag)) {
-                                    Line.Append(((Run)run).Text.RemoveInvalidTokens());
+                                    Line.Append(r.Text.RemoveInvalidTokens());
                                 }
                             }
                             else if (run is Hyperlink)
@@ -135,10 +135,10 @@ namespace NordeRia.Library
                                     else if (h_run is Span)
                                     {
                                         foreach (Run h_link in (h_run as Span).Inlines.OfType<Run>())
-                                            if (((Run)h_link).Tag == null)
-                                                Line.Append(KeyWord.PlainText.ToPlainText(h_link, h.Inlines.FirstInline == (Run)h_link, h.Inlines.LastInline == (Run)h_link));
+                                            if (h_link.Tag == null)
+                                                Line.Append(KeyWord.PlainText.ToPlainText(h_link, h.Inlines.FirstInline == h_link, h.Inlines.LastInline == h_link));
                                             else
-                                                Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(((Run)h_link).Tag)).ToPlainText(h_link, h.Inlines.FirstInline == (Run)h_link, h.Inlines.LastInline == (Run)h_link));
+                                                Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(h_link.Tag)).ToPlainText(h_link, h.Inlines.FirstInline == h_link, h.Inlines.LastInline == h_link));
                                     }
                             }
                             else if (run is Span)
@@ -148,11 +148,11 @@ namespace NordeRia.Library
                                 {
                                     if (r != null)
                                     {
-                                        KeyWord kw = KeyWord.KeyWords.FirstOrDefault(key => key.Name != null && key.Name.Equals(((Run)r).Tag));
+                                        KeyWord kw = KeyWord.KeyWords.FirstOrDefault(key => key.Name != null && key.Name.Equals(r.Tag));
                                         if (kw != null)
-                                            Line.Append(kw.ToPlainText(r, s.Inlines.FirstInline == (Run)r, s.Inlines.LastInline == (Run)r).Replace("{}", "").Replace("}}", "}").Replace("<>", "").Replace(">>", ">"));
+                                            Line.Append(kw.ToPlainText(r, s.Inlines.FirstInline == r, s.Inlines.LastInline == r).Replace("{}", "").Replace("}}", "}").Replace("<>", "").Replace(">>", ">"));
                                         else
-                                            Line.Append(((Run)r).Text);
+                                            Line.Append(r.Text);
                                     }
                                 }
                             }
@@ -179,7 +179,7 @@ namespace NordeRia.Library
                                 {
                                     Run run = (Run)_run;
                                     if (KeyWord.KeyWords.Any(kw => kw.Name.Equals(run.Tag)))
-                                        Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(run.Tag)).ToPlainText(run, step.Paragraph.Inlines.FirstInline == (Run)run, step.Paragraph.Inlines.LastInline == (Run)run));
+                                        Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(run.Tag)).ToPlainText(run, step.Paragraph.Inlines.FirstInline == run, step.Paragraph.Inlines.LastInline == run));
                                     // As in the step loop, token characters typed as text are
                                     // escaped and a pending suggestion is not saved.
                                     else if ("Encode".Equals(run.Tag))
@@ -194,17 +194,15 @@ namespace NordeRia.Library
                                         Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(hyperlink.Tag)).ToPlainText(hyperlink));
                                     else
                                     {
-                                        StringBuilder hyl = new StringBuilder();
-                                        foreach (Inline _hlink in (hyperlink as Span).Inlines)
+                                        foreach (Inline _hlink in hyperlink.Inlines)
                                             if (_hlink.GetType().Equals(typeof(Run)))
                                             {
                                                 Run link = (Run)_hlink;
                                                 if (KeyWord.KeyWords.Any(kw => kw.Name.Equals(link.Tag)))
-                                                    Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(link.Tag)).ToPlainText(link, (hyperlink as Span).Inlines.FirstInline == (Run)link, (hyperlink as Span).Inlines.LastInline == (Run)link));
+                                                    Line.Append(KeyWord.KeyWords.FirstOrDefault(kw => kw.Name.Equals(link.Tag)).ToPlainText(link, hyperlink.Inlines.FirstInline == link, hyperlink.Inlines.LastInline == link));
                                                 else
                                                     Line.Append(link.Text);
                                             }
-                                        Line.Append(hyl.ToString());
                                     }
                                 }
                                 else if (_run is Span)
@@ -242,12 +240,10 @@ namespace NordeRia.Library
                         string firstFoundVersion = string.Empty;
                         foreach (VersionTracking vt in vtReversed)
                         {
-                            int i = 0;
                             foreach (Tuple<string, string> parse in ParseAppendices(vt.UnparsedWorkflow))
                             {
                                 string subName = parse.Item1;
                                 string document = parse.Item2;
-                                i++;
                                 // Matching ignores CRLF pairs. Null or whitespace-only text is
                                 // compared unchanged, and the sub-name must also be equal.
                                 if ((!string.IsNullOrWhiteSpace(document) ? document.Replace("\r\n", "") : document) == (!string.IsNullOrWhiteSpace(appendix.Document) ? appendix.Document.Replace("\r\n", "") : appendix.Document) && subName == appendix.SubName)
@@ -280,12 +276,10 @@ namespace NordeRia.Library
                         string firstFoundVersion = string.Empty;
                         foreach (VersionTracking vt in vtReversed)
                         {
-                            int i = 0;
                             foreach (Tuple<string, string> parse in ParseAttachments(vt.UnparsedWorkflow))
                             {
                                 string subName = parse.Item1;
                                 string document = parse.Item2;
-                                i++;
                                 if ((!string.IsNullOrWhiteSpace(document) ? document.Replace("\r\n", "") : document) == (!string.IsNullOrWhiteSpace(attachment.FileData) ? attachment.FileData.Replace("\r\n", "") : attachment.FileData) && subName == attachment.FileName)
                                 {
                                     firstFoundVersion = vt.Version;

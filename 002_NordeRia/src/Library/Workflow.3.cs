@@ -114,8 +114,8 @@ namespace NordeRia.Library
                         if (!String.IsNullOrEmpty(SelectedStep.Text) ||
                          !String.IsNullOrWhiteSpace(SelectedStep.Text))
                             this.Editor.ConsolidatedChangeList.Add("Updated Step :"
-                            + "   " + SelectedStep.Key.Trim().ToString()
-                                + "       " + SelectedStep.Text.Trim().ToString());
+                            + "   " + SelectedStep.Key.Trim()
+                                + "       " + SelectedStep.Text.Trim());
                     }
 
                     useCache = true;

@@ -111,7 +111,6 @@ namespace NordeRia.Library
                             if (k == KeyWord.Reference)
                             {
                                 Hyperlink hyperlink = k.TextToHyperlink(workflow, parameterText);
-                                _ = (Run)hyperlink.Inlines.FirstInline;
                                 hyperlink.Cursor = Cursors.Hand;
 
                                 para.Inlines.Add(hyperlink);
@@ -448,23 +447,23 @@ namespace NordeRia.Library
                         if ((msg.strConfirmationValue != null) && (msg.strConfirmationValue != string.Empty))
                         {
                             // Saving to Hub only
-                            if (msg.strConfirmationValue.ToString() == "SavetoHub")
+                            if (msg.strConfirmationValue == "SavetoHub")
                             {
                                 SavetoHubFunctionality(closewindow);
 
                                 return;
                             }
                             // Saving locally only
-                            else if (msg.strConfirmationValue.ToString() == "SaveLocally")
+                            else if (msg.strConfirmationValue == "SaveLocally")
                             {
                                 // HasChanges is cleared only after the local save has
                                 // succeeded.
-                                if (SaveLocally(closewindow, false, msg.strConfirmationValue.ToString()))
+                                if (SaveLocally(closewindow, false, msg.strConfirmationValue))
                                     HasChanges = false;
                                 return;
                             }
                             //don't save either
-                            else if (msg.strConfirmationValue.ToString() == "DontSave")
+                            else if (msg.strConfirmationValue == "DontSave")
                             {
                                 if (closewindow)
                                 {
@@ -624,18 +623,18 @@ namespace NordeRia.Library
                 if ((msg.strConfirmationValue != null) && (msg.strConfirmationValue != string.Empty))
                 {
                     // Saving to Hub only
-                    if (msg.strConfirmationValue.ToString() == "SavetoHub")
+                    if (msg.strConfirmationValue == "SavetoHub")
                     {
                         SavetoHubFunctionality(false);
                     }
 
                     // Saving locally only
-                    else if (msg.strConfirmationValue.ToString() == "SaveLocally")
+                    else if (msg.strConfirmationValue == "SaveLocally")
                     {
                         // HasChanges is cleared before SaveLocally runs here, which is the reverse
                         // of the order used in Save.
                         HasChanges = false;
-                        SaveLocally(false, true, msg.strConfirmationValue.ToString());//save locally from here
+                        SaveLocally(false, true, msg.strConfirmationValue);//save locally from here
                     }
                 }
             }

@@ -77,7 +77,7 @@ namespace NordeRia.Library.Hub
                 pb.SQL = cmd;
                 pb.SqlParams = null;
 
-                int rows = SendPost<int>(pb).Result;
+                _ = SendPost<int>(pb).Result;
 
             }
             catch (Exception ex)
@@ -131,13 +131,11 @@ namespace NordeRia.Library.Hub
                 clientHandler.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
 
                 json = JsonConvert.SerializeObject(pb);
-                string cmd = $"https://{hostUrl}/api/Values/" + " " + json;
 
 
                 HttpResponseMessage response = await client.PostAsJsonAsync<string>($"https://{hostUrl}/api/Values/", json).ConfigureAwait(false);
 
                 resp = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                var prox = resp.ToLower().Contains("proxy authorization required");
 
                 if (!resp.Contains("Null body much"))
                     val = JsonConvert.DeserializeObject<tresult>(HttpUtility.HtmlDecode(resp));
@@ -175,8 +173,6 @@ namespace NordeRia.Library.Hub
 
         public DataReader Select(string sql, params object[] arguments)
         {
-
-            Dictionary<string, string> returnValues = new Dictionary<string, string>();
 
             string cmd = arguments.Length == 0 ? sql.Replace(";;", ";").Replace("'NULL'", "NULL") : string.Format(sql, arguments).Replace(";;", ";").Replace("'NULL'", "NULL");
             try

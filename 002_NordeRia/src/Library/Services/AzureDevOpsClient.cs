@@ -29,7 +29,6 @@ namespace NordeRia.Library.Services
 
         public AzureDevOpsClient()
         {
-            string _pat = ConfigurationManager.AppSettings["AzureDevOps:Pat"];
             // The user name stays empty and only the token is sent, as the password.
             var creds = new VssBasicCredential(string.Empty, _pat); // PAT basic auth
             var conn = new VssConnection(new Uri(_orgUrl), creds);
