@@ -54,7 +54,7 @@ namespace Capture.Tests
         {
             ExceptionType = "System.NullReferenceException",
             ExceptionMessage = message,
-            ExceptionStackTrace = "   at NordeRia.Editor.Paste(Boolean plain) in Editor.7.xaml.cs:line 40\n   at NordeRia.MainWindow.Window_PreviewKeyDown()",
+            ExceptionStackTrace = "   at NordeRia.Editor.Paste(Boolean plain) in Editor.Paste.xaml.cs:line 40\n   at NordeRia.MainWindow.Window_PreviewKeyDown()",
             AppVersion = version,
             Timestamp = DateTime.UtcNow
         };

@@ -597,7 +597,7 @@ namespace TorleVex.ViewModels
                         // Use reflection to set backing Version field so Workflow.Version reflects the parse result
                         if (parseResult.Version != null)
                         {
-                            // private field name as in Workflow.cs
+                            // private field name as in Workflow.FileContent.cs
                             typeof(NordeRia.Library.Workflow)
                                 .GetField("_Version", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                                 ?.SetValue(captureWorkflow, parseResult.Version);
@@ -750,7 +750,7 @@ namespace TorleVex.ViewModels
                         // Use reflection to set backing Version field so Workflow.Version reflects the parse result
                         if (parseResult.Version != null)
                         {
-                            // private field name as in Workflow.cs
+                            // private field name as in Workflow.FileContent.cs
                             typeof(NordeRia.Library.Workflow)
                                 .GetField("_Version", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
                                 ?.SetValue(captureWorkflow, parseResult.Version);
