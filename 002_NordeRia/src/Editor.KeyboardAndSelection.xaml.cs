@@ -34,12 +34,12 @@ namespace NordeRia {
 
                     // The name and the complexity index go in two separate paragraphs, and the
                     // second is indented 10 units more than the first (40 against 30).
-                    Run title1 = new Run(Workflow.Name) { FontSize = 25, FontWeight = FontWeights.Bold, BaselineAlignment = BaselineAlignment.Center };
-                    Run titleVal1 = new Run($"{Workflow.ComplexityIndex}") { FontSize = 25, FontWeight = FontWeights.Bold, BaselineAlignment = BaselineAlignment.Center };
-                    Paragraph titleParagraph1 = new Paragraph(title1) { Margin = new Thickness(30, 0, 5, 0), Padding = new Thickness(5, 0, 5, 0) };
-                    Paragraph titleValueParagraph1 = new Paragraph(titleVal1) { Margin = new Thickness(40, 0, 5, 0), Padding = new Thickness(5, 0, 5, 0) };
-                    rtfDoc.Blocks.Add(titleParagraph1);
-                    rtfDoc.Blocks.Add(titleValueParagraph1);
+                    Run titleRun = new Run(Workflow.Name) { FontSize = 25, FontWeight = FontWeights.Bold, BaselineAlignment = BaselineAlignment.Center };
+                    Run complexityRun = new Run($"{Workflow.ComplexityIndex}") { FontSize = 25, FontWeight = FontWeights.Bold, BaselineAlignment = BaselineAlignment.Center };
+                    Paragraph titleParagraph = new Paragraph(titleRun) { Margin = new Thickness(30, 0, 5, 0), Padding = new Thickness(5, 0, 5, 0) };
+                    Paragraph complexityParagraph = new Paragraph(complexityRun) { Margin = new Thickness(40, 0, 5, 0), Padding = new Thickness(5, 0, 5, 0) };
+                    rtfDoc.Blocks.Add(titleParagraph);
+                    rtfDoc.Blocks.Add(complexityParagraph);
                     // Holds the first main step paragraph that exported. Function and appendix
                     // headers are cloned from it so they share its paragraph formatting, with only
                     // their text and colours changed; with no main step they start from a new
