@@ -186,7 +186,7 @@ namespace NordeRia.Library
 					}
 					else
 					{
-						// Stepping up one level drops the last two currentKey segments and appends the
+						// Stepping up one level drops the last two segments of currentKey and appends the
 						// parent's next number, e.g. "2.1.3" becomes "2.2".
 						number = parents.Pop();
 						++number;
